@@ -1,0 +1,174 @@
+using System.Windows;
+using System.Windows.Input;
+using RemoteConnections.Core;
+using RemoteConnections.Sessions;
+
+namespace RemoteConnections.Files;
+
+/// <summary>一つのファイル管理タブ。<see cref="FileBrowserModel"/> の状態の変化をタブへ伝える</summary>
+public sealed class FileSessionView : ISessionView, IDisposable
+{
+    readonly ISessionTab _tab;
+    readonly FileBrowserModel _model;
+    readonly FileBrowserView _view;
+    readonly DialogJumpPrompts _jumpPrompts;
+    FileBrowserModel.Phases _reported;
+    bool _stopped;
+
+    /// <summary>取得した項目の行き先。「ダウンロード」フォルダです。テストだけがこれを差し替える。</summary>
+    internal static Func<string>? DownloadsFolder { get; set; }
+
+    /// <summary>[場所を開く] の先。テストだけが差し替える</summary>
+    internal static Action<string>? Reveal { get; set; }
+
+    /// <summary>接続先から相談先を選ぶ点。テストだけが偽を据える</summary>
+    internal static Func<FileServer, IFileEngine>? Engines { get; set; }
+
+    public FileSessionView(ISessionTab tab)
+    {
+        _tab = tab;
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        _jumpPrompts = new DialogJumpPrompts(() => tab.Owner, tab.Dispatcher);
+        _model = new FileBrowserModel(
+            server => Engines?.Invoke(server)
+                      ?? FileEngines.Create(server, RemoteConnections.Core.Terminal.KnownHosts.ForUser(), home,
+                          _jumpPrompts))
+        {
+            DownloadsFolder = DownloadsFolder ?? (() =>
+                RemoteConnections.Foundation.KnownFolders.Downloads
+                ?? Path.Combine(home, "Downloads")),
+            Reveal = Reveal ?? (path =>
+                RemoteConnections.Platform.Shell.ShowInExplorer([path])),
+        };
+        _view = new FileBrowserView(_model, () => tab.Owner, () => tab.Connection);
+        _model.Changed += OnChanged;
+    }
+
+    public FrameworkElement View => _view;
+    internal FileBrowserModel Model => _model;
+    /// <summary>試験だけが、止まった転送の [中止] を押すために要る</summary>
+    internal FileBrowserView Browser => _view;
+
+    public void Connect(bool askPassword)
+    {
+        // A new Connect clears the stop left by an earlier Disconnect, so that its phases reach
+        // the tab again.
+        _stopped = false;
+        var connection = _tab.Settings;
+        // The shown name comes from the tab's connection, not from the settings.
+        var server = FileServer.From(connection) with { Name = _tab.Connection.Name };
+        var route = JumpRoutes.For(_tab.Connection, connection);
+        if (route.Problem is { } problem)
+        {
+            // Clears any earlier session before the tab is told that the route failed.
+            _model.Disconnect();
+            _tab.Ended(SessionEnd.Failed, JumpTexts.Problem(route));
+            return;
+        }
+        server = server with { Hops = route.Hops };
+        string? secret;
+        if (askPassword)
+        {
+            var asked = SignIns.Ask(_tab.Owner, _tab.Connection, connection, server.User,
+                RemoteConnections.Resources.Strings.SignIn_Refused);
+            // サインインを取り消したら、接続を畳んでタブを終える。
+            if (asked is null)
+            {
+                _stopped = true;
+                _model.Disconnect();
+                _tab.Ended(SessionEnd.SignedOut, FileStrings.SignInCancelled);
+                return;
+            }
+            server = server with { User = asked.User };
+            secret = asked.Password;
+        }
+        else
+        {
+            // With no host, or with no user for a protocol other than WebDAV, no stored password
+            // is read and secret stays null.
+            secret = server.Host.Length > 0 && (server.User.Length > 0 || server.Protocol is ConnectionType.WebDav)
+                ? RemoteConnections.Platform.CredentialStore.Password(server.PasswordKey)
+                : null;
+        }
+        // 接続が切れた後に入り直すときは、いま映している場所へ戻る。
+        string? resumeAt = _model.Phase is FileBrowserModel.Phases.NeedsAttention
+            && _model.Failure?.Problem == FileProblem.Lost
+            ? _model.Path : null;
+        // Set before ConnectAsync so a Changed raised during the call that reports Connecting is
+        // not passed on. Report only speaks when the phase differs from this value.
+        _reported = FileBrowserModel.Phases.Connecting;
+        _model.ConnectAsync(server, secret, resumeAt);
+    }
+
+    void OnChanged()
+    {
+        // Changed may be raised off the UI thread, and the tab is only touched on its dispatcher.
+        // On the UI thread the report runs at once so that it stays in order with the caller.
+        if (_tab.Dispatcher.CheckAccess())
+        {
+            Report();
+            return;
+        }
+        _tab.Dispatcher.BeginInvoke(Report);
+    }
+
+    /// <summary>状態が変わったときだけタブへ伝える。止めた後は何も伝えない</summary>
+    void Report()
+    {
+        // _stopped keeps reports from reaching the tab after Disconnect, Dispose or a cancelled
+        // sign-in, so the tab is not told Ended a second time.
+        if (_stopped || _model.Phase == _reported)
+            return;
+        _reported = _model.Phase;
+        switch (_model.Phase)
+        {
+            case FileBrowserModel.Phases.Ready:
+                _tab.Connected();
+                break;
+            case FileBrowserModel.Phases.NeedsAttention:
+                if (_model.Failure is { Problem: FileProblem.Cancelled })
+                {
+                    // 利用者が取り消した接続は残さない。続けるには入り直す。
+                    _stopped = true;
+                    _model.Disconnect();
+                    // No text is given because the cancel was the user's own act.
+                    _tab.Ended(SessionEnd.SignedOut, "");
+                }
+                else if (_model.Failure is { } error)
+                {
+                    // 拒否と切断を、ほかの失敗と分けて伝える。
+                    var ended = error.Problem switch
+                    {
+                        FileProblem.NeedsPassword => SessionEnd.Refused,
+                        FileProblem.Lost => SessionEnd.Lost,
+                        _ => SessionEnd.Failed,
+                    };
+                    // Host is empty when no server is known yet, and Describe then gets an empty
+                    // host.
+                    _tab.Ended(ended, FileStrings.Describe(error, _model.Server?.Host ?? ""));
+                }
+                break;
+        }
+    }
+
+    public void Disconnect()
+    {
+        _stopped = true;
+        _model.Disconnect();
+    }
+
+    public void Focus()
+    {
+        if (_model.Phase == FileBrowserModel.Phases.Ready)
+            Keyboard.Focus(_view.List);
+    }
+
+    public void Dispose()
+    {
+        // Report calls still queued on the dispatcher can run after this. Setting _stopped first
+        // makes them return.
+        _stopped = true;
+        _model.Changed -= OnChanged;
+        _model.Dispose();
+    }
+}

@@ -1,0 +1,379 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Forms;
+using System.Windows.Forms.Integration;
+using System.Windows.Media;
+
+namespace RemoteConnections.Sessions;
+
+/// <summary>
+/// Wraps the Remote Desktop ActiveX control in a WPF host. Disconnected is raised at most once per
+/// instance, whichever path ends the session first.
+/// </summary>
+public sealed class ActiveXRdpClient : IRdpClient, IDisposable
+{
+    RdpControl? _control;
+    /// <summary>
+    /// _requested marks a disconnect the user asked for, so auto-reconnect stops and the disconnect
+    /// report can tell it apart from a dropped session.
+    /// </summary>
+    bool _loggedIn, _requested, _ended, _disposed;
+    readonly WindowsFormsHost _host = new() { Background = Brushes.Black };
+    readonly Events _events = new();
+    RdpOptions _options = new();
+
+    public string DriveNames { get; private set; } = "";
+
+    public ActiveXRdpClient() => _events.Owner = this;
+
+    public FrameworkElement View => _host;
+    public event Action? LoggedIn;
+    public event Action<RdpDisconnect>? Disconnected;
+    public event Action? FullScreenLeft;
+
+    /// <summary>One line per notable event, for diagnosing protocol failures.</summary>
+    internal static Action<string>? Trace { get; set; }
+
+    public string? ClassName { get; private set; }
+    private dynamic Ocx => _control!.Ocx;
+
+    /// <summary>Sets one property, keeping going when this particular control
+    /// rejects it. Several settings aren't supported by every control
+    /// revision.</summary>
+    static void Set(string name, Action set)
+    {
+        try
+        {
+            set();
+        }
+        catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
+            or ArgumentException or InvalidCastException or NotImplementedException
+            or System.Reflection.TargetInvocationException)
+        {
+            // Named so a setting this revision refuses is findable in the
+            // diagnostic log, rather than vanishing into silence.
+            Trace?.Invoke($"setting {name} refused: {ex.GetType().Name} {ex.Message}");
+        }
+    }
+
+    static void SetExtended(IMsRdpExtendedSettings settings, string name, object value)
+    {
+        try
+        {
+            // SetProperty takes the value by ref, which is why it is passed through a local
+            // parameter.
+            settings.SetProperty(name, ref value);
+        }
+        catch (COMException)
+        {
+        }
+    }
+
+    public void Disconnect()
+    {
+        _requested = true;
+        if (_control is null)
+        {
+            return;
+        }
+
+        try
+        {
+            // A control that is already not connected raises no OnDisconnected, so the end is
+            // reported directly with reason 1.
+            if ((int)Ocx.Connected != 0)
+            {
+                Ocx.Disconnect();
+            }
+            else
+            {
+                Ended(1);
+            }
+        }
+        catch (COMException)
+        {
+            // A control that fails to answer is treated the same as one already disconnected, so
+            // callers still receive Disconnected.
+            Ended(1);
+        }
+    }
+
+    public void Resize(int width, int height, int desktopScale, int deviceScale)
+    {
+        // The display may only be updated after login and when dynamic resolution is on. A COM
+        // failure is ignored and the previous size stays.
+        if (!_loggedIn || _control is null || !_options.DynamicResolution)
+        {
+            return;
+        }
+
+        try
+        {
+            // Physical size in millimetres at the desktop scale. For example, 1920 px at 150%
+            // gives 1920 × 25.4 / 144 ≈ 339 mm.
+            uint mmWidth = (uint)Math.Round(width * 25.4 / (96.0 * desktopScale / 100));
+            uint mmHeight = (uint)Math.Round(height * 25.4 / (96.0 * desktopScale / 100));
+            Ocx.UpdateSessionDisplaySettings(
+                (uint)width, (uint)height, mmWidth, mmHeight, 0u, (uint)desktopScale, (uint)deviceScale);
+        }
+        catch (COMException)
+        {
+        }
+    }
+
+    public object? Read(string what)
+    {
+        if (_control is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            // Unknown keys return null, and so does a COM failure, so callers cannot tell a
+            // missing value from an unreadable one.
+            return what switch
+            {
+                "Class" => ClassName,
+                "Connected" => (int)Ocx.Connected,
+                "DesktopWidth" => (int)Ocx.DesktopWidth,
+                "DesktopHeight" => (int)Ocx.DesktopHeight,
+                "RedirectClipboard" => (bool)Ocx.AdvancedSettings9.RedirectClipboard,
+                "RedirectDrives" => (bool)Ocx.AdvancedSettings9.RedirectDrives,
+                "AudioRedirectionMode" => (int)(uint)Ocx.AdvancedSettings9.AudioRedirectionMode,
+                "SharedDriveFound" => SharedDriveFound,
+                "DriveNames" => DriveNames,
+                _ => null
+            };
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Whether a local drive whose name matches the requested drive
+    /// was found and redirected.</summary>
+    public bool SharedDriveFound { get; private set; }
+
+    void ShareOnly(IMsRdpClientNonScriptable5 nonScriptable, string? drive)
+    {
+        // Every drive the control lists is switched either on or off here, so drives earlier
+        // marked for redirection are cleared unless they match.
+        SharedDriveFound = false;
+        var found = new List<string>();
+        var collection = nonScriptable.GetDriveCollection();
+        // Rescans first so the list reflects drives attached since the control started.
+        collection.RescanDrives(false);
+        uint count = collection.DriveCount();
+        for (uint i = 0; i < count; i++)
+        {
+            var share = collection.DriveByIndex(i);
+            // Drive names can carry trailing NULs and spaces, which would break the substring
+            // match.
+            string name = share.Name().TrimEnd('\0', ' ');
+            found.Add(name);
+            // A case-insensitive substring match, so one request can match several drives, and a
+            // null drive redirects none.
+            bool match = drive is not null
+                && name.Contains(drive, StringComparison.OrdinalIgnoreCase);
+            share.SetRedirectionState(match);
+            SharedDriveFound |= match;
+        }
+        DriveNames = string.Join(", ", found);
+    }
+
+    void Ended(int reason)
+    {
+        // OnDisconnected, OnFatalError, Disconnect and a failed Disconnect can all arrive for one
+        // session, and only the first is reported.
+        if (_ended)
+        {
+            return;
+        }
+
+        _ended = true;
+        int extended = 0;
+        string text = "";
+        try
+        {
+            // The extended reason and the description are best effort. When they are unavailable
+            // the report carries 0 and an empty string.
+            extended = (int)Ocx.ExtendedDisconnectReason;
+            text = (string)Ocx.GetErrorDescription((uint)reason, (uint)extended);
+        }
+        catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
+            or InvalidCastException)
+        {
+        }
+
+        Disconnected?.Invoke(new RdpDisconnect(reason, extended, text, _loggedIn, _requested));
+    }
+
+    public void Dispose()
+    {
+        if (_disposed)
+        {
+            return;
+        }
+
+        _disposed = true;
+        // Set before disconnecting so any auto-reconnect attempt raised during teardown is
+        // stopped.
+        _requested = true;
+        // Detaching the owner makes later control events do nothing beyond tracing.
+        _events.Owner = null;
+        if (_control is not null)
+        {
+            try
+            {
+                if ((int)Ocx.Connected != 0)
+                {
+                    Ocx.Disconnect();
+                }
+            }
+            catch (COMException)
+            {
+            }
+
+            // The child is detached from the host before the control is disposed, and the host is
+            // disposed last.
+            _host.Child = null;
+            _control.Dispose();
+            _control = null;
+        }
+
+        _host.Dispose();
+    }
+
+    internal Events EventSink => _events;
+
+    [ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.None)]
+    public sealed class Events : IMsTscAxEvents
+    {
+        internal ActiveXRdpClient? Owner;
+        internal const int AutoReconnectAutomatic = 0, AutoReconnectStop = 1;
+
+        public void OnConnecting() => Trace?.Invoke("OnConnecting");
+
+        public void OnConnected() => Trace?.Invoke("OnConnected");
+
+        public void OnLoginComplete()
+        {
+            Trace?.Invoke("OnLoginComplete");
+            var owner = Owner;
+            if (owner is null)
+            {
+                return;
+            }
+            owner._loggedIn = true;
+            owner.LoggedIn?.Invoke();
+        }
+
+        public void OnDisconnected(int discReason)
+        {
+            Trace?.Invoke($"OnDisconnected 0x{discReason:X}");
+            Owner?.Ended(discReason);
+        }
+
+        public void OnEnterFullScreenMode() => Trace?.Invoke("OnEnterFullScreenMode");
+
+        public void OnLeaveFullScreenMode()
+        {
+            Trace?.Invoke("OnLeaveFullScreenMode");
+            Owner?.FullScreenLeft?.Invoke();
+        }
+
+        public void OnFatalError(int errorCode)
+        {
+            Trace?.Invoke($"OnFatalError {errorCode}");
+            // Fatal errors are offset by 0x10000 so they cannot collide with ordinary disconnect
+            // reasons. For example, error 3 becomes 0x10003.
+            Owner?.Ended(errorCode == 0 ? 0x1_0000 : 0x1_0000 | errorCode);
+        }
+
+        public void OnWarning(int warningCode) => Trace?.Invoke($"OnWarning {warningCode}");
+
+        public void OnRemoteDesktopSizeChange(int width, int height)
+            => Trace?.Invoke($"OnRemoteDesktopSizeChange {width}x{height}");
+
+        /// <summary>
+        /// Closing is always allowed, without asking the user.
+        /// </summary>
+        public void OnConfirmClose(out bool allowClose) => allowClose = true;
+
+        public void OnReceivedTSPublicKey(string publicKey, out bool continueLogon)
+        {
+            Trace?.Invoke($"OnReceivedTSPublicKey ({publicKey.Length} characters)");
+            // Logon always continues whatever key the server presents. Only its length is traced.
+            continueLogon = true;
+        }
+
+        /// <summary>Stops automatic reconnection once the tab has closed or a
+        /// disconnect was requested; continuing would reconnect a session
+        /// nobody is looking at.</summary>
+        public void OnAutoReconnecting(int disconnectReason, int attemptCount, out int continueState)
+        {
+            var owner = Owner;
+            // A detached owner counts as closed, so reconnection also stops after Dispose.
+            bool stop = owner is null || owner._requested || owner._disposed;
+            Trace?.Invoke(
+                $"OnAutoReconnecting 0x{disconnectReason:X} attempt {attemptCount}{(stop ? ", stopped (tab closed)" : "")}");
+            continueState = stop ? AutoReconnectStop : AutoReconnectAutomatic;
+        }
+
+        public void OnAuthenticationWarningDisplayed()
+            => Trace?.Invoke("OnAuthenticationWarningDisplayed");
+
+        public void OnAuthenticationWarningDismissed()
+            => Trace?.Invoke("OnAuthenticationWarningDismissed");
+
+        public void OnLogonError(int error) => Trace?.Invoke($"OnLogonError {error}");
+
+        public void OnAutoReconnected() => Trace?.Invoke("OnAutoReconnected");
+
+        public void OnAutoReconnecting2(int disconnectReason, bool networkAvailable, int attemptCount, int maxAttemptCount)
+            => Trace?.Invoke(
+                $"OnAutoReconnecting2 0x{disconnectReason:X} network {networkAvailable} attempt {attemptCount}/{maxAttemptCount}");
+    }
+
+    sealed class RdpControl : AxHost
+    {
+        Events? _events;
+        ConnectionPointCookie? _cookie;
+
+        public RdpControl(string clsid, Events events) : base(clsid) => _events = events;
+
+        public new dynamic Ocx => GetOcx()!;
+
+        /// <summary>The raw OCX for non-dynamic work.</summary>
+        public object RawOcx => GetOcx()!;
+
+        protected override void CreateSink()
+        {
+            object? ocx = GetOcx();
+            if (ocx is null)
+            {
+                return;
+            }
+            // Failing to subscribe is survivable: the control still runs.
+            try
+            {
+                // Subscribes the event sink to the control's IMsTscAxEvents connection point.
+                // Without it, no login or disconnect events arrive.
+                _cookie = new ConnectionPointCookie(ocx, _events!, typeof(IMsTscAxEvents));
+            }
+            catch (Exception)
+            {
+                _cookie = null;
+            }
+        }
+
+        protected override void DetachSink()
+        {
+            _cookie?.Disconnect();
+            _cookie = null;
+        }
+    }
+}
