@@ -793,13 +793,13 @@ public sealed class ConnectionLibrary
 				if (connection.Type is ConnectionType.Rdp)
 				{
 					var rdp = RdpFile.Parse(bytes);
-					var jumpHost = JumpHosts.Moved(rdp.String("aeshot jump host"), from, to, folder);
+					var jumpHost = JumpHosts.Moved(rdp.String(JumpHosts.RdpKey), from, to, folder);
 					if (jumpHost is null)
 					{
 						continue;
 					}
 
-					rdp.Set("aeshot jump host", jumpHost);
+					rdp.Set(JumpHosts.RdpKey, jumpHost);
 					rdp.Write(connection.Path);
 				}
 				else

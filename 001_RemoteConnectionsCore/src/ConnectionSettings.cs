@@ -119,7 +119,7 @@ public sealed record ConnectionSettings
         Clipboard = (file.Int("redirectclipboard") ?? 1) == 1,
         SharedFolder = file.String("drivestoredirect").Length > 0,
         Gateway = file.String("gatewayhostname"),
-        JumpHost = file.String("aeshot jump host"),
+        JumpHost = file.String(JumpHosts.RdpKey),
     };
 
     /// <summary>What an entry's file opens into the form of its own protocol.</summary>
@@ -175,9 +175,9 @@ public sealed record ConnectionSettings
 
         var jump = JumpHost.Trim();
         if (jump.Length == 0)
-            file.Remove("aeshot jump host");
+            file.Remove(JumpHosts.RdpKey);
         else
-            file.Set("aeshot jump host", jump);
+            file.Set(JumpHosts.RdpKey, jump);
 
         // Only when missing; one already in the file is left as it is.
         if (file.String("authentication level").Length == 0)

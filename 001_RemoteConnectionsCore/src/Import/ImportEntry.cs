@@ -19,6 +19,10 @@ public sealed class ImportEntry
     public bool PasswordEncrypted { get; internal set; }
     public ImportDuplicate Duplicate { get; internal set; }
     public bool Selected { get; set; }
+    /// <summary>
+    /// Only entries whose type maps to a connection type can be written.
+    /// </summary>
+    public bool IsSupported => Type is not null;
 
     /// <summary>
     /// A missing Type uses the enum's default value here; PasswordKey below checks Type first.

@@ -585,7 +585,7 @@ public sealed class ImportSet
             Host = entry.Host,
             User = entry.User,
             Port = entry.Port > 0 ? entry.Port : ConnectionTypes.DefaultPort(type),
-            IdentityFile = type is ConnectionType.Ssh or ConnectionType.Sftp or ConnectionType.WinScp
+            IdentityFile = type is ConnectionType.Ssh or ConnectionType.Sftp or ConnectionType.Scp
                 ? entry.IdentityFile : "",
             Legacy = false,
             RemotePath = ConnectionTypes.IsFileTransfer(type) ? entry.RemotePath : "",

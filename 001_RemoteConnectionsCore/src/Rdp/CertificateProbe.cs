@@ -42,8 +42,6 @@ public sealed class ProbedCertificate
     public static string Fingerprint(byte[] hash) => string.Join(":", hash.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
 }
 
-public enum ProbeOutcome { Certificate, NoTls, Failed }
-
 /// <summary>
 /// Certificate is null for every outcome but Certificate.
 /// </summary>
