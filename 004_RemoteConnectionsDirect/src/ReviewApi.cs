@@ -134,3 +134,109 @@ public abstract record ReviewOutcome
     /// </summary>
     public bool IsDone => this is Sent or AlreadySent;
 }
+
+/// Posts one review to belsarel.com and maps the answer to a ReviewOutcome.
+///     201       Sent
+///     409       AlreadySent: this install has sent its review before
+///     400, 422  Invalid, the body's "field" naming the part
+///     429, 503  TryLater, and so is no answer at all
+public sealed class ReviewSender
+{
+    public static readonly Uri Address = new("https://belsarel.com/api/v1/reviews");
+
+    private readonly HttpClient _http;
+    private readonly Uri _address;
+
+    public ReviewSender(HttpClient http, Uri? address = null)
+    {
+        _http = http;
+        _address = address ?? Address;
+    }
+
+    /// A client for reviews alone: a review is small and its answer smaller.
+    public static HttpClient CreateClient() =>
+        new() { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 1 << 16 };
+
+    /// The whole body: the name and text as ReviewRules cleans them.
+    public static string Body(string install, string product, ReviewDraft draft) => new JsonObject {
+        ["install"] = install,
+        ["product"] = product,
+        ["rating"] = draft.Rating,
+        ["name"] = ReviewRules.CleanName(draft.Name),
+        ["text"] = ReviewRules.CleanText(draft.Text),
+    }.ToJsonString();
+
+    public async Task<ReviewOutcome> SendAsync(string install, string product, ReviewDraft draft, CancellationToken cancel = default)
+    {
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, _address) {
+                Content = new ByteArrayContent(Encoding.UTF8.GetBytes(Body(install, product, draft))),
+            };
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            using var response = await _http.SendAsync(request, cancel);
+            return (int)response.StatusCode switch {
+                200 or 201 => new ReviewOutcome.Sent(),
+                409 => new ReviewOutcome.AlreadySent(),
+                400 or 422 => new ReviewOutcome.Invalid(await FieldAsync(response, cancel)),
+                429 or 503 => new ReviewOutcome.TryLater(),
+                var status => new ReviewOutcome.Failed(status),
+            };
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !cancel.IsCancellationRequested)
+        {
+            // Unreachable or timed out: the same review can be sent later.
+            return new ReviewOutcome.TryLater();
+        }
+    }
+
+    /// The "field" of a refusal, or "" when the answer names none.
+    private static async Task<string> FieldAsync(HttpResponseMessage response, CancellationToken cancel)
+    {
+        try
+        {
+            return (string?)JsonNode.Parse(await response.Content.ReadAsStringAsync(cancel))?["field"] ?? "";
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+        {
+            return "";
+        }
+    }
+}
+
+/// Sends this install's review for a product. Once it is done, sent now or before, that is
+/// remembered and the stored draft is cleared.
+public sealed class Reviewer
+{
+    private readonly ReviewSender _sender;
+    private readonly IReviewSettings _settings;
+    private readonly string _product;
+
+    public Reviewer(ReviewSender sender, IReviewSettings settings, string product)
+    {
+        _sender = sender;
+        _settings = settings;
+        _product = product;
+    }
+
+    public async Task<ReviewOutcome> SendAsync(ReviewDraft draft, CancellationToken cancel = default)
+    {
+        var outcome = await _sender.SendAsync(Install(), _product, draft, cancel);
+        if (outcome.IsDone)
+        {
+            _settings.ReviewSent = true;
+            _settings.Draft = ReviewDraft.Empty;
+        }
+        return outcome;
+    }
+
+    /// The id the install count sends too: the machine's, otherwise the stored random one.
+    private string Install()
+    {
+        if (InstallationId.MachineId() is { } machine && InstallationId.From(_product, machine) is { } id)
+            return id;
+        if (!InstallCounter.IsInstall(_settings.Install))
+            _settings.Install = InstallCounter.NewInstall();
+        return _settings.Install!;
+    }
+}
