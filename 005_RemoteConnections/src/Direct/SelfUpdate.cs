@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Windows;
-using RemoteConnections.Direct.Agent;
 using RemoteConnections.Resources;
 
 namespace RemoteConnections.Direct {

@@ -187,7 +187,7 @@ public sealed class UpdateNotifier
 		{
 			UpdateCheck check;
 			try { check = await CheckAsync(false); }
-			catch ( Exception ) { check = new UpdateCheck(UpdateStatus.Failure, null); }
+			catch ( Exception ) { check = new UpdateCheck(UpdateStatus.Failed, null); }
 			if ( check.Status == UpdateStatus.Available ) { Show(); return; }
 			var (title, message) = CheckResult(check.Status);
 			await new AlertDialog(title, message, [Strings.Update_OK]).Present(null);
@@ -237,7 +237,7 @@ public sealed class UpdateNotifier
 			spinner.Visibility = Visibility.Visible;
 			status.Text = Strings.Update_Checking;
 			UpdateCheck result;
-			try { result = await CheckAsync(false); } catch ( Exception ) { result = new UpdateCheck(UpdateStatus.Failure, null); }
+			try { result = await CheckAsync(false); } catch ( Exception ) { result = new UpdateCheck(UpdateStatus.Failed, null); }
 			spinner.Visibility = Visibility.Collapsed;
 			checkNow.IsEnabled = true;
 			status.Text = result.Status switch
