@@ -119,7 +119,7 @@ public partial class App : Application
         var preferences = Foundation.Preferences.Shared;
         _workspace = new Workspace(preferences, Dispatcher, Platform.Shell.Recycle, false);
         _main = new MainWindow(_workspace);
-        _main.Closed += (_, _) => Dispatcher.BeginInvoke(Shutdown);
+        _main.Closed += (_, _) => Dispatcher.BeginInvoke(() => Shutdown());
 
         preferences.PropertyChanged += (_, args) =>
         {

@@ -6,9 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using RemoteConnections.Foundation;
-using Resources = RemoteConnections.Resources.Strings;
 
 namespace RemoteConnections.Direct;
+
+using Resources = RemoteConnections.Resources.Strings;
 
 /// <summary>直接配布版の仕事。更新の確認、利用数の計上、レビュー、インストーラーからの終了の合図、
 /// ヘルプ メニューを受け持つ</summary>

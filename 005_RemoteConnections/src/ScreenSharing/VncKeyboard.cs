@@ -180,7 +180,7 @@ internal static class VncKeyboard
         return text.Length > 0 && text.EnumerateRunes().All(r => Rune.GetUnicodeCategory(r) is not (
             UnicodeCategory.Control or UnicodeCategory.Format or
             UnicodeCategory.LineSeparator or UnicodeCategory.ParagraphSeparator or
-            UnicodeCategory.Surrogate or UnicodeCategory.Unassigned));
+            UnicodeCategory.Surrogate or UnicodeCategory.OtherNotAssigned));
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using RemoteConnections.Core;
 using RemoteConnections.Files;
 
 namespace RemoteConnections.Sessions;

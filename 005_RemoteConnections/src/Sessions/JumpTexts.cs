@@ -14,7 +14,7 @@ internal static class JumpTexts
     public static string Problem(JumpRoute route) => route.Problem switch
     {
         JumpProblem.NotFound => string.Format(CultureInfo.CurrentCulture, Strings.Jump_NotFound, route.Name),
-        JumpProblem.Circular => Strings.Jump_Circle,
+        JumpProblem.Circle => Strings.Jump_Circle,
         JumpProblem.NoServer => string.Format(CultureInfo.CurrentCulture, Strings.Jump_NoServer, route.Name),
         _ => "",
     };
@@ -25,11 +25,11 @@ internal static class JumpTexts
         JumpHop hop = error.Hop;
         string reason = error.Failure switch
         {
-            JumpFailure.HostKey when error.HostKey is { Revoked: true } revoked
+            JumpFailure.HostKeyChanged when error.HostKey is { Revoked: true } revoked
                 => string.Format(CultureInfo.CurrentCulture, Strings.Terminal_HostKeyRevoked, hop.Host, revoked.File, revoked.Line),
-            JumpFailure.HostKey when error.HostKey is { } key
+            JumpFailure.HostKeyChanged when error.HostKey is { } key
                 => string.Format(CultureInfo.CurrentCulture, Strings.Terminal_HostKeyChanged, hop.Host, key.KeyType, key.Fingerprint, key.File, key.Line),
-            JumpFailure.Network => string.Format(CultureInfo.CurrentCulture, Strings.Terminal_CannotReach, hop.Host, hop.Port,
+            JumpFailure.Unreachable => string.Format(CultureInfo.CurrentCulture, Strings.Terminal_CannotReach, hop.Host, hop.Port,
                 error.Detail.Length > 0 ? error.Detail : Strings.Terminal_TimedOut),
             JumpFailure.Refused => error.Detail.Length > 0 ? Strings.Session_Refused + " " + error.Detail : Strings.Session_Refused,
             JumpFailure.Cancelled => Strings.Terminal_Cancelled,

@@ -1,4 +1,5 @@
 using System.Windows;
+using RemoteConnections.Core;
 
 namespace RemoteConnections.Sessions;
 

@@ -18,9 +18,9 @@ internal static class LocationActions
     /// leaves the list as it was. When <paramref name="notice"/> is given, it gets the
     /// reason instead of a message box.
     /// </summary>
-    public static Location? Add(Window owner, Workspace workspace, Action<string>? notice)
+    public static Location? Add(Window owner, Workspace workspace, Action<string>? notice = null)
     {
-        string? folder = Dialogs.ChooseFolder(owner, Strings.Location_ChooseTitle);
+        string? folder = Dialogs.ChooseFolder(owner, Strings.Location_ChooseTitle, null);
         if (folder is null)
             return null;
         var problem = workspace.Check(folder);

@@ -255,7 +255,7 @@ public sealed class SettingsPages
 
         // "" is "System": the culture Windows puts the app in, whatever that is.
         var languages = new List<(string, string)> {(Strings.Language_System, "")};
-        languages.AddRange(AppLanguage.Languages.Select(l => (l.Native, l.Culture)));
+        languages.AddRange(AppLanguage.Languages.Select(l => (l.Label, l.Code)));
         var restart = SettingsParts.Row(Strings.Language_RestartNote, null,
             SettingsParts.Button(Strings.Language_RestartNow, () => App.Restart(_owner)));
         // The row is hidden until a choice differs from the language the app started with.
@@ -806,7 +806,7 @@ public sealed class SettingsPages
         {
             Text = Strings.About_FeaturePasswords, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap
         });
-        var passwords = SettingsParts.Sub(Strings.About_PrivacyText);
+        var passwords = SettingsParts.Sub(Strings.Settings_PrivacyText);
         passwords.Margin = new Thickness(0, 4, 0, 8);
         privacy.Children.Add(passwords);
         string policy = Website.Url(Website.Page.Privacy, language);

@@ -103,7 +103,7 @@ internal static class SettingsSyncSection
     /// <summary>What the status line says: nothing, that it is waiting, that it cannot, or when it last ran.</summary>
     internal static string StatusText(SettingsSyncStatus status, DateTimeOffset? lastSynced) => status switch
     {
-        SettingsSyncStatus.Waiting => Strings.SettingsSync_Waiting,
+        SettingsSyncStatus.WaitingForFolder => Strings.SettingsSync_Waiting,
         SettingsSyncStatus.CannotRead => Strings.SettingsSync_CannotRead,
         SettingsSyncStatus.Synced when lastSynced is { } at && at.ToLocalTime().Date == DateTime.Today
             => string.Format(CultureInfo.CurrentCulture, Strings.SettingsSync_LastSyncedToday, at.ToLocalTime().ToString("t", CultureInfo.CurrentCulture)),

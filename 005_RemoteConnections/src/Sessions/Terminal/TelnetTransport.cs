@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Channels;
