@@ -1,0 +1,28 @@
+#!/usr/bin/env bash
+# VNC peers on 127.0.0.1: x11vnc on an Xvfb display :91 (5901 without a password, 5902 with the
+# VncAuth password "secret8"), and the Apple sign-in stand-in of stubs/vnc-apple (5910, user
+# "apple", password "orchard"). Idempotent: what already answers is left running.
+set -euo pipefail
+cd "$(dirname "$0")/../.."
+apt-get -o DPkg::Lock::Timeout=600 install -y -qq x11vnc xvfb x11-xserver-utils x11-utils xdotool xclip python3-cryptography >/dev/null
+state=/tmp/vnc-peers
+mkdir -p "$state"
+
+answers() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+wait_for() { for _ in $(seq 300); do "$@" && return 0; sleep 0.1; done; echo "vnc peer did not start: $*" >&2; return 1; }
+
+if ! [ -e /tmp/.X11-unix/X91 ]; then
+  setsid nohup Xvfb :91 -screen 0 640x480x24 -ac -nolisten tcp >"$state/xvfb.log" 2>&1 &
+  wait_for test -e /tmp/.X11-unix/X91
+fi
+[ -f "$state/passwd" ] || x11vnc -storepasswd secret8 "$state/passwd" >/dev/null 2>&1
+for port in 5901 5902; do
+  answers $port && continue
+  auth=(-nopw); [ $port = 5902 ] && auth=(-rfbauth "$state/passwd")
+  setsid nohup x11vnc -display :91 -localhost -rfbport $port -forever -shared -xrandr "${auth[@]}" \
+    >"$state/x11vnc-$port.log" 2>&1 &
+done
+if ! answers 5910; then
+  setsid nohup /usr/bin/python3 stubs/vnc-apple/apple_vnc_server.py 5910 apple orchard >"$state/apple.log" 2>&1 &
+fi
+for port in 5901 5902 5910; do wait_for answers $port; done
