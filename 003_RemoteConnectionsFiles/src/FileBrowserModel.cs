@@ -510,7 +510,7 @@ public sealed class FileBrowserModel : IDisposable
         var progress = new Progress<long>(copied =>
         {
             // Ticks that come after the transfer ended are not counted.
-            if (transfer.State != FileTransfer.States.Going)
+            if (transfer.State != FileTransfer.States.Running)
             {
                 return;
             }
@@ -554,7 +554,7 @@ public sealed class FileBrowserModel : IDisposable
     public void ClearTransfers()
     {
         // Running transfers stay, so their rows keep receiving progress.
-        _transfers.RemoveAll(t => t.State != FileTransfer.States.Going);
+        _transfers.RemoveAll(t => t.State != FileTransfer.States.Running);
         TransfersChanged?.Invoke();
     }
 

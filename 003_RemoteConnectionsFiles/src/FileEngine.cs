@@ -19,7 +19,7 @@ namespace RemoteConnections.Files
         /// <summary>
         /// The returned string's meaning is fixed by each implementation, not by this contract.
         /// </summary>
-        Task<string> ConnectAsync(string password, CancellationToken cancel = default);
+        Task<string> ConnectAsync(string? password, CancellationToken cancel = default);
         Task<IReadOnlyList<RemoteItem>> ListAsync(string folder, CancellationToken cancel = default);
         /// <summary>
         /// The item is resolved against the given folder, and progress reports byte counts as a
@@ -40,7 +40,7 @@ namespace RemoteConnections.Files
         /// <summary>
         /// A null result means the user gave no password for this hop.
         /// </summary>
-        JumpPassword? AskPassword(JumpHop hop, string serverPrompt, bool canRemember);
+        JumpPassword? AskPassword(JumpHop hop, string? serverPrompt, bool canRemember);
         void SavePassword(string key, string password);
     }
 }

@@ -13,7 +13,7 @@ public static class FileEngines
         string home,
         IJumpPrompts? prompts = null) =>
         // FTP gets its jump way handed in; SSH takes the hosts and prompts itself.
-        server.Protocol == ConnectionType.FTP
+        server.Protocol == ConnectionType.Ftp
             ? new FtpFileEngine(server) { Jumps = new JumpWay(server, knownHosts, home, prompts) }
             : new SshFileEngine(server, knownHosts, home, prompts);
 }

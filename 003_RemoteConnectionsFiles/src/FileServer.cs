@@ -23,18 +23,18 @@ public sealed record FileServer
     /// <summary>The folder to open on connect; empty stops at the server's entry folder.</summary>
     public string Path { get; init; } = "";
 
-    /// <summary>Empty means authenticate by password. Always empty for WebDAV.</summary>
+    /// <summary>Empty means authenticate by password. Always empty for FTP.</summary>
     public string IdentityFile { get; init; } = "";
 
-    /// <summary>Always false for WebDAV.</summary>
+    /// <summary>Always false for FTP.</summary>
     public bool Legacy { get; init; }
 
-    /// <summary>WebDAV only; always false for the other protocols.</summary>
+    /// <summary>FTP only: explicit TLS (FTPS); always false for the other protocols.</summary>
     public bool Tls { get; init; }
 
     /// <summary>
     /// FTP and FTPS: whether to connect in passive mode, which is what works through a
-    /// firewall; <see langword="false"/> switches to active. Always true for WebDAV.
+    /// firewall; <see langword="false"/> switches to active. Always true for the other protocols.
     /// </summary>
     public bool Passive { get; init; } = true;
 
@@ -53,9 +53,9 @@ public sealed record FileServer
         {
             throw new ArgumentException("Not a file transfer connection: " + settings.Type, nameof(settings));
         }
-        // WebDAV forces IdentityFile empty, Legacy false and Passive true, and only WebDAV may
-        // keep Tls. The other protocols keep Tls false whatever the settings say.
-        bool webDav = settings.Type == ConnectionType.WebDav;
+        // FTP forces IdentityFile empty and Legacy false, and only FTP may keep Tls and an
+        // active connection. The other protocols keep Tls false whatever the settings say.
+        bool ftp = settings.Type == ConnectionType.Ftp;
         return new()
         {
             Protocol = settings.Type,
@@ -63,10 +63,10 @@ public sealed record FileServer
             Port = settings.Port,
             User = settings.User.Trim(),
             Path = settings.RemotePath.Trim(),
-            IdentityFile = webDav ? "" : settings.IdentityFile.Trim(),
-            Legacy = !webDav && settings.Legacy,
-            Tls = webDav && settings.Tls,
-            Passive = !webDav || settings.Passive
+            IdentityFile = ftp ? "" : settings.IdentityFile.Trim(),
+            Legacy = !ftp && settings.Legacy,
+            Tls = ftp && settings.Tls,
+            Passive = !ftp || settings.Passive
             };
     }
 
@@ -85,7 +85,7 @@ public sealed record FileServer
     public static FileServer Parse(byte[] data, ConnectionType protocol)
     {
         SshFile file = SshFile.Parse(data);
-        bool webDav = protocol == ConnectionType.WebDav;
+        bool ftp = protocol == ConnectionType.Ftp;
         return new()
         {
             Protocol = protocol,
@@ -93,17 +93,17 @@ public sealed record FileServer
             Port = file.PortOr(ConnectionTypes.DefaultPort(protocol)),
             User = file.User.Trim(),
             Path = file.RemotePath.Trim(),
-            IdentityFile = webDav ? "" : file.IdentityFile,
-            Legacy = !webDav && file.Legacy,
-            Tls = webDav && file.Tls,
-            Passive = !webDav || file.Passive
+            IdentityFile = ftp ? "" : file.IdentityFile,
+            Legacy = !ftp && file.Legacy,
+            Tls = ftp && file.Tls,
+            Passive = !ftp || file.Passive
             };
     }
 
     /// <summary>
     /// Resolves <see cref="IdentityFile"/> against <paramref name="home"/>.
     /// </summary>
-    public string KeyFileHere(string home) => SshFile.KeyFileHere(IdentityFile, home);
+    public string? KeyFileHere(string home) => SshFile.KeyFileHere(IdentityFile, home);
 
     /// <summary>
     /// Path follows the port with no separator, so a host "h", port 22 and path "/data" print as

@@ -39,3 +39,6 @@ internal static class FolderDelete
         await remove(folder, RemoteKind.Folder, cancel).ConfigureAwait(false);
     }
 }
+
+/// <summary>A listing for the delete walk, handed on so the caller cannot change it.</summary>
+internal sealed class ReadOnlyEntryList<T>(List<T> items) : System.Collections.ObjectModel.ReadOnlyCollection<T>(items);

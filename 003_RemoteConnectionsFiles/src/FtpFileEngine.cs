@@ -55,7 +55,7 @@ public sealed class FtpFileEngine : IFileEngine
         return new AsyncFtpClient(_server.Host,_credential,_server.Port,config);
     }
 
-    public async Task<string> ConnectAsync(string password,CancellationToken cancel=default)
+    public async Task<string> ConnectAsync(string? password,CancellationToken cancel=default)
     {
         // Disconnect first, so a new connect never reuses a session, tunnel or jump chain left
         // from a failed attempt.

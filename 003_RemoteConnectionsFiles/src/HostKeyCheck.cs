@@ -22,10 +22,10 @@ public sealed class HostKeyCheck(KnownHosts store, IJumpPrompts prompts, string 
 
         switch (verdict)
         {
-        case HostKeyVerdict.Trusted:
+        case HostKeyVerdict.Known:
             e.CanTrust = true;
             break;
-        case HostKeyVerdict.Unknown:
+        case HostKeyVerdict.New:
             // A key accepted once is not asked about again on the next attempt.
             if (_trusted == fingerprint || prompts.TrustNewKey(new JumpKeyQuestion(name, host, port, type, fingerprint)))
             {
@@ -43,7 +43,7 @@ public sealed class HostKeyCheck(KnownHosts store, IJumpPrompts prompts, string 
         default:
             // A changed or conflicting key is refused and never remembered.
             e.CanTrust = false;
-            Issue = new HostKeyIssue(verdict == HostKeyVerdict.Conflict, type, e.FingerPrintSHA256, Store.Path, stored);
+            Issue = new HostKeyIssue(verdict == HostKeyVerdict.Revoked, type, e.FingerPrintSHA256, Store.Path, stored);
             break;
         }
     }

@@ -31,13 +31,14 @@ public sealed record HostKeyIssue(bool Revoked, string KeyType, string Fingerpri
 /// What went wrong on the wire: something for the view to say, and a detail carrying whatever
 /// the other side replied.
 /// </summary>
-public sealed class FileEngineException : Exception
+public sealed class FileEngineException(FileProblem problem, string? detail = null, Exception? inner = null)
+    : Exception(detail is { Length: > 0 } ? detail : problem.ToString(), inner)
 {
     /// <summary>What to say.</summary>
-    public FileProblem Problem { get; }
+    public FileProblem Problem { get; } = problem;
 
     /// <summary>Anything the other side replied, for whoever asks.</summary>
-    public string? Detail { get; }
+    public string? Detail { get; } = detail;
 
     /// <summary>For key problems: what the host's key is.</summary>
     public HostKeyIssue? HostKey { get; init; }

@@ -151,7 +151,7 @@ public sealed class JumpChain : IDisposable
                     sent = true;
                     continue;
                 }
-                var answered = prompts.AskPassword(hop, item.Request.Trim(), echo: false);
+                var answered = prompts.AskPassword(hop, item.Request.Trim(), canRemember: false);
                 if (answered != null) { item.Response = answered.Password; continue; }
                 stop = true;
                 cancelled();
@@ -179,7 +179,7 @@ public sealed class JumpChain : IDisposable
             foreach (var item in e.Prompts)
             {
                 if (stop) { item.Response = ""; continue; }
-                var answered = prompts.AskPassword(hop, item.Request.Trim(), echo: false);
+                var answered = prompts.AskPassword(hop, item.Request.Trim(), canRemember: false);
                 if (answered == null) { stop = true; cancelled(); }
                 item.Response = answered?.Password ?? "";
             }

@@ -11,7 +11,7 @@ public sealed record JumpKeyQuestion(string Name,string Host,int Port,string Key
 public sealed record JumpPassword(string Password,bool Remember);
 
 /// <summary>Which hop failed, and how.</summary>
-public sealed class JumpChainException(JumpFailure failure,JumpHop hop,string detail,Exception error)
+public sealed class JumpChainException(JumpFailure failure,JumpHop hop,string detail="",Exception? error=null)
     : Exception($"{Words(failure)} ({detail})",error)
 {
     /// <summary>
@@ -30,10 +30,8 @@ public sealed class JumpChainException(JumpFailure failure,JumpHop hop,string de
     /// </summary>
     static string Words(JumpFailure failure)=>failure switch
     {
-        JumpFailure.HostKey=>"its host key was not the one recorded for it",
-        JumpFailure.NoKeyLogin=>"it wants no key, and no key is set for it",
-        JumpFailure.AuthFailed=>"it did not accept the key, and the passphrase did not open the key that was set",
-        JumpFailure.TunnelRefused=>"port forwarding is refused on it",
+        JumpFailure.HostKeyChanged=>"its host key was not the one recorded for it",
+        JumpFailure.Refused=>"it did not accept the key, and the passphrase did not open the key that was set",
         _=>"it would not take the connection",
     };
 }

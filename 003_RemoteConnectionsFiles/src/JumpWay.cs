@@ -48,7 +48,7 @@ public sealed class JumpWay
         public static readonly NoPrompts Instance = new();
         public bool TrustNewKey(JumpKeyQuestion question) => false;
         public string? SavedPassword(string key) => null;
-        public JumpPassword? AskPassword(JumpHop hop, string serverPrompt, bool canRemember) => null;
+        public JumpPassword? AskPassword(JumpHop hop, string? serverPrompt, bool canRemember) => null;
         public void SavePassword(string key, string password)
         {
         }

@@ -36,7 +36,7 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
 
    public bool HandlesFolders => true;
    /// <summary>sftp, unless the server is set to talk through the shell.</summary>
-   bool Sftp => server.Protocol!=Core.ConnectionType.SshShell;
+   bool Sftp => server.Protocol!=Core.ConnectionType.Scp;
    /// <summary>The server's login name, else the local user's.</summary>
    string User => server.User.Length>0 ? server.User : Environment.UserName;
 
@@ -232,14 +232,14 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                {}
                break;
-            case HostKeyVerdict.Matches:
+            case HostKeyVerdict.Known:
                e.CanTrust=true;
                break;
             default:
                // Any other verdict refuses the key and keeps why, so Translate can report the
                // changed key rather than a plain connection error.
                e.CanTrust=false; //refused; the issue says why
-               hostKeyIssue=new(verdict==HostKeyVerdict.Mismatch, KnownHosts.KeyType(e.HostKey), e.FingerPrintSHA256, knownHosts.Path, saved);
+               hostKeyIssue=new(verdict==HostKeyVerdict.Revoked, KnownHosts.KeyType(e.HostKey), e.FingerPrintSHA256, knownHosts.Path, saved);
                break;
          }
       };
