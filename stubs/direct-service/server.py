@@ -36,8 +36,8 @@ PRODUCT = "remote"
 # The release this service offers.
 RELEASE = {
     "version": "7.0.0",
-    "download": "https://belsarel.com/connect/download",
-    "notes": "https://belsarel.com/connect/whats-new",
+    "download": "https://belsarel.com/connect/download#7.0.0",
+    "notes": "https://belsarel.com/connect/whats-new#7.0.0",
     "critical": True,
 }
 INSTALLER_NAME = f"BelsaRel-Connect-Setup-{RELEASE['version']}.exe"
