@@ -109,6 +109,7 @@ public partial class App : Application
 
         AppLanguage.Apply();   // before any window exists
         ApplyAppearance();      // before any window exists, so none paints the wrong theme
+        AppAccent.Install(this);   // after the theme, so its accent matches
         AppIcons.Start();
 
         DispatcherUnhandledException += OnUnhandledException;

@@ -179,6 +179,19 @@ public static partial class AppIcons
     [ThreadStatic]
     private static BitmapDecoder? t_lightIcon, t_darkIcon;
 
+    /// <summary>The light or dark icon file, decoded once per thread; its frames are
+    /// the icon's sizes, the first one the window icon.</summary>
+    public static BitmapDecoder IconFile(bool dark)
+    {
+        BitmapDecoder? decoder = dark ? t_darkIcon : t_lightIcon;
+        if (decoder is not null) return decoder;
+        // OnLoad reads every frame before the stream is disposed, as in Load.
+        using Stream stream = Resource(dark ? "AppIcon-dark.ico" : "AppIcon.ico");
+        decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
+        if (dark) t_darkIcon = decoder; else t_lightIcon = decoder;
+        return decoder;
+    }
+
     /// <summary>Decodes the image resource at <paramref name="name"/>, frozen.</summary>
     private static BitmapSource Load(string name)
     {

@@ -1877,6 +1877,12 @@ namespace RemoteConnections.Resources {
             }
         }
         
+        public static string Settings_WindowTitle {
+            get {
+                return ResourceManager.GetString("Settings_WindowTitle", resourceCulture);
+            }
+        }
+        
         public static string Settings_WindowsKeys {
             get {
                 return ResourceManager.GetString("Settings_WindowsKeys", resourceCulture);
