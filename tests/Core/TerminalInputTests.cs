@@ -1,0 +1,40 @@
+using System.Text;
+using RemoteConnections.Core.Terminal;
+
+namespace RemoteConnections.Tests.Core;
+
+public class TerminalInputTests
+{
+    private static string Bytes(string modes, TerminalInput input)
+    {
+        var screen = new TerminalScreen();
+        screen.Feed(modes);
+        return Encoding.UTF8.GetString(input.ToBytes(screen));
+    }
+
+    [Fact]
+    public void Keys_follow_the_screen_modes()
+    {
+        var up = new TerminalInput.Pressed(TerminalKey.Up);
+        Assert.Equal("\e[A", Bytes("", up));
+        Assert.Equal("\eOA", Bytes("\e[?1h", up));
+        Assert.Equal("\e[1;5A", Bytes("\e[?1h", up with { Modifiers = KeyModifiers.Control }));
+        Assert.Equal("\e[15;2~", Bytes("", new TerminalInput.Pressed(TerminalKey.F5, KeyModifiers.Shift)));
+        Assert.Equal("\eOP", Bytes("", new TerminalInput.Pressed(TerminalKey.F1)));
+        Assert.Equal("\r", Bytes("", new TerminalInput.Pressed(TerminalKey.Enter)));
+        Assert.Equal("\r\n", Bytes("\e[20h", new TerminalInput.Pressed(TerminalKey.Enter)));
+        Assert.Equal("\x7f", Bytes("", new TerminalInput.Pressed(TerminalKey.Backspace)));
+        Assert.Equal("é", Bytes("\e[?1h", new TerminalInput.Typed("é")));
+    }
+
+    [Fact]
+    public void Pastes_are_bracketed_and_counted()
+    {
+        var paste = TerminalInput.PasteClipboard("ls\r\npwd\n");
+        Assert.Equal(2, paste.Lines);
+        Assert.Equal("ls\rpwd\r", Bytes("", paste));
+        Assert.Equal("\e[200~ls\rpwd\r\e[201~", Bytes("\e[?2004h", paste));
+        Assert.True(TypeInAll<object>.AsksBeforePaste(paste, 2));
+        Assert.False(TypeInAll<object>.AsksBeforePaste(TerminalInput.PasteClipboard("ls\n"), 2));
+    }
+}
