@@ -39,6 +39,13 @@ public static class SettingsPalette
         ("SetSwitchOff",  0xFFA5A5A9, 0xFF6F6F73), // unchecked switch
     ];
 
+    /// <summary>The app's accent and the text laid on it, for light and dark; AppAccent hands them over.</summary>
+    public static (Color Light, Color Dark, Color OnLight, Color OnDark) AppAccent { get; set; } =
+        (FromArgb(0xFF0066D6), FromArgb(0xFF64B0FF), FromArgb(0xFFFFFFFF), FromArgb(0xFF05172B));
+
+    /// <summary>The accent as a text colour on plain surfaces, for light and dark.</summary>
+    public static (Color Light, Color Dark) AppAccentText { get; set; } = (FromArgb(0xFF0066D6), FromArgb(0xFF64B0FF));
+
     /// <summary>Which of our keys each theme resource takes.</summary>
     private static readonly (string Theme, string Key)[] Mapped =
     [
@@ -59,7 +66,7 @@ public static class SettingsPalette
         // Linear search over eleven entries; an unknown key throws rather than painting a default
         // colour.
         foreach (var (k, light, dark2) in Colours)
-            if (k == key) return FromArgb(dark ? dark2 : light);
+            if (k == key) return Pick(k, light, dark2, dark);
         throw new ArgumentException(key);
     }
 
@@ -73,7 +80,7 @@ public static class SettingsPalette
         {
             // Each call makes new brushes, so swapping the theme replaces resources rather than
             // mutating brushes already in use.
-            var brush = new SolidColorBrush(FromArgb(dark ? darkValue : light));
+            var brush = new SolidColorBrush(Pick(key, light, darkValue, dark));
             // Frozen brushes cannot change later and can be shared across threads.
             brush.Freeze();
             resources[key] = brush;
@@ -82,7 +89,19 @@ public static class SettingsPalette
         // written; theme keys share the very same brush objects.
         foreach (var (theme, key) in Mapped)
             resources[theme] = resources[key];
+        // Accent text takes its own, more legible colour rather than the fill's.
+        var accentText = new SolidColorBrush(dark ? AppAccentText.Dark : AppAccentText.Light);
+        accentText.Freeze();
+        resources["AccentTextFillColorPrimaryBrush"] = accentText;
     }
+
+    /// <summary>The accent and the text on it come from <see cref="AppAccent"/>; the rest from the table.</summary>
+    private static Color Pick(string key, uint light, uint darkValue, bool dark) => key switch
+    {
+        Accent => dark ? AppAccent.Dark : AppAccent.Light,
+        OnAccent => dark ? AppAccent.OnDark : AppAccent.OnLight,
+        _ => FromArgb(dark ? darkValue : light),
+    };
 
     /// <summary>
     /// The uint holds alpha, red, green and blue from high byte to low: 0xFF0066D6 gives alpha 255,

@@ -253,6 +253,9 @@ public sealed partial class Workspace : IDisposable
         Changed?.Invoke();
     }
 
+    /// <summary>Whether the path names a connection file, judged by its extension.</summary>
+    public static bool IsConnection(string path) => ConnectionTypes.FromExtension(Path.GetExtension(path)) is not null;
+
     /// <summary>Releases the watchers of the connection folders of the locations.</summary>
     public void Dispose()
     {

@@ -117,7 +117,7 @@ public sealed class AcknowledgementsWindow : Window
             // remaining width on the left.
             var header = new DockPanel();
             var links = new StackPanel { Orientation = Orientation.Horizontal };
-            links.Children.Add(AboutView.Link(Strings.Acknowledgements_Website, component.Website));
+            links.Children.Add(SettingsPages.LinkTo(Strings.Acknowledgements_Website, component.Website));
 
             var show = new Button
             {
