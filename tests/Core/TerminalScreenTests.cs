@@ -43,4 +43,19 @@ public class TerminalScreenTests
         Assert.Equal("RPT", screen.Line(0).Text(0, 5));
         Assert.Equal("\n    x", screen.ScreenText());
     }
+
+    [Fact]
+    public void Hostile_input_neither_throws_nor_grows()
+    {
+        var screen = new TerminalScreen(10, 3);
+        screen.Feed("\e[99999999999;99999999999H\e[99999b\e[999999@\e[999999L\e[38;5;1;4m\e]0;" + new string('t', 100_000) + "\a");
+        screen.Feed(string.Concat(Enumerable.Repeat("line\r\n", TerminalScreen.MaxScrollback + 500)));
+        // An emoji split across two reads.
+        screen.Feed("\e[H\e[2Jok"u8);
+        screen.Feed([0xF0, 0x9F]);
+        screen.Feed([0x98, 0x80]);
+        Assert.Equal("ok😀", screen.ScreenText());
+        Assert.True(screen.ScrollbackCount <= TerminalScreen.MaxScrollback + 200);
+        Assert.True(screen.Title.Length <= 4096);
+    }
 }
