@@ -36,4 +36,18 @@ public class TelnetTests
         Assert.Null(login.Answer("\r\nLogin incorrect\r\nhost login: "u8));
         Assert.Null(new TelnetLogin().Answer(Encoding.UTF8.GetBytes("login: ")));
     }
+
+    [Fact]
+    public void Sign_in_waits_until_the_prompts_are_answered()
+    {
+        var signIn = new TelnetSignIn();
+        signIn.Printed("\e[2J\e[HDebian login: ", 0, "Debian login:");
+        Assert.True(signIn.Asking);
+        // The typed name echoed back on the same line is not output.
+        signIn.Printed("alice", 0, "Debian login: alice");
+        signIn.Printed("\r\nPassword: ", 1, "Password:");
+        Assert.True(signIn.Asking);
+        signIn.Printed("\r\nLast login: Mon\r\nalice@host:~$ ", 3, "alice@host:~$");
+        Assert.False(signIn.Asking);
+    }
 }
