@@ -1,0 +1,82 @@
+using System.Net;
+using System.Net.Sockets;
+using RemoteConnections.Core;
+using RemoteConnections.Files;
+
+namespace RemoteConnections.Tests.Files;
+
+public class SftpTests
+{
+    [Fact]
+    public async Task The_browser_goes_in_and_up_and_copies_both_ways()
+    {
+        var (home, known) = Peers.Place();
+        var downloads = Path.Combine(home, "Downloads");
+        using var model = new FileBrowserModel(server => FileEngines.Create(server, known, home)) { DownloadsFolder = () => downloads };
+        List<FileEngineException> problems = [];
+        model.Problem += problems.Add;
+
+        await model.ConnectAsync(Peers.Server(ConnectionType.Sftp), Peers.Password);
+        Assert.Equal((FileBrowserModel.Phases.Ready, Peers.Home), (model.Phase, model.Path));
+        var top = Peers.Unique("sftp");
+        await model.MakeFolderAsync(top);
+        Assert.True(await model.GoAsync(RemotePath.Join(model.Path, top)));
+
+        var local = Peers.LocalTree(home);
+        await model.UploadAsync([Path.Combine(local, "a.txt"), Path.Combine(local, "tree")]);
+        Assert.Equal(["tree", "a.txt"], model.Items.Select(i => i.Name));
+        await model.RenameAsync(model.Items[1], "renamed.txt");
+        await model.DownloadAsync(model.Items);
+        Assert.All(model.Transfers, t => Assert.Equal(FileTransfer.States.Done, t.State));
+        Assert.Equal(70_000, new FileInfo(Path.Combine(downloads, "renamed.txt")).Length);
+        Peers.AssertTree(Path.Combine(downloads, "tree"));
+
+        Assert.True(await model.GoAsync(model.ParentPath));
+        Assert.Equal(Peers.Home, model.Path);
+        await model.DeleteAsync([model.Items.Single(i => i.Name == top)]);
+        Assert.DoesNotContain(model.Items, i => i.Name == top);
+        Assert.Empty(problems);
+    }
+
+    [Fact]
+    public async Task A_key_signs_in_and_a_folder_copies_with_its_progress()
+    {
+        using var engine = Peers.Engine(Peers.Server(ConnectionType.Sftp) with { IdentityFile = Path.Combine(Peers.State, "client_ed25519") });
+        var folder = await engine.ConnectAsync(null);
+        var (home, _) = Peers.Place();
+        var local = Peers.LocalTree(home);
+
+        var up = new Recorded();
+        await engine.UploadAsync(Path.Combine(local, "tree"), folder, up);
+        var tree = Peers.Unique("tree");
+        await engine.RenameAsync(new RemoteItem("tree", RemoteKind.Folder, 0), folder, tree);
+        var down = new Recorded();
+        await engine.DownloadAsync(new RemoteItem(tree, RemoteKind.Folder, 0), folder, Path.Combine(home, "back"), down);
+        await engine.DeleteAsync(new RemoteItem(tree, RemoteKind.Folder, 0), folder);
+
+        Peers.AssertTree(Path.Combine(home, "back"));
+        Assert.Equal(6, up.Values[^1]);
+        Assert.Equal(6, down.Values[^1]);
+        Assert.DoesNotContain(await engine.ListAsync(folder), i => i.Name == tree);
+    }
+
+    [Fact]
+    public async Task Sign_in_failures_say_what_went_wrong()
+    {
+        var wrong = await Assert.ThrowsAsync<FileEngineException>(() => Peers.Engine(Peers.Server(ConnectionType.Sftp)).ConnectAsync("wrong"));
+        Assert.Equal(FileProblem.NeedsPassword, wrong.Problem);
+
+        var closed = JumpTunnel.FreePort();
+        var refused = await Assert.ThrowsAsync<FileEngineException>(() => Peers.Engine(Peers.Server(ConnectionType.Sftp, closed)).ConnectAsync(Peers.Password));
+        Assert.Equal(FileProblem.Failed, refused.Problem);
+        Assert.IsType<SocketException>(refused.InnerException);
+
+        // The known hosts file holds the other sshd's key for this one.
+        var (home, known) = Peers.Place();
+        var other = File.ReadAllText(Path.Combine(Peers.State, "host_2223.pub")).Split(' ');
+        File.WriteAllText(known.Path, $"[127.0.0.1]:2222 {other[0]} {other[1]}\n");
+        var changed = await Assert.ThrowsAsync<FileEngineException>(() => FileEngines.Create(Peers.Server(ConnectionType.Sftp), known, home).ConnectAsync(Peers.Password));
+        Assert.Equal(FileProblem.HostKeyChanged, changed.Problem);
+        Assert.Equal((false, "ssh-ed25519", 1), (changed.HostKey!.Revoked, changed.HostKey.KeyType, changed.HostKey.Line));
+    }
+}
