@@ -163,7 +163,7 @@ public class ImportTests
 			  HostName gw.example
 			  Port 2222
 			  User jump
-			  IdentityFile ~/.ssh/id_jump
+			  IdentityFile %d/.ssh/id_jump
 			""");
 
 		var (outcome, library) = Import(folder, ImportSet.Read([config], home), new Passwords());
@@ -174,6 +174,7 @@ public class ImportTests
 		var route = JumpHosts.Resolve(library.Root, web.Path, library.Settings(web).JumpHost);
 		var gate = Assert.Single(route.Hops);
 		Assert.Equal(("gw.example", 2222, "jump"), (gate.Host, gate.Port, gate.User));
+		Assert.Equal("~/.ssh/id_jump", gate.IdentityFile);
 		Assert.Equal(Path.Combine(home, ".ssh", "id_jump"), SshFile.KeyFileHere(gate.IdentityFile, home));
 	}
 

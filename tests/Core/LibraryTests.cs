@@ -55,12 +55,14 @@ public class LibraryTests
 		var library = folder.Open();
 
 		library.Save(library.Settings(Named(library, "Desk")) with { Host = "desk2.lan" }, Named(library, "Desk"));
-		library.Save(library.Settings(Named(library, "Box")) with { User = "admin" }, Named(library, "Box"));
+		var forwards = new PortForwardList([new(PortForwardType.Local, 8080, "web", 80), new(PortForwardType.Dynamic, 1080)]);
+		library.Save(library.Settings(Named(library, "Box")) with { User = "admin", Forwards = forwards }, Named(library, "Box"));
 
 		Assert.Contains("smart sizing:i:1", RdpFile.Read(rdp).Lines);
 		Assert.Equal("desk2.lan", Named(library, "Desk").Host);
 		Assert.Contains("\"colour\": \"teal\"", System.IO.File.ReadAllText(json));
 		Assert.Equal("admin", Named(library, "Box").User);
+		Assert.Equal(forwards, library.Settings(Named(library, "Box")).Forwards);
 	}
 
 	[Fact]
