@@ -10,6 +10,7 @@ public enum SessionPhase
 	Refused = 2,
 	Lost = 3,
 	Failed = 4,
+	Closed = 5,
 }
 
 public enum SessionState

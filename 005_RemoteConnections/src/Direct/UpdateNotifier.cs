@@ -190,7 +190,7 @@ public sealed class UpdateNotifier
 			catch ( Exception ) { check = new UpdateCheck(UpdateStatus.Failed, null); }
 			if ( check.Status == UpdateStatus.Available ) { Show(); return; }
 			var (title, message) = CheckResult(check.Status);
-			await new AlertDialog(title, message, [Strings.Update_OK]).Present(null);
+			await new AlertDialog(title, message, [Strings.Update_OK], 0).Present(null);
 		}
 		finally { _menuCheck = false; }
 	}

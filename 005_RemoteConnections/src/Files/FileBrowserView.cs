@@ -444,7 +444,7 @@ internal sealed class FileBrowserView : Grid
         StackPanel status = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 0, 0, 0) };
         switch (transfer.State)
         {
-            case FileTransfer.States.Working:
+            case FileTransfer.States.Running:
                 // Without a known total only the bytes so far are shown.
                 string copied = transfer.Size > 0 ? string.Format(System.Globalization.CultureInfo.CurrentCulture, FileStrings.Copied, Sizes.Format(transfer.Copied), Sizes.Format(transfer.Size)) : Sizes.Format(transfer.Copied);
                 status.Children.Add(Ui.Secondary(copied, 12));

@@ -85,15 +85,15 @@ public sealed class FileSessionView : ISessionView, IDisposable
         }
         else
         {
-            // With no host, or with no user for a protocol other than WebDAV, no stored password
+            // With no host, or with no user for a protocol other than FTP, no stored password
             // is read and secret stays null.
-            secret = server.Host.Length > 0 && (server.User.Length > 0 || server.Protocol is ConnectionType.WebDav)
+            secret = server.Host.Length > 0 && (server.User.Length > 0 || server.Protocol is ConnectionType.Ftp)
                 ? RemoteConnections.Platform.CredentialStore.Password(server.PasswordKey)
                 : null;
         }
         // 接続が切れた後に入り直すときは、いま映している場所へ戻る。
-        string? resumeAt = _model.Phase is FileBrowserModel.Phases.NeedsAttention
-            && _model.Failure?.Problem == FileProblem.Lost
+        string? resumeAt = _model.Phase is FileBrowserModel.Phases.Failed
+            && _model.Failure?.Problem == FileProblem.ConnectionLost
             ? _model.Path : null;
         // Set before ConnectAsync so a Changed raised during the call that reports Connecting is
         // not passed on. Report only speaks when the phase differs from this value.
@@ -126,7 +126,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
             case FileBrowserModel.Phases.Ready:
                 _tab.Connected();
                 break;
-            case FileBrowserModel.Phases.NeedsAttention:
+            case FileBrowserModel.Phases.Failed:
                 if (_model.Failure is { Problem: FileProblem.Cancelled })
                 {
                     // 利用者が取り消した接続は残さない。続けるには入り直す。
@@ -141,7 +141,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
                     var ended = error.Problem switch
                     {
                         FileProblem.NeedsPassword => SessionEnd.Refused,
-                        FileProblem.Lost => SessionEnd.Lost,
+                        FileProblem.ConnectionLost => SessionEnd.Lost,
                         _ => SessionEnd.Failed,
                     };
                     // Host is empty when no server is known yet, and Describe then gets an empty

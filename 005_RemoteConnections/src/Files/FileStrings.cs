@@ -75,11 +75,11 @@ internal static class FileStrings
             => string.Format(CultureInfo.CurrentCulture, Strings.Terminal_HostKeyChanged,
                 host, c.KeyType, c.Fingerprint, c.File, c.Line),
         FileProblem.HostKeyChanged => HostKeyChanged,
-        FileProblem.NotFile => FilesOnly,
-        FileProblem.NoConnection => NoServer,
+        FileProblem.FilesOnly => FilesOnly,
+        FileProblem.NoServer => NoServer,
         FileProblem.BadName => BadName,
-        FileProblem.Lost => error.Detail.Length > 0 ? Lost + " (" + error.Detail + ")" : Lost,
-        FileProblem.JumpUnreachable when error.InnerException is JumpChainException chain
+        FileProblem.ConnectionLost => error.Detail.Length > 0 ? Lost + " (" + error.Detail + ")" : Lost,
+        FileProblem.Jump when error.InnerException is JumpChainException chain
             => JumpTexts.Failed(chain),
         FileProblem.JumpBadServer => Strings.Jump_BadServer,
         _ => error.Detail.Length > 0 ? error.Detail : Failed,

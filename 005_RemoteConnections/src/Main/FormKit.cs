@@ -53,7 +53,7 @@ internal static class FormKit
 	/// A list row with a title, optional summary text and an optional
 	/// control pinned right.
 	/// </summary>
-	public static Grid Row(string title, UIElement? control = null, string? description = null, double controlWidth = 300)
+	public static Grid Row(string title, UIElement? control = null, string? description = null, double width = 300)
 	{
 		Grid row = new() { MinHeight = 46 };
 		row.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star), MinWidth = 120 });
@@ -70,7 +70,7 @@ internal static class FormKit
 			element.VerticalAlignment = VerticalAlignment.Center;
 			// Switches keep their natural width; other controls get the fixed width only when no
 			// explicit width was set, so callers can override it.
-			if (element is not CheckBox && double.IsNaN(element.Width)) element.Width = controlWidth;
+			if (element is not CheckBox && double.IsNaN(element.Width)) element.Width = width;
 			// Falls back to the row title as the accessible name unless the control already
 			// carries one.
 			if (string.IsNullOrEmpty(AutomationProperties.GetName(element)))
@@ -98,7 +98,7 @@ internal static class FormKit
 		return box;
 	}
 
-	public static Grid WithHint(TextBox box, string hint)
+	public static Grid WithHint(this TextBox box, string hint)
 	{
 		TextBlock text = new()
 		{

@@ -81,7 +81,7 @@ public sealed class VncSessionView : ISessionView
         // Sharing port.
         int port = settings.Port is > 0 and <= 65535
             ? settings.Port
-            : ConnectionTypes.DefaultPort(ConnectionType.VncScreenSharing);
+            : ConnectionTypes.DefaultPort(ConnectionType.Vnc);
         if (host.Length is 0)
         {
             tab.Ended(Failed, Strings.Vnc_NoServer);
@@ -218,7 +218,7 @@ public sealed class VncSessionView : ISessionView
 
         string prompt = askPassword ? Strings.SignIn_Refused : Strings.Vnc_AskPassword;
         SignIn? sign = SignIns.Ask(
-            tab.Owner, tab.Connection, settings with { Type = ConnectionType.VncScreenSharing },
+            tab.Owner, tab.Connection, settings with { Type = ConnectionType.Vnc },
             user, prompt);
         // The dialog can stay open for a long time, and the view may be disposed while it is up.
         // In that case nothing is started or reported.
@@ -309,10 +309,10 @@ public sealed class VncSessionView : ISessionView
         status.Visibility = Visibility.Collapsed;
         switch (end.Reason)
         {
-            case VncEndReason.Refused:
+            case VncEndReason.UserRequired:
                 tab.Ended(SessionEnd.Refused, Strings.Vnc_UserRequired);
                 break;
-            case VncEndReason.SignInFailed:
+            case VncEndReason.SignIn:
                 tab.Ended(SessionEnd.Refused, Strings.Vnc_SignInFailed);
                 break;
             case VncEndReason.Unreachable:

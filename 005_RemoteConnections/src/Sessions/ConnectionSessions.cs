@@ -94,7 +94,7 @@ public static class SessionViews
         [ConnectionType.Telnet] = tab => new Terminal.TerminalSessionView(tab),
         [ConnectionType.Vnc] = tab => new ScreenSharing.VncSessionView(tab),
         [ConnectionType.Sftp] = tab => new FileSessionView(tab),
-        [ConnectionType.Ftps] = tab => new FileSessionView(tab),
+        [ConnectionType.Scp] = tab => new FileSessionView(tab),
         [ConnectionType.Ftp] = tab => new FileSessionView(tab),
     };
 

@@ -76,4 +76,5 @@ public enum SessionEnd
 	Lost = 1,
 	Refused = 2,
 	Failed = 3,
+	Closed = 4,
 }

@@ -112,7 +112,7 @@ internal sealed class TelnetTransport : ITerminalTransport
 			// because CloseJumps saw no chain to close.
 			if (_stopping) { chain.Dispose(); return null; }
 			_chain = chain;
-			_way = chain.Tunnel(host, port, returning: true);
+			_way = chain.Tunnel(host, port, gated: true);
 			return _way;
 		}
 		catch (JumpChainException ex)
