@@ -17,6 +17,7 @@ public class TerminalScreenTests
         var cells = screen.ScreenLine(0).Cells;
         Assert.Equal((1, 200), (cells[0].Foreground, cells[1].Foreground));
         Assert.True(TerminalColors.IsRgb(cells[2].Foreground));
+        Assert.False(TerminalColors.IsRgb(cells[3].Foreground));
         Assert.Equal(0x010203, cells[2].Foreground & 0xFFFFFF);
         Assert.Equal((2, 0), (cells[4].Width, cells[5].Width));
         Assert.Equal("RPT 中", screen.ScreenLine(0).Text(0, 10));
