@@ -24,7 +24,6 @@ public sealed class SettingsSyncEngine : IDisposable
     private readonly ITimer _timer;
     private readonly object _gate = new();
     private DateTimeOffset? _changed;   // when the local change not yet written was made
-    private bool _importing;
     private bool _disposed;
 
     public SettingsSyncEngine(string product, string version, ISyncedSettings settings, ISettingsSyncState state,
@@ -91,8 +90,7 @@ public sealed class SettingsSyncEngine : IDisposable
     {
         lock (_gate)
         {
-            // Settings being taken over from the file are not changes made here.
-            if (_importing || _disposed || !_state.Enabled)
+            if (_disposed || !_state.Enabled)
                 return;
             _changed = _time.GetUtcNow();
             _timer.Change(Quiet, Timeout.InfiniteTimeSpan);
@@ -155,13 +153,18 @@ public sealed class SettingsSyncEngine : IDisposable
                 Write(file);
                 return SettingsSyncStatus.Synced;
             }
-            DateTimeOffset date = File.GetLastWriteTimeUtc(file);
+            using var document = JsonDocument.Parse(File.ReadAllBytes(file));
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+                throw new JsonException("The settings file holds no settings.");
+            DateTimeOffset? modified = root.TryGetProperty("modified", out var date)
+                && date.TryGetDateTimeOffset(out var at) ? at : null;
             // The file wins when it changed since it was last seen and no later change was made here.
-            if ((force || date != _state.LastModified) && !(_changed > date))
+            if ((force || modified != _state.LastModified) && !(_changed > modified))
             {
                 if (!take)
                     return Status;
-                Take(file);
+                Take(root, modified);
             }
             else if (_changed is not null)
                 Write(file);
@@ -176,10 +179,12 @@ public sealed class SettingsSyncEngine : IDisposable
     private void Write(string file)
     {
         var (shared, system) = _settings.Export();
+        var modified = _time.GetUtcNow();
         var root = new JsonObject
         {
             ["product"] = _product,
             ["version"] = _version,
+            ["modified"] = modified,
             ["id"] = _state.SyncId ??= Guid.NewGuid().ToString("D"),
             ["shared"] = new JsonObject(shared),
             [SystemPart] = new JsonObject(system),
@@ -192,21 +197,15 @@ public sealed class SettingsSyncEngine : IDisposable
             File.Move(temp, file, overwrite: true);
         }
         finally { File.Delete(temp); }
-        Done(file);
+        Done(modified);
     }
 
-    private void Take(string file)
+    private void Take(JsonElement root, DateTimeOffset? modified)
     {
-        using var document = JsonDocument.Parse(File.ReadAllBytes(file));
-        var root = document.RootElement;
-        if (root.ValueKind != JsonValueKind.Object)
-            throw new JsonException("The settings file holds no settings.");
-        _importing = true;
-        try { _settings.Import(Part(root, "shared"), Part(root, SystemPart)); }
-        finally { _importing = false; }
+        _settings.Import(Part(root, "shared"), Part(root, SystemPart));
         if (root.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String)
             _state.SyncId = id.GetString();
-        Done(file);
+        Done(modified);
     }
 
     // A missing or non-object part reads as empty; a repeated name keeps its last value.
@@ -219,11 +218,12 @@ public sealed class SettingsSyncEngine : IDisposable
         return values;
     }
 
-    // The file now agrees with this machine: its date is remembered, so it is not read again.
-    private void Done(string file)
+    // The file now agrees with this machine: its date is remembered, so it is not taken again,
+    // and the change notices of settings just taken over are dropped.
+    private void Done(DateTimeOffset? modified)
     {
         _changed = null;
-        _state.LastModified = File.GetLastWriteTimeUtc(file);
+        _state.LastModified = modified;
         _state.LastSynced = _time.GetUtcNow();
     }
 }
