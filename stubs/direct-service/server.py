@@ -86,6 +86,7 @@ def review_problem(review: dict):
 
 class Handler(BaseHTTPRequestHandler):
     server_version = "direct-service-stand-in"
+    protocol_version = "HTTP/1.1"
 
     def answer(self, status: int, body=None, content_type="application/json", headers=()):
         data = b"" if body is None else body if isinstance(body, bytes) else json.dumps(body).encode()
@@ -99,23 +100,22 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def route(self):
+        """The path, query and JSON body of a request, or Nones once it is answered busy. The body
+        is read first either way, so the connection stays usable for the next request."""
         url = urlsplit(self.path)
         query = {k: v[-1] for k, v in parse_qs(url.query).items()}
+        data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         if query.get("busy") == "1":
             self.answer(503, {"error": "busy"}, headers=[("Retry-After", "60")])
-            return None, None
-        return url.path, query
-
-    def read_json(self):
-        length = int(self.headers.get("Content-Length") or 0)
+            return None, None, None
         try:
-            body = json.loads(self.rfile.read(length).decode("utf-8"))
-            return body if isinstance(body, dict) else None
+            body = json.loads(data.decode("utf-8")) if data else None
         except (UnicodeDecodeError, ValueError):
-            return None
+            body = None
+        return url.path, query, body if isinstance(body, dict) else None
 
     def do_GET(self):
-        path, query = self.route()
+        path, query, _ = self.route()
         if path == "/api/v1/update":
             if query.get("product") != PRODUCT:
                 self.answer(404, {"error": "unknown product"})
@@ -135,10 +135,9 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(404, {"error": "not found"})
 
     def do_POST(self):
-        path, _ = self.route()
+        path, _, body = self.route()
         if path is None:
             return
-        body = self.read_json()
         if path == "/api/v1/installs":
             # The five fields and nothing else, as InstallCounter.Body makes them.
             if (body is None or set(body) != {"install", "product", "platform", "version", "os"}
