@@ -13,7 +13,7 @@ namespace RemoteConnections.Files;
 public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, string home, IJumpPrompts? prompts = null) : IFileEngine, IDisposable
 {
    /// <summary>A key that offers only the signature algorithms the engine will use.</summary>
-   internal sealed class KeySignatures(IPrivateKeySource key, bool legacy) : IPrivateKeySource
+   public sealed class KeySignatures(IPrivateKeySource key, bool legacy) : IPrivateKeySource
    {
       public IReadOnlyCollection<HostAlgorithm> HostKeyAlgorithms { get; } = [.. key.HostKeyAlgorithms.Where(a => SshAlgorithms.Offered(a.Name, SshAlgorithms.LegacyPublicKeys, legacy))];
    }
@@ -165,7 +165,7 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
    }
 
    /// <summary>Cuts the algorithms offered to the ones the engine talks, the legacy ones only when asked for.</summary>
-   internal static void Restrict(ConnectionInfo info, bool legacy)
+   public static void Restrict(ConnectionInfo info, bool legacy)
    {
       foreach (string name in info.KeyExchangeAlgorithms.Keys.ToList( ))
          if (!SshAlgorithms.Offered(name, SshAlgorithms.LegacyKeyExchange, legacy))
