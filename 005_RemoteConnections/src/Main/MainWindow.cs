@@ -43,6 +43,7 @@ public sealed class MainWindow : Window
 	private Point _dragStart;
 	private bool _rebuilding;
 	private bool _syncing;
+	private bool _rebuildQueued;
 	// The one connection the detail area shows, and the slot of its session card above the editor.
 	private Connection? _shown;
 	private ContentControl? _card;
@@ -519,8 +520,8 @@ public sealed class MainWindow : Window
 		Rebuild();
 		if (_tree.Items.OfType<TreeRow>().FirstOrDefault(r => r.Key == key) is not { } row) return null;
 		_tree.SelectedItem = row;
-		row.BringIntoView();
-		row.Focus();
+		_tree.ScrollIntoView(row);
+		Dispatcher.BeginInvoke(() => row.Focus(), DispatcherPriority.Loaded);
 		return row;
 	}
 
@@ -776,7 +777,15 @@ public sealed class MainWindow : Window
 	private void OnSessionsChanged()
 	{
 		SyncSessions();
-		Rebuild();
+		// The rows and the session card follow once the burst of changes that opening a session
+		// makes has settled, and never inside the selection change that may have caused it.
+		if (_rebuildQueued) return;
+		_rebuildQueued = true;
+		Dispatcher.BeginInvoke(() =>
+		{
+			_rebuildQueued = false;
+			Rebuild();
+		}, DispatcherPriority.Background);
 	}
 
 	/// <summary>One tab per open session, the active one selected; the details tab when none is active.</summary>
