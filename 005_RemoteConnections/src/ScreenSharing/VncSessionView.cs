@@ -1,14 +1,17 @@
 using System.Globalization;
 using System.Net.Sockets;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RemoteConnections.Core;
 using RemoteConnections.Files;
+using RemoteConnections.Platform;
 using RemoteConnections.Resources;
 using RemoteConnections.Sessions;
 using RemoteConnections.Vnc;
 using Renci.SshNet.Common;
+using DispatcherPriority = System.Windows.Threading.DispatcherPriority;
 using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 using static RemoteConnections.Sessions.SessionEnd;
 
@@ -46,6 +49,45 @@ public sealed class VncSessionView : ISessionView
     private CancellationTokenSource? jumping;
     private int attempt;
 
+    /// <summary>
+    /// Builds the view for a tab: the screen, with the status line over it, and the
+    /// clipboard watch; nothing is connected until Connect.
+    /// </summary>
+    public VncSessionView(ISessionTab tab)
+    {
+        this.tab = tab;
+        // The screen gets its frame buffer from each client that Start attaches to it.
+        screen = new VncScreen();
+        AutomationProperties.SetName(screen, tab.Connection.Name);
+        status = new TextBlock
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
+            TextAlignment = TextAlignment.Center,
+            FontSize = 14,
+            Margin = new Thickness(24),
+            Visibility = Visibility.Collapsed,
+        };
+        status.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorPrimaryBrush");
+        // The status changes with each stage, so a screen reader is told politely.
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        root = new Grid();
+        root.Children.Add(screen);
+        root.Children.Add(status);
+        // Created stopped; it runs only while the screen has the keyboard (see
+        // StartClipboardWatch).
+        clipboardTimer = new DispatcherTimer(DispatcherPriority.Background, tab.Dispatcher)
+        {
+            Interval = TimeSpan.FromMilliseconds(500),
+        };
+        clipboardTimer.Tick += OnClipboardTimerTick;
+        screen.GotKeyboardFocus += OnGotKeyboardFocus;
+        screen.LostKeyboardFocus += OnLostKeyboardFocus;
+        Clipboard = new WindowsClipboardText();
+        SavedPassword = CredentialStore.Password;
+    }
+
     /// <inheritdoc />
     public FrameworkElement View => root;
 
@@ -57,10 +99,10 @@ public sealed class VncSessionView : ISessionView
     /// <summary>The client this view is talking through, or null between connections.</summary>
     internal VncClient? Client => client;
 
-    internal Func<string, string>? SavedPassword { get; set; }
+    internal Func<string, string?>? SavedPassword { get; set; }
 
     /// <summary>
-    /// Where the clipboard is kept and watched — set by the owning tab before
+    /// Where the clipboard is kept and watched — Windows' own unless replaced before
     /// Connect.
     /// </summary>
     internal IClipboardText? Clipboard { get; set; }
