@@ -132,7 +132,7 @@ public sealed class MainWindow : Window
 		leftPane.SetResourceReference(Border.BorderBrushProperty, "DividerStrokeColorDefaultBrush");
 
 		// The tabs only switch; the views stay in one grid and are hidden, not removed, so a
-		// session in a tab that is not shown keeps its window and its connection.
+		// session in a tab that is not shown keeps its window, its connection and its size.
 		_detailsTab = new TabItem { Header = Strings.Tab_Details };
 		_tabs = new TabControl { Padding = new Thickness(0), BorderThickness = new Thickness(0), Visibility = Visibility.Collapsed, Margin = new Thickness(6, 6, 6, 0) };
 		_tabs.Items.Add(_detailsTab);
@@ -271,6 +271,8 @@ public sealed class MainWindow : Window
 	/// <summary>Imports connections from a file, or from the SSH configuration when <paramref name="sshConfig"/>.</summary>
 	private void ShowImport(bool sshConfig)
 	{
+		var place = CurrentPlace();
+		ImportWindow.Show(this, Workspace, sshConfig, place?.Location, place?.Folder ?? "");
 	}
 
 	/// <summary>Turns typing into every selected terminal session on or off.</summary>
@@ -568,9 +570,11 @@ public sealed class MainWindow : Window
 
 	/// <summary>
 	/// Starts renaming once the row is laid out and a closing menu has handed focus back, so the
-	/// rename box keeps the focus it takes.
+	/// rename box keeps the focus it takes; the row is found again by its key in case the tree was
+	/// filled again meanwhile.
 	/// </summary>
-	private void BeginRename(TreeRow row) => Dispatcher.BeginInvoke(row.BeginRename, DispatcherPriority.Background);
+	private void BeginRename(TreeRow row) => Dispatcher.BeginInvoke(() =>
+		_tree.Items.OfType<TreeRow>().FirstOrDefault(r => r.Key == row.Key)?.BeginRename(), DispatcherPriority.Background);
 
 	private void EndRename(TreeRow row, bool commit)
 	{
@@ -804,7 +808,7 @@ public sealed class MainWindow : Window
 			if (!_sessionTabs.TryGetValue(session, out var page))
 			{
 				page = (new TabItem(), session.View);
-				page.View.Visibility = Visibility.Collapsed;
+				page.View.Visibility = Visibility.Hidden;
 				_pages.Children.Add(page.View);
 				_tabs.Items.Add(page.Tab);
 				_sessionTabs[session] = page;
@@ -833,7 +837,7 @@ public sealed class MainWindow : Window
 		{
 			bool was = view.Visibility == Visibility.Visible;
 			bool shown = ReferenceEquals(tab, _tabs.SelectedItem);
-			view.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+			view.Visibility = shown ? Visibility.Visible : Visibility.Hidden;
 			if (shown && !was) Dispatcher.BeginInvoke(session.Shown, DispatcherPriority.Input);
 		}
 	}
