@@ -69,6 +69,118 @@ public sealed class ActiveXRdpClient : IRdpClient, IDisposable
         }
     }
 
+    public void Connect(RdpOptions options)
+    {
+        if (_disposed)
+        {
+            return;
+        }
+
+        // Each connect is a session of its own: it may end, and be reported, once again.
+        _options = options;
+        _loggedIn = _requested = _ended = false;
+        if (_control is null)
+        {
+            // The strict check, so a class that is registered but won't load is reported as a
+            // missing client rather than failing inside the host.
+            if (RdpClasses.Creatable() is not { } rdp)
+            {
+                _ended = true;
+                Disconnected?.Invoke(new RdpDisconnect(0x1_0000, 0, Resources.Strings.Session_NoControl, false, false));
+                return;
+            }
+
+            ClassName = rdp.name;
+            Trace?.Invoke($"class {rdp.name}");
+            _control = new RdpControl(rdp.id, _events);
+            // The control only comes alive inside a window, so it is hosted before it is created.
+            _host.Child = _control;
+            _control.CreateControl();
+        }
+
+        try
+        {
+            Ocx.Server = options.Host;
+            Ocx.UserName = options.User;
+            Ocx.DesktopWidth = options.Width;
+            Ocx.DesktopHeight = options.Height;
+            Ocx.FullScreen = options.FullScreen;
+            Set("FullScreenTitle", () => Ocx.FullScreenTitle = options.Title);
+            Set("ColorDepth", () => Ocx.ColorDepth = 32);
+
+            dynamic advanced = Ocx.AdvancedSettings9;
+            advanced.RDPPort = options.Port;
+            advanced.ClearTextPassword = options.Password;
+            Set("AuthenticationLevel", () => advanced.AuthenticationLevel = (uint)options.AuthenticationLevel);
+            Set("EnableCredSspSupport", () => advanced.EnableCredSspSupport = true);
+            Set("SmartSizing", () => advanced.SmartSizing = options.SmartSizing);
+            Set("RedirectClipboard", () => advanced.RedirectClipboard = options.Clipboard);
+            Set("RedirectDrives", () => advanced.RedirectDrives = options.SharedDrive.Length > 0);
+            Set("RedirectPrinters", () => advanced.RedirectPrinters = false);
+            Set("AudioRedirectionMode", () => advanced.AudioRedirectionMode = (uint)options.Audio);
+            Set("EnableAutoReconnect", () => advanced.EnableAutoReconnect = true);
+            Set("ContainerHandledFullScreen", () => advanced.ContainerHandledFullScreen = 0);
+            Set("DisplayConnectionBar", () => advanced.DisplayConnectionBar = true);
+            Set("GrabFocusOnConnect", () => advanced.GrabFocusOnConnect = true);
+            Set("KeyboardHookMode", () => Ocx.SecuredSettings3.KeyboardHookMode = options.KeyboardHook);
+
+            if (options.Gateway.Length > 0)
+            {
+                // Direct use of the gateway, signed in to with the same account as the server.
+                Set("GatewayHostname", () => Ocx.TransportSettings2.GatewayHostname = options.Gateway);
+                Set("GatewayUsageMethod", () => Ocx.TransportSettings2.GatewayUsageMethod = 1u);
+                Set("GatewayProfileUsageMethod", () => Ocx.TransportSettings2.GatewayProfileUsageMethod = 1u);
+                Set("GatewayCredsSource", () => Ocx.TransportSettings2.GatewayCredsSource = 4u);
+                Set("GatewayCredSharing", () => Ocx.TransportSettings2.GatewayCredSharing = 1u);
+            }
+
+            // The sign-in was asked for before connecting; the control asks for nothing and warns
+            // about nothing the connection's own settings already decided.
+            object raw = _control.RawOcx;
+            Set("NonScriptable", () =>
+            {
+                var nonScriptable = (IMsRdpClientNonScriptable5)raw;
+                Set("PromptForCredentials", () => nonScriptable.SetPromptForCredentials(false));
+                Set("AllowPromptingForCredentials", () => nonScriptable.SetAllowPromptingForCredentials(false));
+                Set("PromptForCredsOnClient", () => nonScriptable.SetPromptForCredsOnClient(false));
+                Set("AllowCredentialSaving", () => nonScriptable.SetAllowCredentialSaving(false));
+                Set("NegotiateSecurityLayer", () => nonScriptable.SetNegotiateSecurityLayer(true));
+                Set("EnableCredSspSupport", () => nonScriptable.SetEnableCredSspSupport(true));
+                Set("ShowRedirectionWarningDialog", () => nonScriptable.SetShowRedirectionWarningDialog(false));
+                Set("WarnAboutSendingCredentials", () => nonScriptable.SetWarnAboutSendingCredentials(false));
+                Set("WarnAboutClipboardRedirection", () => nonScriptable.SetWarnAboutClipboardRedirection(false));
+                Set("WarnAboutPrinterRedirection", () => nonScriptable.SetWarnAboutPrinterRedirection(false));
+                Set("RedirectDynamicDrives", () => nonScriptable.SetRedirectDynamicDrives(false));
+                Set("RedirectDynamicDevices", () => nonScriptable.SetRedirectDynamicDevices(false));
+                Set("DisableConnectionBar", () => nonScriptable.SetDisableConnectionBar(false));
+                if (options.Title.Length > 0)
+                {
+                    Set("ConnectionBarText", () => nonScriptable.SetConnectionBarText(options.Title));
+                }
+
+                // Only the shared folder's letter goes to the server; an empty one shares none.
+                Set("Drives", () => ShareOnly(nonScriptable, options.SharedDrive.Length > 0 ? options.SharedDrive : null));
+            });
+
+            Set("ExtendedSettings", () =>
+            {
+                var extended = (IMsRdpExtendedSettings)raw;
+                SetExtended(extended, "DesktopScaleFactor", (uint)options.DesktopScale);
+                SetExtended(extended, "DeviceScaleFactor", (uint)options.DeviceScale);
+            });
+
+            Trace?.Invoke($"connecting to {options.Host}:{options.Port} at {options.Width}x{options.Height}");
+            Ocx.Connect();
+        }
+        catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
+            or InvalidCastException or InvalidOperationException)
+        {
+            // A control that refuses the connection itself ends it like a fatal error would.
+            Trace?.Invoke($"connect refused: {ex.GetType().Name} {ex.Message}");
+            Ended(0x1_0000);
+        }
+    }
+
     public void Disconnect()
     {
         _requested = true;
