@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
-# VNC peers on 127.0.0.1: x11vnc on an Xvfb display :91 (5901 without a password, 5902 with the
-# VncAuth password "secret8"), and the Apple sign-in stand-in of stubs/vnc-apple (5910, user
-# "apple", password "orchard"). Idempotent: what already answers is left running.
+# VNC peers on 127.0.0.1: x11vnc on an Xvfb display :91 (5901 without a password or pointer
+# shape, 5902 with the VncAuth password "secret8", 5903 with the pointer shape and resizable
+# through its remote-control property X11VNC_REMOTE_5903), and the Apple sign-in stand-in of
+# stubs/vnc-apple (5910, user "apple", password "orchard"). Idempotent: what already answers is
+# left running.
 set -euo pipefail
 cd "$(dirname "$0")/../.."
-apt-get -o DPkg::Lock::Timeout=600 install -y -qq x11vnc xvfb x11-xserver-utils x11-utils xdotool xclip python3-cryptography >/dev/null
+apt-get -o DPkg::Lock::Timeout=600 install -y -qq x11vnc xvfb x11-xserver-utils x11-utils xdotool python3-cryptography >/dev/null
 state=/tmp/vnc-peers
 mkdir -p "$state"
 
@@ -16,13 +18,17 @@ if ! [ -e /tmp/.X11-unix/X91 ]; then
   wait_for test -e /tmp/.X11-unix/X91
 fi
 [ -f "$state/passwd" ] || x11vnc -storepasswd secret8 "$state/passwd" >/dev/null 2>&1
-for port in 5901 5902; do
+for port in 5901 5902 5903; do
   answers $port && continue
-  auth=(-nopw); [ $port = 5902 ] && auth=(-rfbauth "$state/passwd")
-  setsid nohup x11vnc -display :91 -localhost -rfbport $port -forever -shared -xrandr "${auth[@]}" \
-    >"$state/x11vnc-$port.log" 2>&1 &
+  case $port in
+    5901) options=(-nopw -nocursor) ;;
+    5902) options=(-rfbauth "$state/passwd") ;;
+    5903) options=(-nopw) ;;
+  esac
+  X11VNC_REMOTE=X11VNC_REMOTE_$port setsid nohup x11vnc -display :91 -localhost -rfbport $port -forever -shared \
+    "${options[@]}" >"$state/x11vnc-$port.log" 2>&1 &
 done
 if ! answers 5910; then
   setsid nohup /usr/bin/python3 stubs/vnc-apple/apple_vnc_server.py 5910 apple orchard >"$state/apple.log" 2>&1 &
 fi
-for port in 5901 5902 5910; do wait_for answers $port; done
+for port in 5901 5902 5903 5910; do wait_for answers $port; done
