@@ -75,7 +75,6 @@ public static class ReviewWindow
             Width = 480,
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterScreen,
         };
         window.SetResourceReference(FrameworkElement.StyleProperty, typeof(Window));
