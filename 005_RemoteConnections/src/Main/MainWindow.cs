@@ -249,24 +249,8 @@ public sealed class MainWindow : Window
 	// Places left to the features joined into this window
 	// ====================================================================
 
-	/// <summary>
-	/// The detail area for one selected connection: the connection editor's place. Until the
-	/// editor fills it, it names the connection.
-	/// </summary>
-	private UIElement EditorFor(Location location, Connection connection)
-	{
-		StackPanel panel = new() { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(24) };
-		panel.Children.Add(new ServerIcon(connection.Kind, 56) { HorizontalAlignment = HorizontalAlignment.Center });
-		panel.Children.Add(new TextBlock
-		{
-			Text = connection.Name, FontSize = 22, FontWeight = FontWeights.SemiBold,
-			HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 2),
-		});
-		TextBlock host = Ui.Secondary(connection.Host, 14);
-		host.HorizontalAlignment = HorizontalAlignment.Center;
-		panel.Children.Add(host);
-		return panel;
-	}
+	/// <summary>The detail area for one selected connection: the connection editor.</summary>
+	private UIElement EditorFor(Location location, Connection connection) => new ConnectionEditor(this, location, connection);
 
 	/// <summary>Imports connections from a file, or from the SSH configuration when <paramref name="sshConfig"/>.</summary>
 	private void ShowImport(bool sshConfig)
