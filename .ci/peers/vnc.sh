@@ -13,9 +13,10 @@ mkdir -p "$state"
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_for() { for _ in $(seq 300); do "$@" && return 0; sleep 0.1; done; echo "vnc peer did not start: $*" >&2; return 1; }
 
-if ! [ -e /tmp/.X11-unix/X91 ]; then
+x_up() { xdpyinfo -display :91 >/dev/null 2>&1; }
+if ! x_up; then
   setsid nohup Xvfb :91 -screen 0 640x480x24 -ac -nolisten tcp >"$state/xvfb.log" 2>&1 &
-  wait_for test -e /tmp/.X11-unix/X91
+  wait_for x_up
 fi
 [ -f "$state/passwd" ] || x11vnc -storepasswd secret8 "$state/passwd" >/dev/null 2>&1
 for port in 5901 5902 5903; do

@@ -12,8 +12,6 @@ public static class Des
     /// <summary>Each 8-byte block of <paramref name="data"/> encrypted on its own with the 8-byte key.</summary>
     public static byte[] EncryptEcb(byte[] key8, ReadOnlySpan<byte> data)
     {
-        if (key8.Length != 8 || data.Length % 8 != 0)
-            throw new ArgumentException("DES takes an 8-byte key and whole 8-byte blocks.");
         var engine = new DesEngine();
         engine.Init(true, new KeyParameter(key8));
         var result = new byte[data.Length];
