@@ -164,7 +164,7 @@ public sealed class JumpChain : IDisposable
     }
 
     /// <summary>A prompt for the account's password, not for something this app has no password for.</summary>
-    internal static bool IsPasswordPrompt(string request)
+    public static bool IsPasswordPrompt(string request)
         => request.Contains("password", StringComparison.OrdinalIgnoreCase)
            && !request.Contains("new password", StringComparison.OrdinalIgnoreCase)
            && !request.Contains("passphrase", StringComparison.OrdinalIgnoreCase);
