@@ -32,10 +32,13 @@ internal sealed class SshTransport : ITerminalTransport
 	/// <summary>Where the host key notes of the connect under way go.</summary>
 	private ITerminalPrompter? _prompter;
 	private volatile bool _stopping;
-	private bool _keyRefused, _cancelled;
+	private bool _keyRefused, _cancelled, _answered;
 	private int _ended;
 	private string _host = "";
 	private int _port;
+
+	/// <summary>How long the sign-in may wait, questions in the terminal included.</summary>
+	private static readonly TimeSpan SignInWait = TimeSpan.FromMinutes(5);
 
 	/// <summary>The folder the ~ of key files stands for, and where the default keys are looked
 	/// for under .ssh.</summary>
@@ -99,7 +102,7 @@ internal sealed class SshTransport : ITerminalTransport
 				return;
 			}
 			// A password was already sent or typed once: this one is a second try.
-			if (attempt > 0 || password is not null) prompter.Notice(Strings.Terminal_PermissionDeniedTryAgain);
+			if (attempt > 0 || password is not null || _answered) prompter.Notice(Strings.Terminal_PermissionDeniedTryAgain);
 			var typed = Ask(prompter, string.Format(CultureInfo.CurrentCulture, Strings.Terminal_PasswordPrompt, user, host), echo: false);
 			if (typed is null) { Cancelled(); return; }
 			methods = [.. PasswordMethods(user, typed, prompter)];
@@ -193,6 +196,7 @@ internal sealed class SshTransport : ITerminalTransport
 				}
 				var answer = Ask(prompter, item.Request, item.IsEchoed);
 				if (answer is null) _cancelled = true;
+				else _answered = true;
 				item.Response = answer ?? "";
 			}
 		};
@@ -213,7 +217,12 @@ internal sealed class SshTransport : ITerminalTransport
 		SshFileEngine.Restrict(info, target.Legacy);
 		HostKeyCheck.PreferKnownTypes(info, _knownHosts, host, port);
 		var client = new SshClient(info);
-		client.HostKeyReceived += (_, e) => CheckHostKey(target, host, port, e);
+		client.HostKeyReceived += (_, e) =>
+		{
+			CheckHostKey(target, host, port, e);
+			// The server has answered; from here on the waits are for the person's answers.
+			info.Timeout = SignInWait;
+		};
 		_client = client;
 		if (_stopping) { client.Dispose(); return null; }
 		try
