@@ -200,6 +200,8 @@ internal sealed class ConnectionEditor : ScrollViewer
 		_password.Key = KeyOf(_loaded);
 		Edited();
 		_saved.Visibility = Visibility.Visible;
+		// A rename gives the connection another file, which the tree selects again.
+		if (renamed) _owner.Reselect(_location, _connection);
 	}
 
 	/// <summary>After every change: what can be saved, and whether the connection can be opened.</summary>

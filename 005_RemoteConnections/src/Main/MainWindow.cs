@@ -511,6 +511,10 @@ public sealed class MainWindow : Window
 		return row;
 	}
 
+	/// <summary>Selects a connection again after a rename gave it another file.</summary>
+	internal void Reselect(Location location, Connection connection) =>
+		Select(location, connection.Folder, TreeRow.ConnectionKey(connection.Path));
+
 	private List<Connection> SelectedConnections() => [.. _tree.SelectedItems.OfType<TreeRow>().Select(r => r.Connection).OfType<Connection>()];
 
 	private void OnTreeDoubleClick(object sender, MouseButtonEventArgs e)
@@ -711,7 +715,7 @@ public sealed class MainWindow : Window
 		{
 			// The editor stays while the same connection stays selected, so a refresh of the tree
 			// loses nothing typed into it; only the session card follows.
-			if (_card is null || connection != _shown)
+			if (_card is null || connection.Path != _shown?.Path)
 			{
 				_shown = connection;
 				_card = new ContentControl { Focusable = false };
