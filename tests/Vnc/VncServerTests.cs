@@ -14,7 +14,6 @@ public sealed class VncServerTests
 
     [Theory]
     [InlineData(VncProtocol.EncodingRaw)]
-    [InlineData(VncProtocol.EncodingCopyRect)]
     [InlineData(VncProtocol.EncodingHextile)]
     [InlineData(VncProtocol.EncodingZlib)]
     [InlineData(VncProtocol.EncodingZrle)]
@@ -24,10 +23,10 @@ public sealed class VncServerTests
         using var session = new Session(5901, "", "", encoding);
         session.WaitForPicture(0xFF8000, 0x0040C0);
         // A later change comes through the same decoder, the zlib stream kept from the first.
+        // (CopyRect has no case: x11vnc sends it only for window moves, which crash it here.)
         Paint(0x20E040, 0x600060);
         session.WaitForPicture(0x20E040, 0x600060);
-        if (encoding != VncProtocol.EncodingCopyRect)
-            Assert.Equal([encoding], session.Client.RectangleCounts.Keys);
+        Assert.Equal([encoding], session.Client.RectangleCounts.Keys);
     }
 
     [Fact]
