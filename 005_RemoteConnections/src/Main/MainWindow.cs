@@ -262,6 +262,8 @@ public sealed class MainWindow : Window
 	/// <summary>Turns typing into every selected terminal session on or off.</summary>
 	private void ToggleTypeInAll()
 	{
+		// The sessions of the connections chosen in the tree; fewer than two means every open terminal.
+		Sessions.Terminal.TerminalSharing.Toggle(SelectedConnections().Select(c => SessionManager.Shared.Find(c.Path)).OfType<Session>());
 	}
 
 	// ====================================================================

@@ -24,6 +24,7 @@ sealed class TerminalSessionView : ISessionView, IDisposable, ITerminalPrompter
     private bool _connected, _ended, _closing, _used;
     private string _lastMessage = "";
     private bool _sharing;
+    private UIElement? _bar;
     private TelnetSignIn _telnetSignIn = new();
 
     public TerminalSessionView(ISessionTab tab)
@@ -33,9 +34,14 @@ sealed class TerminalSessionView : ISessionView, IDisposable, ITerminalPrompter
         _root = new Grid();
         _root.ColumnDefinitions.Add(new ColumnDefinition());
         _root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        // A row above the terminal for the bar of typing into all.
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _root.RowDefinitions.Add(new RowDefinition());
+        Grid.SetRow(Terminal, 1);
         _root.Children.Add(Terminal);
         _scroll = new ScrollBar { Orientation = Orientation.Vertical, Minimum = 0 };
         Grid.SetColumn(_scroll, 1);
+        Grid.SetRow(_scroll, 1);
         _root.Children.Add(_scroll);
         AutomationProperties.SetName(Terminal, string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.Terminal_Name, tab.Connection.Name));
 
@@ -69,6 +75,16 @@ sealed class TerminalSessionView : ISessionView, IDisposable, ITerminalPrompter
     /// <summary>Called with what was typed on this terminal. When this is set the window is
     /// sharing: its own keys go through here, not straight down.</summary>
     internal Action<TerminalInput>? Typed { get; set; }
+
+    /// <summary>Shows a bar above the terminal in place of the one before; null shows none.</summary>
+    internal void ShowBar(UIElement? bar)
+    {
+        if (_bar is not null) _root.Children.Remove(_bar);
+        _bar = bar;
+        if (bar is null) return;
+        Grid.SetColumnSpan(bar, 2);
+        _root.Children.Add(bar);
+    }
 
     /// <summary>Raised when <see cref="SharesInput"/> might have changed.</summary>
     internal Action? SharingChanged { get; set; }
