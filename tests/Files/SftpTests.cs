@@ -46,10 +46,10 @@ public class SftpTests
         var (home, _) = Peers.Place();
         var local = Peers.LocalTree(home);
 
-        var up = new Recorded();
-        await engine.UploadAsync(Path.Combine(local, "tree"), folder, up);
         var tree = Peers.Unique("tree");
-        await engine.RenameAsync(new RemoteItem("tree", RemoteKind.Folder, 0), folder, tree);
+        Directory.Move(Path.Combine(local, "tree"), Path.Combine(local, tree));
+        var up = new Recorded();
+        await engine.UploadAsync(Path.Combine(local, tree), folder, up);
         var down = new Recorded();
         await engine.DownloadAsync(new RemoteItem(tree, RemoteKind.Folder, 0), folder, Path.Combine(home, "back"), down);
         await engine.DeleteAsync(new RemoteItem(tree, RemoteKind.Folder, 0), folder);
