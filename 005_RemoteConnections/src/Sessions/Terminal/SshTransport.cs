@@ -93,7 +93,8 @@ internal sealed class SshTransport : ITerminalTransport
 		// Refused: the person is asked for the password, three times at most, as OpenSSH does.
 		for (var attempt = 0; client is null; attempt++)
 		{
-			if (_stopping) return;
+			// Stopped, or failed for another reason than the sign-in: nothing more to ask.
+			if (_stopping || _ended != 0) return;
 			if (_cancelled) { Cancelled(); return; }
 			var offered = methods.SelectMany(m => m.AllowedAuthentications ?? []).Distinct(StringComparer.Ordinal).ToList();
 			if (attempt == 3 || offered.Count > 0 && !offered.Contains("password") && !offered.Contains("keyboard-interactive"))
