@@ -59,10 +59,10 @@ public sealed class Preferences : INotifyPropertyChanged
     /// <summary>The default for <see cref="ConnectionSettings.SharedFolder"/> on a new connection.</summary>
     public bool NewSharedFolder { get => field; set => Set(ref field, value); }
 
-    /// <summary>Whether the window starts maximized.</summary>
+    /// <summary>Whether remote desktops are drawn at the display's full pixel resolution.</summary>
     public bool FullResolution { get => field; set => Set(ref field, value); } = true;
 
-    /// <summary>Whether an alert plays a sound.</summary>
+    /// <summary>Whether a remote desktop's sound plays on this computer.</summary>
     public bool PlaySound { get => field; set => Set(ref field, value); } = true;
 
     /// <summary>Where pressed keys are caught.</summary>

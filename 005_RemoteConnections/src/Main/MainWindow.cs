@@ -64,7 +64,6 @@ public sealed class MainWindow : Window
 		MinWidth = 720;
 		MinHeight = 420;
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
-		if (Preferences.Shared.FullResolution) WindowState = WindowState.Maximized;
 		UseLayoutRounding = true;
 
 		// Sign-in dialogs of the sessions open over this window.
@@ -297,7 +296,7 @@ public sealed class MainWindow : Window
 		{
 			if (_tree.SelectedItems.Count == 1 && _tree.SelectedItem is TreeRow { Connection: { } connection } row) Duplicate(row.Location, connection);
 		}, enabled: writable));
-		edit.Items.Add(Ui.MenuItem(Strings.Context_Delete, DeleteSelected, "Del", writable));
+		edit.Items.Add(Ui.MenuItem(Strings.Context_Delete, DeleteSelected, Strings.Key_Delete, writable));
 		edit.Items.Add(new Separator());
 		edit.Items.Add(Ui.MenuItem(Strings.Menu_Find, FocusSearch, "Ctrl+F"));
 		edit.Items.Add(new Separator());
@@ -321,13 +320,15 @@ public sealed class MainWindow : Window
 			Select(added, "", TreeRow.LocationKey(added));
 	}
 
-	/// <summary>Where a new connection or folder goes: the selected row's folder, else the default folder of the first location.</summary>
+	/// <summary>Where a new connection or folder goes: the selected row's folder, else the default folder from Settings, else the first location's top.</summary>
 	private (Location Location, string Folder)? CurrentPlace()
 	{
 		if (_tree.SelectedItem is TreeRow row) return (row.Location, row.Folder);
-		if (Workspace.Locations.FirstOrDefault() is not { } first) return null;
-		string folder = Preferences.Shared.DefaultFolder;
-		return (first, first.Library.Folders.Contains(folder) ? folder : "");
+		// Settings stores the default folder with its location, as "root|folder".
+		string[] chosen = Preferences.Shared.DefaultFolder.Split('|', 2);
+		if (chosen.Length == 2 && Workspace.Find(chosen[0]) is { } location && (chosen[1].Length == 0 || location.Library.Folders.Contains(chosen[1])))
+			return (location, chosen[1]);
+		return Workspace.Locations.FirstOrDefault() is { } first ? (first, "") : null;
 	}
 
 	private void NewConnectionHere(ConnectionType type)
@@ -634,7 +635,7 @@ public sealed class MainWindow : Window
 		items.Add(move);
 		items.Add(Ui.MenuItem(Strings.Context_ShowInExplorer, () => Shell.ShowInExplorer(files)));
 		items.Add(new Separator());
-		items.Add(Ui.MenuItem(Strings.Context_Delete, DeleteSelected, "Del", writable));
+		items.Add(Ui.MenuItem(Strings.Context_Delete, DeleteSelected, Strings.Key_Delete, writable));
 	}
 
 	private void FolderCommands(ItemCollection items, TreeRow row)

@@ -274,7 +274,8 @@ public sealed class RdpSession : Session
             FullScreen = settings.FullScreen,
             Clipboard = settings.Clipboard,
             SharedDrive = _drive ?? "",
-            Audio = file?.Int("audiomode") ?? defaults.Audio,
+            // Without the server's sound nothing plays (audiomode 2); with it, as the file says.
+            Audio = preferences.PlaySound ? file?.Int("audiomode") ?? defaults.Audio : 2,
             KeyboardHook = preferences.KeyboardHook,
             Gateway = settings.Gateway.Trim(),
             // Without the full resolution the picture is drawn at the tab's scale, and stretched
