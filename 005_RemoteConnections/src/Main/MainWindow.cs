@@ -137,9 +137,10 @@ public sealed class MainWindow : Window
 		_tabs.Items.Add(_detailsTab);
 		_tabs.SelectionChanged += OnTabChanged;
 		// Choosing in the tree shows what is chosen.
-		_tree.SelectionChanged += (_, _) =>
+		_tree.SelectionChanged += (_, e) =>
 		{
 			if (_rebuilding) return;
+			Sessions.Terminal.TerminalSharing.Follow(SessionsOf(e.AddedItems), SessionsOf(e.RemovedItems), SessionsOf(_tree.Items));
 			ShowDetail();
 			_tabs.SelectedItem = _detailsTab;
 		};
@@ -262,7 +263,7 @@ public sealed class MainWindow : Window
 	private void ToggleTypeInAll()
 	{
 		// The sessions of the connections chosen in the tree; fewer than two means every open terminal.
-		Sessions.Terminal.TerminalSharing.Toggle(SelectedConnections().Select(c => SessionManager.Shared.Find(c.Path)).OfType<Session>());
+		Sessions.Terminal.TerminalSharing.Toggle(SessionsOf(_tree.SelectedItems));
 	}
 
 	// ====================================================================
@@ -517,6 +518,10 @@ public sealed class MainWindow : Window
 	/// <summary>Selects a connection again after a rename gave it another file.</summary>
 	internal void Reselect(Location location, Connection connection) =>
 		Select(location, connection.Folder, TreeRow.ConnectionKey(connection.Path));
+
+	/// <summary>The open sessions of the connection rows among <paramref name="rows"/>, in their order.</summary>
+	private static IEnumerable<Session> SessionsOf(System.Collections.IEnumerable rows) =>
+		rows.OfType<TreeRow>().Select(r => r.Connection).OfType<Connection>().Select(c => SessionManager.Shared.Find(c.Path)).OfType<Session>();
 
 	private List<Connection> SelectedConnections() => [.. _tree.SelectedItems.OfType<TreeRow>().Select(r => r.Connection).OfType<Connection>()];
 

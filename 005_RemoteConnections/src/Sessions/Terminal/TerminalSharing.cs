@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using RemoteConnections.Core.Terminal;
 using RemoteConnections.Foundation;
 using Strings = RemoteConnections.Resources.Strings;
@@ -29,6 +30,22 @@ internal static class TerminalSharing
         var manager = SessionManager.Shared;
         IEnumerable<Session> order = manager.Active is { } active ? [active, .. manager.Sessions.Where(s => s != active)] : manager.Sessions;
         s_all.TurnOn(TypeInAll<TerminalSessionView>.Candidates(Views(picked), Views(order)));
+    }
+
+    /// <summary>While typing into all is on, the tree's selection moves it: a connection picked or
+    /// dropped under CTRL is added or taken out, and those the selection gains with SHIFT or Select
+    /// All are added. <paramref name="order"/> is every session in the tree's order.</summary>
+    public static void Follow(IEnumerable<Session> added, IEnumerable<Session> removed, IEnumerable<Session> order)
+    {
+        if (!s_all.IsOn) return;
+        var list = Views(order);
+        var grown = Views(added);
+        ModifierKeys modifiers = System.Windows.Input.Keyboard.Modifiers;
+        bool control = modifiers.HasFlag(ModifierKeys.Control);
+        if (modifiers.HasFlag(ModifierKeys.Shift) || control && grown.Count > 1)
+            s_all.Include(grown, list);
+        else if (control && Views(added.Concat(removed)) is [var one])
+            s_all.Toggle(one, list);
     }
 
     /// <summary>The terminal views of these sessions, in their order.</summary>
