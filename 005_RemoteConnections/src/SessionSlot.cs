@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using RemoteConnections.Core;
 using RemoteConnections.Core.Rdp;
 using RemoteConnections.Foundation;
@@ -223,5 +224,81 @@ namespace RemoteConnections
         /// <summary>Вызывается, когда сессия показана.</summary>
         internal virtual void Shown() {}
         public abstract void Dispose();
+
+        /// <summary>A notification bar for the bottom of a session's view, hidden until <see cref="ShowBar"/> fills it.</summary>
+        private protected static Border NewBar()
+        {
+            var bar = new Border
+            {
+                Visibility = Visibility.Collapsed,
+                Padding = new Thickness(16, 10, 12, 10),
+                BorderThickness = new Thickness(0, 1, 0, 0),
+            };
+
+            bar.SetResourceReference(Border.BackgroundProperty, "LayerFillColorDefaultBrush");
+            bar.SetResourceReference(Border.BorderBrushProperty, "DividerStrokeColorDefaultBrush");
+            return bar;
+        }
+
+        /// <summary>The notification bar: the reason and, when there's something to do, the way out.</summary>
+        private protected void ShowBar(Border bar)
+        {
+            var layout = new DockPanel();
+            var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+
+            if (Phase == SessionPhase.Refused)
+            {
+                buttons.Children.Add(Button(Resources.Strings.Session_EnterPassword, EnterPassword, accent: true));
+            }
+            else if (Phase == SessionPhase.Lost)
+            {
+                buttons.Children.Add(Button(Resources.Strings.Session_Reconnect, Reconnect, accent: true));
+            }
+            else
+            {
+                buttons.Children.Add(Button(Resources.Strings.Session_TryAgain, Reconnect, accent: true));
+            }
+
+            buttons.Children.Add(Button(Resources.Strings.Session_CloseTab, () => Manager.Close(this), accent: false));
+            DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Right);
+            layout.Children.Add(buttons);
+
+            // Lost has its own glyph; refused and failed share one.
+            var icon = Foundation.Ui.Glyph(Phase == SessionPhase.Lost ? "\uE871" : "\uE783", 16, null);
+            icon.Margin = new Thickness(0, 0, 10, 0);
+            icon.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
+            DockPanel.SetDock(icon, System.Windows.Controls.Dock.Left);
+            layout.Children.Add(icon);
+
+            var text = new TextBlock
+            {
+                Text = Message,
+                TextWrapping = TextWrapping.Wrap,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 12, 0),
+            };
+
+            // Added last so the text fills the space between icon and buttons.
+            layout.Children.Add(text);
+
+            bar.Child = layout;
+            bar.Visibility = Visibility.Visible;
+
+            // The same buttons are offered to the session card, so both places act alike.
+            CardButtons = buttons.Children.OfType<Button>().ToList();
+        }
+
+        static Button Button(string title, Action click, bool accent)
+        {
+            var b = new Button { Content = title, MinWidth = 100, Margin = new Thickness(4, 0, 4, 0) };
+
+            if (accent)
+            {
+                b.SetResourceReference(FrameworkElement.StyleProperty, "PillButton");
+            }
+
+            b.Click += (_, _) => click();
+            return b;
+        }
     }
 }

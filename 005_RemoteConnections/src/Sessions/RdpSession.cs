@@ -54,15 +54,7 @@ public sealed class RdpSession : Session
 
         // Docked along the bottom like a notification bar, before the client so the client fills
         // the rest.
-        _bar = new Border
-        {
-            Visibility = Visibility.Collapsed,
-            Padding = new Thickness(16, 10, 12, 10),
-            BorderThickness = new Thickness(0, 1, 0, 0),
-        };
-
-        _bar.SetResourceReference(Border.BackgroundProperty, "LayerFillColorDefaultBrush");
-        _bar.SetResourceReference(Border.BorderBrushProperty, "DividerStrokeColorDefaultBrush");
+        _bar = NewBar();
         DockPanel.SetDock(_bar, System.Windows.Controls.Dock.Bottom);
         _layout.Children.Add(_bar);
         _layout.Children.Add(_client.View);
@@ -440,7 +432,7 @@ public sealed class RdpSession : Session
             SessionPhase.Lost => Strings.Session_Lost,
             _ => Strings.Session_Failed,
         };
-        ShowBar();
+        ShowBar(_bar);
         Manager.RaiseChanged();
     });
 
@@ -450,7 +442,7 @@ public sealed class RdpSession : Session
         Release();
         Phase = SessionPhase.Failed;
         Message = message.Length > 0 ? message : Strings.Session_Failed;
-        ShowBar();
+        ShowBar(_bar);
         Manager.RaiseChanged();
     }
 
@@ -511,63 +503,6 @@ public sealed class RdpSession : Session
         _user = entered.User;
         _password = entered.Password;
         Start();
-    }
-
-    /// <summary>The notification bar: the reason and the way out.</summary>
-    void ShowBar()
-    {
-        var layout = new DockPanel();
-        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-
-        if (Phase == SessionPhase.Refused)
-        {
-            buttons.Children.Add(Button(Strings.Session_EnterPassword, EnterPassword, accent: true));
-        }
-        else if (Phase == SessionPhase.Lost)
-        {
-            buttons.Children.Add(Button(Strings.Session_Reconnect, Reconnect, accent: true));
-        }
-        else
-        {
-            buttons.Children.Add(Button(Strings.Session_TryAgain, Reconnect, accent: true));
-        }
-
-        buttons.Children.Add(Button(Strings.Session_CloseTab, () => Manager.Close(this), accent: false));
-        DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Right);
-        layout.Children.Add(buttons);
-
-        var icon = Ui.Glyph(Phase == SessionPhase.Lost ? "\uE871" : "\uE783", 16, null);
-        icon.Margin = new Thickness(0, 0, 10, 0);
-        icon.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-        DockPanel.SetDock(icon, System.Windows.Controls.Dock.Left);
-        layout.Children.Add(icon);
-
-        layout.Children.Add(new TextBlock
-        {
-            Text = Message,
-            TextWrapping = TextWrapping.Wrap,
-            VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 12, 0),
-        });
-
-        _bar.Child = layout;
-        _bar.Visibility = Visibility.Visible;
-
-        // The same buttons are offered to the session card, so both places act alike.
-        CardButtons = buttons.Children.OfType<Button>().ToList();
-    }
-
-    static Button Button(string title, Action click, bool accent)
-    {
-        var b = new Button { Content = title, MinWidth = 100, Margin = new Thickness(4, 0, 4, 0) };
-
-        if (accent)
-        {
-            b.SetResourceReference(FrameworkElement.StyleProperty, "PillButton");
-        }
-
-        b.Click += (_, _) => click();
-        return b;
     }
 
     public override void Dispose()
