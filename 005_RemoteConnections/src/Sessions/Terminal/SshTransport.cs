@@ -113,7 +113,8 @@ internal sealed class SshTransport : ITerminalTransport
 		// The connection's own forwards; one that cannot start is told in the terminal.
 		_forwards = SessionForwards.Start(client, target.Forwards, (_, warning) => prompter.Notice(warning));
 		client.KeepAliveInterval = TimeSpan.FromSeconds(30);
-		client.ErrorOccurred += (_, e) => End(SessionEnd.Lost, e.Exception.Message);
+		// Raised on SSH.NET's listener thread, which disposing the client waits for; the end is told from another.
+		client.ErrorOccurred += (_, e) => Task.Run(() => End(SessionEnd.Lost, e.Exception.Message));
 		var shell = client.CreateShellStream("xterm-256color", (uint)Math.Max(1, columns), (uint)Math.Max(1, rows), (uint)Math.Max(0, width), (uint)Math.Max(0, height), 64 * 1024);
 		_shell = shell;
 		if (_stopping) { Disconnect(); return; }
@@ -213,7 +214,9 @@ internal sealed class SshTransport : ITerminalTransport
 		// against the server's own name and port.
 		var info = new ConnectionInfo(_way?.Host ?? host, _way?.Port ?? port, user, [.. methods])
 		{
-			Timeout = TerminalTransports.ConnectWait,
+			// Through jump hosts a new host key is asked about inside the key exchange, whose wait
+			// starts before the key comes, so that wait already gets the time for the answer.
+			Timeout = _way is null ? TerminalTransports.ConnectWait : SignInWait,
 		};
 		SshFileEngine.Restrict(info, target.Legacy);
 		HostKeyCheck.PreferKnownTypes(info, _knownHosts, host, port);
