@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using RemoteConnections.Vnc;
 
@@ -5,7 +6,8 @@ namespace RemoteConnections.Tests.Vnc;
 
 /// <summary>
 /// Against the peers of .ci/peers/vnc.sh: x11vnc on the Xvfb display :91 (5901 open, 5902 with a
-/// password, 5903 with the pointer shape and resizable) and the Apple sign-in stand-in (5910).
+/// password, 5903 with the pointer shape and resizable), Xvnc as the display :92 (5904) and the Apple
+/// sign-in stand-in (5910).
 /// One class, so nothing else paints the display at the same time.
 /// </summary>
 public sealed class VncServerTests
@@ -23,10 +25,28 @@ public sealed class VncServerTests
         using var session = new Session(5901, "", "", encoding);
         session.WaitForPicture(0xFF8000, 0x0040C0);
         // A later change comes through the same decoder, the zlib stream kept from the first.
-        // (CopyRect has no case: x11vnc sends it only for window moves, which crash it here.)
+        // (CopyRect has its own test: x11vnc sends it only for window moves, which crash it here.)
         Paint(0x20E040, 0x600060);
         session.WaitForPicture(0x20E040, 0x600060);
         Assert.Equal([encoding], session.Client.RectangleCounts.Keys);
+    }
+
+    [Fact]
+    public void MovedWindowsArriveAsCopies()
+    {
+        // Xvnc sends what its X server copies as CopyRect; the first frame needs Raw.
+        using var window = Process.Start(Tool92("xmessage", "-title", "copied", "-geometry", "+40+30", "moved by a copy"))!;
+        try
+        {
+            string id = "";
+            Until(() => (id = X(Tool92("xdotool", "search", "--onlyvisible", "--name", "copied")).Trim()) != "");
+            using var session = new Session(5904, "", "", VncProtocol.EncodingCopyRect, VncProtocol.EncodingRaw);
+            session.WaitForScreen92();
+            X(Tool92("xdotool", "windowmove", id, "200", "150"));
+            session.WaitForScreen92();
+            Assert.Contains(VncProtocol.EncodingCopyRect, session.Client.RectangleCounts.Keys);
+        }
+        finally { window.Kill(); }
     }
 
     [Fact]
@@ -146,20 +166,38 @@ public sealed class VncServerTests
         process.WaitForExit();
     }
 
-    private static ProcessStartInfo Tool(string name, params string[] arguments)
+    private static ProcessStartInfo Tool(string name, params string[] arguments) => Tool(":91", name, arguments);
+
+    private static ProcessStartInfo Tool92(string name, params string[] arguments) => Tool(":92", name, arguments);
+
+    private static ProcessStartInfo Tool(string display, string name, string[] arguments)
     {
         var start = new ProcessStartInfo(name, arguments)
         { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
-        start.Environment["DISPLAY"] = ":91";
+        start.Environment["DISPLAY"] = display;
         return start;
     }
 
-    private static string X(string name, params string[] arguments)
+    private static string X(string name, params string[] arguments) => X(Tool(name, arguments));
+
+    private static string X(ProcessStartInfo start)
     {
-        using var process = Process.Start(Tool(name, arguments))!;
+        using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;
+    }
+
+    /// <summary>The pixels of the display :92 as xwd dumps them, four bytes each in blue, green, red order.</summary>
+    private static byte[] Screen92()
+    {
+        using var process = Process.Start(Tool92("xwd", "-root", "-silent"))!;
+        using var dump = new MemoryStream();
+        process.StandardOutput.BaseStream.CopyTo(dump);
+        process.WaitForExit();
+        // The pixels follow the header, whose size leads it, and 12 bytes per colour-map entry.
+        var bytes = dump.ToArray();
+        return bytes[(BinaryPrimitives.ReadInt32BigEndian(bytes) + BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(76)) * 12)..];
     }
 
     private static void Until(Func<bool> done)
@@ -216,6 +254,17 @@ public sealed class VncServerTests
                 int rgb = _pixels[i + 2] << 16 | _pixels[i + 1] << 8 | _pixels[i];
                 if (rgb != (Ink(x, y) ? ink : paper)) return false;
             }
+            return true;
+        });
+
+        /// <summary>Waits until the frame is the display :92's screen, padding bytes aside.</summary>
+        public void WaitForScreen92() => Until(() =>
+        {
+            Take();
+            var screen = Screen92();
+            if (_pixels.Length != screen.Length) return false;
+            for (int i = 0; i < screen.Length; i++)
+                if (i % 4 != 3 && _pixels[i] != screen[i]) return false;
             return true;
         });
 
