@@ -34,6 +34,9 @@ internal sealed class ConnectionEditor : ScrollViewer
 	// what differs between the two.
 	private ConnectionSettings _loaded;
 	private ConnectionSettings _edited;
+	// Set while the library writes, so the save that its problem dialog sets off by taking the
+	// focus from a text box does not report the same problem again.
+	private bool _saving;
 
 	private readonly TextBlock _title;
 	private readonly TextBox _name;
@@ -177,12 +180,17 @@ internal sealed class ConnectionEditor : ScrollViewer
 	/// </summary>
 	private void Commit()
 	{
-		if (!Pending) return;
+		if (!Pending || _saving) return;
 		ConnectionLibrary library = _location.Library;
 		bool renamed = Renamed;
+		// Whether this editor is still the one shown, not left for another row the click chose.
+		bool shown = IsVisible;
 		ConnectionSettings settings = ConnectionSettings.Merge(_loaded, _edited, library.Settings(_connection))
 			with { Name = renamed ? _edited.Name : _connection.Name };
-		if (library.Save(settings, _connection) is not { } path)
+		_saving = true;
+		string? path = library.Save(settings, _connection);
+		_saving = false;
+		if (path is null)
 		{
 			// The library has said why through its Problem event. A refused name goes back to the
 			// connection's own, and the other changes are saved without it.
@@ -201,7 +209,7 @@ internal sealed class ConnectionEditor : ScrollViewer
 		Edited();
 		_saved.Visibility = Visibility.Visible;
 		// A rename gives the connection another file, which the tree selects again.
-		if (renamed) _owner.Reselect(_location, _connection);
+		if (renamed && shown) _owner.Reselect(_location, _connection);
 	}
 
 	/// <summary>After every change: what can be saved, and whether the connection can be opened.</summary>
@@ -214,7 +222,8 @@ internal sealed class ConnectionEditor : ScrollViewer
 		_connect.ToolTip = reason;
 	}
 
-	private static string KeyOf(ConnectionSettings settings) => settings.HasPasswordKey ? settings.PasswordKey : "";
+	// Keyed as the file stores user and host, without the blanks typed around them.
+	private static string KeyOf(ConnectionSettings settings) => settings.HasPasswordKey ? settings.Cleaned().PasswordKey : "";
 
 	// ====================================================================
 	// Fields
