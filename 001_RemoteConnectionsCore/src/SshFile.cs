@@ -11,6 +11,8 @@ namespace RemoteConnections.Core;
 public sealed class SshFile
 {
 	private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+	// A repeated name fails the parse, not the first read of a property.
+	private static readonly JsonDocumentOptions Unique = new() { AllowDuplicateProperties = false };
 
 	private readonly JsonObject _root;
 
@@ -31,7 +33,8 @@ public sealed class SshFile
 		if (json.StartsWith("\uFEFF"u8)) json = json[3..];
 		try
 		{
-			if (JsonNode.Parse(json) is not JsonObject root)
+			// Bytes that are no UTF-8 would otherwise fail only when a property is read.
+			if (!System.Text.Unicode.Utf8.IsValid(json) || JsonNode.Parse(json, documentOptions: Unique) is not JsonObject root)
 			{
 				error = "The file does not hold a JSON object.";
 				return false;

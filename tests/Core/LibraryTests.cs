@@ -141,7 +141,11 @@ public class LibraryTests
 	{
 		using var folder = new LibraryFolder();
 		var path = folder.File("Broken.sshconn", "{ not json");
+		// A repeated name, and text that is not UTF-8, are unreadable too rather than a crash.
+		folder.File("Twice.sshconn", """{ "host": "a", "host": "b" }""");
+		System.IO.File.WriteAllText(Path.Combine(folder.Root, "Latin.sshconn"), """{ "host": "José" }""", Encoding.Latin1);
 		var library = folder.Open();
+		Assert.All(["Twice", "Latin"], name => Assert.NotNull(library.ReadError(Named(library, name))));
 		var problems = new List<LibraryProblem>();
 		library.Problem += problems.Add;
 
