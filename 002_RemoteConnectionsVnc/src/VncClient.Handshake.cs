@@ -10,12 +10,13 @@ public sealed partial class VncClient
         // "RFB 003.008\n": twelve bytes, the version in the middle.
         var greeting = System.Text.Encoding.ASCII.GetString(Read(12));
         if (!greeting.StartsWith("RFB ", StringComparison.Ordinal) || greeting[11] != '\n'
-            || !int.TryParse(greeting.AsSpan(8, 3), out int minor) || greeting[4..7] != "003")
+            || !int.TryParse(greeting.AsSpan(4, 3), out int major) || !int.TryParse(greeting.AsSpan(8, 3), out int minor) || major < 3)
             throw new VncFailure(VncEndReason.Unsupported, "not a VNC server");
         ServerVersion = greeting[4..11];
         // Apple's server names itself 3.889 and speaks 3.8 with types of its own.
         IsAppleServer = ServerVersion == "003.889";
-        int version = minor >= 8 ? 8 : minor == 7 ? 7 : 3;
+        // A later major version (RealVNC's servers say 5.0) is answered with 3.8, as RFB allows.
+        int version = major > 3 || minor >= 8 ? 8 : minor == 7 ? 7 : 3;
         SendNow(System.Text.Encoding.ASCII.GetBytes($"RFB 003.00{version}\n"));
 
         int security;
