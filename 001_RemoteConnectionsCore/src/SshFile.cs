@@ -96,7 +96,7 @@ public sealed class SshFile
 
 	public int PortOr(int fallback) => Port > 0 ? Port : fallback;
 
-	/// <summary>Each forward an object; one of an unknown type or with missing ports is left out.</summary>
+	/// <summary>Each forward an object; one of an unknown type is left out, one with missing ports is kept (as 0) for the editor to mark.</summary>
 	public PortForwardList Forwards
 	{
 		get
