@@ -104,10 +104,12 @@ internal sealed class SshTransport : ITerminalTransport
 			}
 			// A password was already sent or typed once: this one is a second try.
 			if (attempt > 0 || password is not null || _answered) prompter.Notice(Strings.Terminal_PermissionDeniedTryAgain);
-			var typed = Ask(prompter, string.Format(CultureInfo.CurrentCulture, Strings.Terminal_PasswordPrompt, user, host), echo: false);
-			if (typed is null) { Cancelled(); return; }
-			methods = [.. PasswordMethods(user, typed, prompter)];
+			var typed = _stopping ? null : prompter.AskPasswordAsync(string.Format(CultureInfo.CurrentCulture, Strings.Terminal_PasswordPrompt, user, host), canRemember: true)?.GetAwaiter().GetResult();
+			if (typed is null || _stopping) { Cancelled(); return; }
+			methods = [.. PasswordMethods(user, typed.Password, prompter)];
 			client = TryConnect(target, host, port, user, methods, out denied);
+			// A password asked to be kept is kept once the server took it.
+			if (client is not null && typed.Remember) CredentialStore.Set(SshFile.PasswordKey(user, host), typed.Password);
 		}
 
 		// The connection's own forwards; one that cannot start is told in the terminal.
