@@ -225,6 +225,20 @@ namespace RemoteConnections
         internal virtual void Shown() {}
         public abstract void Dispose();
 
+        /// <summary>Runs the action on the view's thread: at once when already there, else queued.</summary>
+        private protected void OnUi(Action action)
+        {
+            if (View.Dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                // BeginInvoke, not Invoke, so a protocol thread never waits on the UI thread.
+                View.Dispatcher.BeginInvoke(action);
+            }
+        }
+
         /// <summary>A notification bar for the bottom of a session's view, hidden until <see cref="ShowBar"/> fills it.</summary>
         private protected static Border NewBar()
         {

@@ -172,19 +172,6 @@ public sealed class HostedSession : Session, ISessionTab
         });
     }
 
-    void OnUi(Action action)
-    {
-        if (_layout.Dispatcher.CheckAccess())
-        {
-            action();
-        }
-        else
-        {
-            // BeginInvoke, not Invoke, so a protocol thread never waits on the UI thread.
-            _layout.Dispatcher.BeginInvoke(action);
-        }
-    }
-
     // ====================================================================
     // Session
     // ====================================================================

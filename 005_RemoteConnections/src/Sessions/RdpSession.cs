@@ -461,18 +461,6 @@ public sealed class RdpSession : Session
         _chain = null;
     }
 
-    void OnUi(Action action)
-    {
-        if (_layout.Dispatcher.CheckAccess())
-        {
-            action();
-        }
-        else
-        {
-            _layout.Dispatcher.BeginInvoke(action);
-        }
-    }
-
     // ====================================================================
     // Session
     // ====================================================================
