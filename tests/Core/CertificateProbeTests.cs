@@ -11,7 +11,7 @@ public class CertificateProbeTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
     [Fact]
-    public async Task Xrdp_shows_its_certificate_or_no_tls()
+    public async Task XrdpShowsItsCertificateOrNoTls()
     {
         var tls = await CertificateProbe.ProbeAsync("127.0.0.1", 3389, Timeout);
         Assert.Equal(ProbeOutcome.Certificate, tls.Outcome);
@@ -24,7 +24,7 @@ public class CertificateProbeTests
     }
 
     [Fact]
-    public async Task Something_else_than_rdp_fails()
+    public async Task SomethingElseThanRdpFails()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

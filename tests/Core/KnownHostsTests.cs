@@ -20,7 +20,7 @@ public sealed class KnownHostsTests : IDisposable
     }
 
     [Fact]
-    public void Known_new_changed_revoked_and_hashed_keys()
+    public void KnownNewChangedRevokedAndHashedKeys()
     {
         var hosts = Write(
             $"server.example,!bad.example ssh-ed25519 {Base64(1)}",
@@ -43,7 +43,7 @@ public sealed class KnownHostsTests : IDisposable
     }
 
     [Fact]
-    public void Patterns_and_other_key_types()
+    public void PatternsAndOtherKeyTypes()
     {
         var hosts = Write(
             $"*.example.org,!bad.example.org ssh-ed25519 {Base64(1)}",

@@ -7,7 +7,7 @@ namespace RemoteConnections.Tests.Core;
 public class TelnetTests
 {
     [Fact]
-    public void Protocol_answers_options_and_sends_the_window_size()
+    public void ProtocolAnswersOptionsAndSendsTheWindowSize()
     {
         byte[] input = [Iac, Do, TerminalType, Iac, Do, WindowSize, Iac, Will, Echo, Iac, Do, 39,
             (byte)'h', (byte)'i', Iac, Iac, Iac, Sb, TerminalType, 1, Iac, Se];
@@ -27,7 +27,7 @@ public class TelnetTests
     }
 
     [Fact]
-    public void Login_answers_the_user_and_password_prompts_once()
+    public void LoginAnswersTheUserAndPasswordPromptsOnce()
     {
         var login = new TelnetLogin("alice", "secret");
         Assert.Null(login.Answer("Debian GNU/Linux 12\r\nhost lo"u8));
@@ -38,7 +38,7 @@ public class TelnetTests
     }
 
     [Fact]
-    public void Sign_in_waits_until_the_prompts_are_answered()
+    public void SignInWaitsUntilThePromptsAreAnswered()
     {
         var signIn = new TelnetSignIn();
         signIn.Printed("\e[2J\e[HDebian login: ", 0, "Debian login:");

@@ -13,7 +13,7 @@ public class TerminalInputTests
     }
 
     [Fact]
-    public void Keys_follow_the_screen_modes()
+    public void KeysFollowTheScreenModes()
     {
         var up = new TerminalInput.Pressed(TerminalKey.Up);
         Assert.Equal("\e[A", Bytes("", up));
@@ -28,7 +28,7 @@ public class TerminalInputTests
     }
 
     [Fact]
-    public void Pastes_are_bracketed_and_counted()
+    public void PastesAreBracketedAndCounted()
     {
         var paste = TerminalInput.PasteClipboard("ls\r\npwd\n");
         Assert.Equal(2, paste.Lines);

@@ -6,7 +6,7 @@ namespace RemoteConnections.Tests.Core;
 public class TerminalScreenTests
 {
     [Fact]
-    public void Vt_sequences_come_back_through_the_lines()
+    public void VtSequencesComeBackThroughTheLines()
     {
         var screen = new TerminalScreen(10, 4);
         var replies = new List<string>();
@@ -46,7 +46,7 @@ public class TerminalScreenTests
     }
 
     [Fact]
-    public void Hostile_input_neither_throws_nor_grows()
+    public void HostileInputNeitherThrowsNorGrows()
     {
         var screen = new TerminalScreen(10, 3);
         screen.Feed("\e[99999999999;99999999999H\e[99999b\e[999999@\e[999999L\e[38;5;1;4m\e]0;" + new string('t', 100_000) + "\a");

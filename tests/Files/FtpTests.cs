@@ -17,7 +17,7 @@ public class FtpTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Ftp_and_ftps_list_copy_resume_and_change(bool tls)
+    public async Task FtpAndFtpsListCopyResumeAndChange(bool tls)
     {
         using var engine = Peers.Engine(Peers.Server(ConnectionType.Ftp, 2121) with { Tls = tls });
         Assert.Equal(Peers.Home, await engine.ConnectAsync(Peers.Password));
@@ -47,7 +47,7 @@ public class FtpTests
     }
 
     [Fact]
-    public async Task Anonymous_reads_and_a_named_user_needs_a_password()
+    public async Task AnonymousReadsAndANamedUserNeedsAPassword()
     {
         using var anonymous = Peers.Engine(Peers.Server(ConnectionType.Ftp, 2121) with { User = "" });
         Assert.Equal("/", await anonymous.ConnectAsync(null));

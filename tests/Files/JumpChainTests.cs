@@ -25,7 +25,7 @@ public class JumpChainTests
     };
 
     [Fact]
-    public async Task Sftp_goes_through_two_hops_that_ask_their_questions()
+    public async Task SftpGoesThroughTwoHopsThatAskTheirQuestions()
     {
         var prompts = new Prompts(Peers.Password);
         using var engine = Peers.Engine(Through(2223, 2222), prompts);
@@ -35,7 +35,7 @@ public class JumpChainTests
     }
 
     [Fact]
-    public async Task A_hop_that_refuses_the_password_fails_as_refused()
+    public async Task AHopThatRefusesThePasswordFailsAsRefused()
     {
         using var engine = Peers.Engine(Through(2223), new Prompts("wrong"));
         var error = await Assert.ThrowsAsync<FileEngineException>(() => engine.ConnectAsync(Peers.Password));

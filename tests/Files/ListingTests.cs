@@ -6,7 +6,7 @@ public class ListingTests
 {
     // Lines as `LC_ALL=C ls -la` prints them on Debian: a device, a link, names with spaces, an old date.
     [Fact]
-    public void Ls_la_lines_read_as_sorted_items()
+    public void LsLaLinesReadAsSortedItems()
     {
         const string output = """
             total 28
@@ -27,7 +27,7 @@ public class ListingTests
     }
 
     [Fact]
-    public async Task Unsafe_remote_names_and_line_breaks_are_caught()
+    public async Task UnsafeRemoteNamesAndLineBreaksAreCaught()
     {
         Assert.All(["", ".", "..", "a/b", "bell\a", "tab\there"], name => Assert.False(RemoteNames.IsSafe(name)));
         Assert.All(["...", ".hidden", "a b", "naïve"], name => Assert.True(RemoteNames.IsSafe(name)));

@@ -7,7 +7,7 @@ public class ScpTests
 {
     // Scp lists and changes through the shell and copies with scp.
     [Fact]
-    public async Task The_shell_and_scp_list_copy_and_change()
+    public async Task TheShellAndScpListCopyAndChange()
     {
         using var engine = Peers.Engine(Peers.Server(ConnectionType.Scp));
         Assert.Equal(Peers.Home, await engine.ConnectAsync(Peers.Password));

@@ -10,7 +10,7 @@ namespace RemoteConnections.Tests.Files;
 public class SessionForwardsTests
 {
     [Fact]
-    public async Task Local_remote_and_dynamic_forwards_carry_bytes()
+    public async Task LocalRemoteAndDynamicForwardsCarryBytes()
     {
         using var echo = new TcpListener(IPAddress.Loopback, 0);
         echo.Start();

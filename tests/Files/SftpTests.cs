@@ -8,7 +8,7 @@ namespace RemoteConnections.Tests.Files;
 public class SftpTests
 {
     [Fact]
-    public async Task The_browser_goes_in_and_up_and_copies_both_ways()
+    public async Task TheBrowserGoesInAndUpAndCopiesBothWays()
     {
         var (home, known) = Peers.Place();
         var downloads = Path.Combine(home, "Downloads");
@@ -39,7 +39,7 @@ public class SftpTests
     }
 
     [Fact]
-    public async Task A_key_signs_in_and_a_folder_copies_with_its_progress()
+    public async Task AKeySignsInAndAFolderCopiesWithItsProgress()
     {
         using var engine = Peers.Engine(Peers.Server(ConnectionType.Sftp) with { IdentityFile = Path.Combine(Peers.State, "client_ed25519") });
         var folder = await engine.ConnectAsync(null);
@@ -61,7 +61,7 @@ public class SftpTests
     }
 
     [Fact]
-    public async Task Sign_in_failures_say_what_went_wrong()
+    public async Task SignInFailuresSayWhatWentWrong()
     {
         var wrong = await Assert.ThrowsAsync<FileEngineException>(() => Peers.Engine(Peers.Server(ConnectionType.Sftp)).ConnectAsync("wrong"));
         Assert.Equal(FileProblem.NeedsPassword, wrong.Problem);
