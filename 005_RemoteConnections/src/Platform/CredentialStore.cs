@@ -42,22 +42,16 @@ internal static class CredentialStore
     }
 
     /// <summary>
-    /// Moves a user's passwords to the new name: the RDP one filed under the name itself and those
-    /// filed as "name@host".
+    /// Moves a user's Remote Desktop password, filed under the name itself, to the new name. Those
+    /// filed as "name@host" stay: their connections keep the old user.
     /// </summary>
     public static void Rename(string oldName, string newName)
     {
         if (oldName.Length == 0) return;
-        IReadOnlyList<string> targets;
-        try { targets = Backend.Targets(Prefix + oldName); }
-        catch (Exception) { return; }
-        foreach (string target in targets)
-        {
-            string key = target[Prefix.Length..];
-            if (key != oldName && !key.StartsWith(oldName + "@", StringComparison.Ordinal)) continue;
-            string renamed = newName + key[oldName.Length..];
-            if (Password(key) is { } password && Set(renamed, password))
-                Set(key, null);
-        }
+        // Credential Manager tells no case apart: a change of case alone wrote over the same entry,
+        // which a delete of the old name would remove.
+        if (Password(oldName) is { } password && Set(newName, password)
+            && !string.Equals(oldName, newName, StringComparison.OrdinalIgnoreCase))
+            Set(oldName, null);
     }
 }
