@@ -322,7 +322,7 @@ internal sealed class SshTransport : ITerminalTransport
 		}
 		catch (JumpChainException ex)
 		{
-			if (!_stopping) End(SessionEnd.Failed, ex.Failure == JumpFailure.Refused ? Strings.Terminal_Cancelled : JumpTexts.Failed(ex));
+			if (!_stopping) End(SessionEnd.Failed, ex.Failure == JumpFailure.Cancelled ? Strings.Terminal_Cancelled : JumpTexts.Failed(ex));
 			return false;
 		}
 		catch (OperationCanceledException)

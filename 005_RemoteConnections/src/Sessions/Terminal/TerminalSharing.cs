@@ -52,11 +52,12 @@ internal static class TerminalSharing
     private static List<TerminalSessionView> Views(IEnumerable<Session> sessions) =>
         [.. sessions.OfType<HostedSession>().Select(s => s.Content).OfType<TerminalSessionView>()];
 
-    /// <summary>What was typed in <paramref name="source"/>: to it and to every other included
-    /// terminal that takes input now. A paste of several lines is asked about first.</summary>
+    /// <summary>What was typed in <paramref name="source"/>: to it and, while it takes input itself,
+    /// to every other included terminal that takes input now; an answer to its own question or
+    /// sign-in stays in it. A paste of several lines is asked about first.</summary>
     private static void Send(TerminalSessionView source, TerminalInput input)
     {
-        var targets = s_all.Targets(source).Where(view => view == source || view.SharesInput).ToList();
+        var targets = s_all.Targets(source).Where(view => view == source || source.SharesInput && view.SharesInput).ToList();
         if (TypeInAll<TerminalSessionView>.AsksBeforePaste(input, targets.Count)
             && MessageDialog.Ask(Window.GetWindow(source.View), Strings.TypeInAll_PasteTitle, Strings.TypeInAll_PasteText, MessageBoxImage.Question,
                 MessageBoxResult.Cancel, (Strings.Terminal_Paste, MessageBoxResult.OK), (Strings.Dialog_Cancel, MessageBoxResult.Cancel)) != MessageBoxResult.OK)
