@@ -266,8 +266,9 @@ public sealed class RdpSession : Session
             FullScreen = settings.FullScreen,
             Clipboard = settings.Clipboard,
             SharedDrive = _drive ?? "",
-            // Without the server's sound nothing plays (audiomode 2); with it, as the file says.
-            Audio = preferences.PlaySound ? file?.Int("audiomode") ?? defaults.Audio : 2,
+            // Without the server's sound nothing plays (audiomode 2); with it, as the file says, or
+            // on this computer (0) when the file doesn't say.
+            Audio = preferences.PlaySound ? file?.Int("audiomode") ?? 0 : 2,
             KeyboardHook = preferences.KeyboardHook,
             Gateway = settings.Gateway.Trim(),
             // Without the full resolution the picture is drawn at the tab's scale, and stretched
@@ -491,6 +492,12 @@ public sealed class RdpSession : Session
         _user = entered.User;
         _password = entered.Password;
         Start();
+    }
+
+    /// <summary>The remote screen takes the keys as soon as its tab is shown.</summary>
+    internal override void Shown()
+    {
+        _client.View.Focus();
     }
 
     public override void Dispose()
