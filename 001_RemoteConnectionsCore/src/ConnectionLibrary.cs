@@ -821,7 +821,8 @@ public sealed class ConnectionLibrary
 			}
 			catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 			{
-				// A connection that cannot be read is left exactly as it is.
+				// A connection that cannot be read or written is left as it is, and said so.
+				Report(new(ProblemKind.Failed, "", "", exception.Message));
 			}
 		}
 	}

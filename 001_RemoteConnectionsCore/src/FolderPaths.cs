@@ -26,7 +26,7 @@ public static class FolderPaths
 	public static string Join(string parent, string name) => parent.Length is 0 ? name : parent + "/" + name;
 
 	/// <summary>How many folders down from the top of a library a folder path is.</summary>
-	public static int Depth(string path) => path.Length is 0 ? 0 : path.Count(c => c == '/');
+	public static int Depth(string path) => path.Length is 0 ? 0 : path.Count(c => c == '/') + 1;
 
 	/// <summary>Whether a folder is the one named — itself, or somewhere below it.</summary>
 	public static bool IsInside(string path, string folder) =>

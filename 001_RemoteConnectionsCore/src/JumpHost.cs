@@ -23,9 +23,9 @@ public static class JumpHosts
     public static string LocationRoot(string connectionPath, string folder)
     {
         var directory = Path.GetDirectoryName(Path.GetFullPath(connectionPath)) ?? "";
-        // For example folder "a/b" climbs Depth + 1 levels; an empty folder stays in the
+        // For example folder "a/b" climbs its Depth, two levels; an empty folder stays in the
         // connection's directory, and the climb stops at a filesystem root.
-        for (var up = folder.Length == 0 ? 0 : FolderPaths.Depth(folder) + 1; up > 0; up--)
+        for (var up = FolderPaths.Depth(folder); up > 0; up--)
         {
             var parent = Path.GetDirectoryName(directory);
             if (parent is null) break;

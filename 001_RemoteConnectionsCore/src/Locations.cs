@@ -17,9 +17,10 @@ public static class Locations
 	/// <summary>Whether two folders on disk contain one another, so one cannot be chosen where the other is.</summary>
 	public static bool Overlap(string a, string b)
 	{
-		// A separator is appended so that "/data/lib" is not taken to contain "/data/library".
-		var first = Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)) + Path.DirectorySeparatorChar;
-		var second = Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)) + Path.DirectorySeparatorChar;
+		// A separator is appended so that "/data/lib" is not taken to contain "/data/library";
+		// a root such as "C:\" or "/" already ends in one.
+		var first = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+		var second = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 		var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
 			? StringComparison.OrdinalIgnoreCase
 			: StringComparison.Ordinal;

@@ -10,10 +10,11 @@ public class JumpHostsTests
 		using var folder = new LibraryFolder();
 		folder.File("Edge/Outer.sshconn", """{ "host": "outer", "user": "a" }""");
 		folder.File("Inner.sshconn", """{ "host": "inner", "port": 2222, "jumpHost": "Edge/Outer.sshconn" }""");
-		var target = folder.File("Target.sshconn", """{ "host": "target", "jumpHost": "Inner.sshconn" }""");
+		var target = folder.File("Edge/Lab/Target.sshconn", """{ "host": "target", "jumpHost": "Inner.sshconn" }""");
 
-		var route = JumpHosts.Resolve(folder.Root, target, "Inner.sshconn");
+		var route = JumpHosts.Resolve(JumpHosts.LocationRoot(target, "Edge/Lab"), target, "Inner.sshconn");
 
+		Assert.Equal([0, 1, 2], new[] { "", "Edge", "Edge/Lab" }.Select(FolderPaths.Depth));
 		Assert.Null(route.Problem);
 		Assert.Equal([("Outer", "outer", 22, "a"), ("Inner", "inner", 2222, "")], route.Hops.Select(h => (h.Name, h.Host, h.Port, h.User)));
 	}

@@ -95,6 +95,17 @@ public class LibraryTests
 	}
 
 	[Fact]
+	public void ALocationOverlapsOneInsideOrAboveIt()
+	{
+		using var folder = new LibraryFolder();
+		var lab = Path.Combine(folder.Root, "Lab");
+
+		Assert.True(Locations.Overlap(folder.Root, lab + Path.DirectorySeparatorChar));
+		Assert.False(Locations.Overlap(lab, lab + "s"));
+		Assert.True(Locations.Overlap(Path.GetPathRoot(lab)!, lab));
+	}
+
+	[Fact]
 	public void DeletesThroughTheRecycleCallback()
 	{
 		using var folder = new LibraryFolder();

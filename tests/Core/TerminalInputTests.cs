@@ -37,4 +37,19 @@ public class TerminalInputTests
         Assert.True(TypeInAll<object>.AsksBeforePaste(paste, 2));
         Assert.False(TypeInAll<object>.AsksBeforePaste(TerminalInput.PasteClipboard("ls\n"), 2));
     }
+
+    [Fact]
+    public void CtrlAddsAndTakesOutATerminalInListOrder()
+    {
+        var typing = new TypeInAll<string>();
+        typing.TurnOn(["b", "a"]);
+
+        // The sessions list holds "a" twice.
+        typing.Toggle("c", ["a", "b", "c", "a"]);
+        Assert.Equal(["a", "b", "c"], typing.Included);
+        typing.Toggle("b", ["a", "b", "c"]);
+        Assert.Equal(["a", "c"], typing.Included);
+        typing.Toggle("c", ["a", "b", "c"]);
+        Assert.False(typing.IsOn);
+    }
 }

@@ -381,7 +381,8 @@ public sealed class ImportSet
             (ImportEntry? chosenHop, ExistingConnection? existingHop) = HopFor(chain[^1], chosen, others, located);
             // A chosen hop that is the host itself is passed over, so the host falls back to a
             // library connection or a missing hop.
-            if (chosenHop is not null && !ReferenceEquals(chosenHop, host)) host.JumpHost = chosenHop;
+            if (ReferenceEquals(chosenHop, host)) (chosenHop, existingHop) = HopFor(chain[^1], [], others, located);
+            if (chosenHop is not null) host.JumpHost = chosenHop;
             else if (existingHop is not null) host.JumpExisting = existingHop;
             else host.MissingHop = chain[^1];
         }

@@ -473,6 +473,8 @@ public sealed class TerminalScreen
 
         for (int i = 0; i < _params.Count; i++)
         {
+            // A sub-parameter no attribute took, such as the style in 4:3, is no attribute itself.
+            if (_subParams[i]) continue;
             int p = Math.Max(0, _params[i]);
             switch (p)
             {
@@ -480,6 +482,8 @@ public sealed class TerminalScreen
                 case 1: _style |= CellStyle.Bold; break;
                 case 2: _style |= CellStyle.Dim; break;
                 case 3: _style |= CellStyle.Italic; break;
+                // 4:0 is no underline; any other style (4:3 curly) is drawn as the one underline.
+                case 4 when i + 1 < _params.Count && _subParams[i + 1] && _params[i + 1] == 0: _style &= ~CellStyle.Underline; break;
                 case 4: _style |= CellStyle.Underline; break;
                 case 5 or 6: break; // blink
                 case 7: _style |= CellStyle.Inverse; break;

@@ -69,7 +69,8 @@ public sealed class TypeInAll<T> where T : class
         if (!_included.Remove(session))
         {
             _included.Add(session);
-            var position = order.Select((s, i) => (s, i)).ToDictionary(p => p.s, p => p.i);
+            // GroupBy keeps the first position of a session listed twice, as Include does.
+            var position = order.Select((s, i) => (s, i)).GroupBy(p => p.s).ToDictionary(g => g.Key, g => g.First().i);
             _included.Sort((a, b) =>
                 (position.GetValueOrDefault(a, int.MaxValue))
                     .CompareTo(position.GetValueOrDefault(b, int.MaxValue)));
