@@ -205,10 +205,11 @@ public sealed class FileBrowserModel : IDisposable
         error as FileEngineException ?? new FileEngineException(FileProblem.Failed, error.Message, error);
 
     /// <summary>A failure after connecting — a lost connection fails the browser, the rest are reported as problems.</summary>
-    private void Report(Exception error)
+    private void Report(Exception error, IFileEngine engine)
     {
-        // With no engine the failure came from a connection already hung up, so nothing is said.
-        if (_engine is null)
+        // A failure from a connection already hung up or replaced belongs to nobody, so nothing
+        // is said.
+        if (!ReferenceEquals(engine, _engine))
         {
             return;
         }
@@ -244,6 +245,7 @@ public sealed class FileBrowserModel : IDisposable
         // The folder is captured so a listing that finishes after the user has moved elsewhere
         // does not replace the newer folder's items.
         var folder = Path;
+        var engine = Engine;
         // A counter rather than a flag: overlapping listings keep Loading true until the last one
         // ends.
         _loads++;
@@ -251,15 +253,15 @@ public sealed class FileBrowserModel : IDisposable
 
         try
         {
-            var items = await Engine.ListAsync(folder);
-            if (folder == Path)
+            var items = await engine.ListAsync(folder);
+            if (folder == Path && ReferenceEquals(engine, _engine))
             {
                 Items = items;
             }
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            Report(error);
+            Report(error, engine);
         }
         finally
         {
@@ -283,21 +285,27 @@ public sealed class FileBrowserModel : IDisposable
             path = "/";
         }
 
+        var engine = Engine;
         _loads++;
         Changed?.Invoke();
 
         try
         {
-            var items = await Engine.ListAsync(path);
-            // Path and Items change together only after a successful listing; on failure the
-            // browser stays where it was.
+            var items = await engine.ListAsync(path);
+            // Path and Items change together only after a successful listing on the live
+            // connection; on failure or a reconnect meanwhile the browser stays where it was.
+            if (!ReferenceEquals(engine, _engine))
+            {
+                return false;
+            }
+
             Path = path;
             Items = items;
             return true;
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            Report(error);
+            Report(error, engine);
             return false;
         }
         finally
@@ -325,6 +333,7 @@ public sealed class FileBrowserModel : IDisposable
             // A link may be either one: try it as a folder (servers follow folder links), and
             // download the file when it turns out not to be.
             case RemoteKind.Link:
+                var engine = Engine;
                 _loads++;
                 Changed?.Invoke();
                 // Any failure to list is taken to mean the link is not a folder, so the error is
@@ -332,7 +341,7 @@ public sealed class FileBrowserModel : IDisposable
                 IReadOnlyList<RemoteItem>? listed = null;
                 try
                 {
-                    listed = await Engine.ListAsync(path);
+                    listed = await engine.ListAsync(path);
                 }
                 catch (FileEngineException)
                 {
@@ -344,7 +353,12 @@ public sealed class FileBrowserModel : IDisposable
                     _loads--;
                 }
 
-                if (listed is not null)
+                // A reconnect meanwhile leaves the new connection's folder on screen.
+                if (!ReferenceEquals(engine, _engine))
+                {
+                    Changed?.Invoke();
+                }
+                else if (listed is not null)
                 {
                     Path = path;
                     Items = listed;
@@ -369,7 +383,7 @@ public sealed class FileBrowserModel : IDisposable
         DownloadsFolder?.Invoke() ?? throw new InvalidOperationException("No Downloads folder was given.");
 
     /// <summary>Downloads entries of the current folder into the folder handed in.</summary>
-    public Task DownloadAsync(IReadOnlyList<RemoteItem> items) => DownloadAsync(items, DownloadsHere(), reveal: true);
+    public Task DownloadAsync(IReadOnlyList<RemoteItem> items) => DownloadAsync(items, DownloadsHere(), reveal: false);
 
     /// <summary>Downloads entries of the current folder into a folder.</summary>
     public Task DownloadAsync(IReadOnlyList<RemoteItem> items, string folder, bool reveal)
@@ -566,13 +580,14 @@ public sealed class FileBrowserModel : IDisposable
             return;
         }
 
+        var engine = Engine;
         try
         {
-            await work(Engine, Path);
+            await work(engine, Path);
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            Report(error);
+            Report(error, engine);
         }
 
         // The folder is listed again even after a failure, so the view shows what the server

@@ -88,7 +88,7 @@ public sealed class JumpWay
             _chain = chain;
             return chain;
         }
-        catch (JumpChainException error) when (error.Failure == JumpFailure.Cancelled)
+        catch (Exception error) when (error is OperationCanceledException or JumpChainException { Failure: JumpFailure.Cancelled })
         {
             // A cancel becomes its own problem kind, apart from a failed hop, so the view can tell
             // the two apart.

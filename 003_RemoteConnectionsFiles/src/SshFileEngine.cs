@@ -302,7 +302,15 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
       ScpClient  client=new(MakeConnection( ), RemotePathTransformation.ShellQuote){OperationTimeout=TimeSpan.FromMinutes(2)};
       Hook(client);
       way?.Expect();
-      await client.ConnectAsync(cancel).ConfigureAwait(false);
+      try
+      {
+         await client.ConnectAsync(cancel).ConfigureAwait(false);
+      }
+      catch
+      {
+         client.Dispose( ); //a client that never connected is not kept, so nothing of it stays open
+         throw;
+      }
       using (@lock.EnterScope( ))
       {
          // Another transfer may have connected while this one dialled; the first connected client

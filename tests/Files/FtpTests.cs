@@ -34,7 +34,7 @@ public class FtpTests
         await engine.RenameAsync(new RemoteItem("a.txt", RemoteKind.File, 0), folder, "b.txt");
         var item = Assert.Single(await engine.ListAsync(folder));
         Assert.Equal(("b.txt", RemoteKind.File, 70_000L), (item.Name, item.Kind, item.Size));
-        Assert.Equal(70_000, progress.Values[^1]);
+        Assert.Equal(70_000, progress.Values.Max()); // ticks are posted to the pool and may land out of order
 
         // A download onto a partial copy carries on after what is there.
         var partial = Path.Combine(home, "partial.txt");

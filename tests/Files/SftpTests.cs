@@ -79,4 +79,63 @@ public class SftpTests
         Assert.Equal(FileProblem.HostKeyChanged, changed.Problem);
         Assert.Equal((false, "ssh-ed25519", 1), (changed.HostKey!.Revoked, changed.HostKey.KeyType, changed.HostKey.Line));
     }
+
+    [Fact]
+    public async Task WhatTheOldConnectionAnswersAfterAReconnectIsDropped()
+    {
+        List<Waiting> engines = [];
+        using var model = new FileBrowserModel(_ => { engines.Add(new Waiting()); return engines[^1]; });
+        List<FileEngineException> problems = [];
+        model.Problem += problems.Add;
+        var connecting = model.ConnectAsync(Peers.Server(ConnectionType.Sftp), null);
+        engines[0].Lists[0].Answer.SetResult([]);
+        await connecting;
+
+        var reloading = model.ReloadAsync();
+        var going = model.GoAsync("/gone");
+        var reconnecting = model.ConnectAsync(Peers.Server(ConnectionType.Sftp), null);
+        engines[1].Lists[0].Answer.SetResult([new RemoteItem("new", RemoteKind.File, 1)]);
+        await reconnecting;
+        engines[0].Lists[1].Answer.SetResult([new RemoteItem("stale", RemoteKind.File, 1)]);
+        engines[0].Lists[2].Answer.SetException(new FileEngineException(FileProblem.ConnectionLost));
+
+        Assert.False(await going);
+        await reloading;
+        Assert.Equal((FileBrowserModel.Phases.Ready, "/", "new"), (model.Phase, model.Path, model.Items.Single().Name));
+        Assert.Empty(problems);
+    }
+
+    /// <summary>An engine whose listings wait until the test answers them.</summary>
+    private sealed class Waiting : IFileEngine
+    {
+        public readonly List<(string Folder, TaskCompletionSource<IReadOnlyList<RemoteItem>> Answer)> Lists = [];
+
+        public bool HandlesFolders => true;
+
+        public Task<string> ConnectAsync(string? password, CancellationToken cancel = default) => Task.FromResult("/");
+
+        public Task<IReadOnlyList<RemoteItem>> ListAsync(string folder, CancellationToken cancel = default)
+        {
+            Lists.Add((folder, new TaskCompletionSource<IReadOnlyList<RemoteItem>>()));
+            return Lists[^1].Answer.Task;
+        }
+
+        public Task DownloadAsync(RemoteItem item, string folder, string localPath, IProgress<long>? progress = null, CancellationToken cancel = default) => throw new NotSupportedException();
+
+        public Task UploadAsync(string localPath, string folder, IProgress<long>? progress = null, CancellationToken cancel = default) => throw new NotSupportedException();
+
+        public Task MakeFolderAsync(string name, string folder, CancellationToken cancel = default) => throw new NotSupportedException();
+
+        public Task RenameAsync(RemoteItem item, string folder, string newName, CancellationToken cancel = default) => throw new NotSupportedException();
+
+        public Task DeleteAsync(RemoteItem item, string folder, CancellationToken cancel = default) => throw new NotSupportedException();
+
+        public void Disconnect()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
 }
