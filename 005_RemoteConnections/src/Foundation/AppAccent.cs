@@ -101,7 +101,7 @@ internal static class AppAccent
         foreach (string key in new[]
         {
             "ListBoxItemSelectedBackgroundPressedThemeBrush",
-            "ListBoxItemBackgroundSelectedPressedThemeBrush",
+            "ListViewItemBackgroundSelectedPressed",
         }) resources[key] = Frozen(Color.FromArgb(0x33, accent.R, accent.G, accent.B));
 
         // Over the tint, the selected item's text takes the theme's text colour.

@@ -52,30 +52,33 @@ public static class SettingsParts
     public static Border Card(params UIElement[] rows)
     {
         var stack = new StackPanel();
-        UIElement? previous = null;
+        var previous = new List<UIElement>();
         foreach (var row in rows)
         {
             // Null rows are skipped and get no divider, so optional rows can be passed inline.
             if (row is null) continue;
-            if (previous is not null)
+            if (previous.Count > 0)
             {
                 var divider = new Border { Height = 1 };
                 divider.SetResourceReference(Border.BackgroundProperty, "SetBorder");
-                // Copied into a local so the handler keeps this pair's upper row after previous
-                // moves on.
-                var before = previous;
-                // The divider shows only while the rows on both sides are visible, so hiding a row
-                // never leaves two dividers stacked or one dangling at an edge.
+                // Copied into a local so the handler keeps the rows above this one after more
+                // are added.
+                var before = previous.ToArray();
+                // The divider shows only while its row and some row above it are visible, so
+                // hiding a row never leaves two dividers stacked, one dangling at an edge, or two
+                // visible rows touching.
                 void Sync(object? s, DependencyPropertyChangedEventArgs e) =>
-                    divider.Visibility = before.Visibility == Visibility.Visible
+                    divider.Visibility = before.Any(b => b.Visibility == Visibility.Visible)
                         && row.Visibility == Visibility.Visible
                         ? Visibility.Visible : Visibility.Collapsed;
-                before.IsVisibleChanged += Sync;
+                foreach (var above in before) above.IsVisibleChanged += Sync;
                 row.IsVisibleChanged += Sync;
+                // Rows passed in already hidden never change visibility, so it is worked out now too.
+                Sync(null, default);
                 stack.Children.Add(divider);
             }
             stack.Children.Add(row);
-            previous = row;
+            previous.Add(row);
         }
         var card = new Border
         {

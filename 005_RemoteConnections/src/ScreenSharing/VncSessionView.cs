@@ -284,6 +284,8 @@ public sealed class VncSessionView : ISessionView
     {
         VncClient client = ClientFactory(new FrameBuffer());
         this.client = client;
+        // Each connection starts with no sequence seen, so its first look always sends.
+        clipboardSequence = null;
         this.screen.Attach(client);
         client.Connected += (_, _, _) => OnUiThread(client, DidConnect);
         client.Updated += screen.FramesChanged;
@@ -461,7 +463,7 @@ public sealed class VncSessionView : ISessionView
         }
 
         uint sequence = Clipboard.Sequence;
-        // The sequence starts at null, so the first look after connecting always sends. After
+        // The sequence starts at null on each connect, so the first look after it always sends. After
         // that, text is sent only when the clipboard has changed.
         if (sequence == clipboardSequence)
         {

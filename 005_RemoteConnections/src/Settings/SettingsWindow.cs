@@ -106,17 +106,20 @@ public sealed class SettingsWindow : Window
         Closed += (_, __) =>
         {
             Pages.Detach();
+            // The main window no longer holds this one once it is closed.
+            main.Closed -= CloseWithMain;
             // The slot is cleared only while it still points here, so a late Closed from an older
             // window cannot clear a newer one.
             if (ReferenceEquals(t_shared, this))
                 t_shared = null;
         };
-        main.Closed += (_, __) =>
+        void CloseWithMain(object? sender, EventArgs e)
         {
             // Settings closes with its main window unless it is already closing.
             if (!WindowClosing.IsClosingOrClosed(this))
                 Close();
-        };
+        }
+        main.Closed += CloseWithMain;
     }
 
     private sealed class Command : ICommand
