@@ -305,35 +305,14 @@ internal sealed class SshTransport : ITerminalTransport
 	/// stopped; on failure End has been called.</summary>
 	private bool ThroughJumpHosts(TerminalTarget target, string host, int port)
 	{
-		if (!JumpHosts.IsSafeHost(host))
-		{
-			End(SessionEnd.Failed, Strings.Jump_BadServer);
-			return false;
-		}
-		var prompts = target.Jumps ?? throw new InvalidOperationException("A session through jump hosts needs its questions.");
-		try
-		{
-			var chain = JumpChain.Open(target.Hops, _knownHosts, Home, prompts, _stop.Token);
-			// Disconnect may have run while the chain was opening; it saw no chain to close.
-			if (_stopping) { chain.Dispose(); return false; }
-			_chain = chain;
-			_way = chain.Tunnel(host, port, gated: true);
-			return true;
-		}
-		catch (JumpChainException ex)
-		{
-			if (!_stopping) End(SessionEnd.Failed, ex.Failure == JumpFailure.Cancelled ? Strings.Terminal_Cancelled : JumpTexts.Failed(ex));
-			return false;
-		}
-		catch (OperationCanceledException)
-		{
-			return false;
-		}
-		catch (Exception ex) when (ex is SocketException or SshException or ObjectDisposedException)
-		{
-			if (!_stopping) End(SessionEnd.Failed, JumpTexts.Failed(ex.Message));
-			return false;
-		}
+		// End says nothing once the session is stopping, so a failure after a Disconnect is not told.
+		var chain = TerminalTransports.OpenJumps(target, host, _knownHosts, _stop.Token, message => End(SessionEnd.Failed, message));
+		if (chain is null) return false;
+		// Disconnect may have run while the chain was opening; it saw no chain to close.
+		if (_stopping) { chain.Dispose(); return false; }
+		_chain = chain;
+		_way = chain.Tunnel(host, port, gated: true);
+		return true;
 	}
 
 	private void ReadLoop(ShellStream shell)

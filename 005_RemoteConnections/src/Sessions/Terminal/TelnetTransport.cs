@@ -8,7 +8,6 @@ using RemoteConnections.Core.Terminal;
 using RemoteConnections.Files;
 using RemoteConnections.Platform;
 using RemoteConnections.Resources;
-using Renci.SshNet.Common;
 
 namespace RemoteConnections.Sessions.Terminal;
 
@@ -99,36 +98,15 @@ internal sealed class TelnetTransport : ITerminalTransport
 	/// stopped; on failure End has been called.</summary>
 	private async Task<JumpTunnel?> ThroughJumpHosts(TerminalTarget target, string host, int port)
 	{
-		if (!JumpHosts.IsSafeHost(host))
-		{
-			End(SessionEnd.Failed, Strings.Jump_BadServer);
-			return null;
-		}
-		var prompts = target.Jumps ?? throw new InvalidOperationException("A session through jump hosts needs its questions.");
-		try
-		{
-			var chain = await Task.Run(() => JumpChain.Open(target.Hops, KnownHosts.ForUser(), SshTransport.Home, prompts, _stop.Token)).ConfigureAwait(false);
-			// Disconnect may have run while the chain was opening; the chain is then closed here,
-			// because CloseJumps saw no chain to close.
-			if (_stopping) { chain.Dispose(); return null; }
-			_chain = chain;
-			_way = chain.Tunnel(host, port, gated: true);
-			return _way;
-		}
-		catch (JumpChainException ex)
-		{
-			if (!_stopping) End(SessionEnd.Failed, ex.Failure == JumpFailure.Cancelled ? Strings.Terminal_Cancelled : JumpTexts.Failed(ex));
-			return null;
-		}
-		catch (OperationCanceledException)
-		{
-			return null;
-		}
-		catch (Exception ex) when (ex is SocketException or SshException or ObjectDisposedException)
-		{
-			if (!_stopping) End(SessionEnd.Failed, JumpTexts.Failed(ex.Message));
-			return null;
-		}
+		// End says nothing once the session is stopping, so a failure after a Disconnect is not told.
+		var chain = await Task.Run(() => TerminalTransports.OpenJumps(target, host, KnownHosts.ForUser(), _stop.Token, message => End(SessionEnd.Failed, message))).ConfigureAwait(false);
+		if (chain is null) return null;
+		// Disconnect may have run while the chain was opening; the chain is then closed here,
+		// because CloseJumps saw no chain to close.
+		if (_stopping) { chain.Dispose(); return null; }
+		_chain = chain;
+		_way = chain.Tunnel(host, port, gated: true);
+		return _way;
 	}
 
 	private async Task ReadLoop(NetworkStream stream)
