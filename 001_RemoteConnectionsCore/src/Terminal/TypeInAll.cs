@@ -69,8 +69,7 @@ public sealed class TypeInAll<T> where T : class
         if (!_included.Remove(session))
         {
             _included.Add(session);
-            // GroupBy keeps the first position of a session listed twice, as Include does.
-            var position = order.Select((s, i) => (s, i)).GroupBy(p => p.s).ToDictionary(g => g.Key, g => g.First().i);
+            var position = Positions(order);
             _included.Sort((a, b) =>
                 (position.GetValueOrDefault(a, int.MaxValue))
                     .CompareTo(position.GetValueOrDefault(b, int.MaxValue)));
@@ -89,9 +88,7 @@ public sealed class TypeInAll<T> where T : class
         var added = sessions.Where(s => !_included.Contains(s)).Distinct().ToList();
         if (added.Count == 0) return;
         _included.AddRange(added);
-        // GroupBy keeps the first position of a session listed twice, so a duplicate in order
-        // cannot throw here.
-        var position = order.Select((s, i) => (s, i)).GroupBy(p => p.s).ToDictionary(g => g.Key, g => g.First().i);
+        var position = Positions(order);
         // ThenBy on the old index keeps the current order among equal positions, including those
         // not in order.
         var sorted = _included.Select((s, i) => (s, i)).OrderBy(p => position.GetValueOrDefault(p.s, int.MaxValue)).ThenBy(p => p.i).Select(p => p.s).ToList();
@@ -133,6 +130,11 @@ public sealed class TypeInAll<T> where T : class
     /// <param name="sessions">how many connections the paste would go to</param>
     public static bool AsksBeforePaste(TerminalInput input, int sessions) =>
         sessions >= Fewest && input is TerminalInput.Pasted p && p.Lines >= 2;
+
+    /// <summary>Each session's place in the list; GroupBy keeps the first place of a session listed
+    /// twice, so a duplicate in order cannot throw.</summary>
+    private static Dictionary<T, int> Positions(IReadOnlyList<T> order) =>
+        order.Select((s, i) => (s, i)).GroupBy(p => p.s).ToDictionary(g => g.Key, g => g.First().i);
 
     /// <summary>Fires after the set of connections typed into all changes.</summary>
     public event Action? Changed;

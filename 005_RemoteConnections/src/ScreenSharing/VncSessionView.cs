@@ -463,8 +463,8 @@ public sealed class VncSessionView : ISessionView
         }
 
         uint sequence = Clipboard.Sequence;
-        // The sequence starts at null on each connect, so the first look after it always sends. After
-        // that, text is sent only when the clipboard has changed.
+        // The sequence starts at null on each connect, so the first look after it always sends.
+        // After that, text is sent only when the clipboard has changed.
         if (sequence == clipboardSequence)
         {
             return;
