@@ -32,10 +32,10 @@ public class ResourceKeysTests
     [InlineData("Import/ImportStrings")]
     public void EveryKeyIsWorded(string table)
     {
-        var src = Path.Combine(RepoRoot(), "005_RemoteConnections", "src");
-        var keys = Regex.Matches(File.ReadAllText(Path.Combine(src, table + ".cs")), @"Get(?:String)?\(""(\w+)""")
+        var app = Path.Combine(RepoRoot(), "RemoteConnections");
+        var keys = Regex.Matches(File.ReadAllText(Path.Combine(app, table + ".cs")), @"Get(?:String)?\(""(\w+)""")
             .Select(m => m.Groups[1].Value).Distinct().ToList();
-        var values = XDocument.Load(Path.Combine(src, table + ".resx")).Root!.Elements("data")
+        var values = XDocument.Load(Path.Combine(app, table + ".resx")).Root!.Elements("data")
             .ToDictionary(d => (string)d.Attribute("name")!, d => (string)d.Element("value")!);
 
         Assert.NotEmpty(keys);
