@@ -90,7 +90,7 @@ public sealed partial class VncClient : IDisposable
     /// </summary>
     private readonly Dictionary<int, int> _counts = [];
 
-    /// <summary>Rectangles received so far, by coding.</summary>
+    /// <summary>Rectangles received so far, by encoding.</summary>
     public IReadOnlyDictionary<int, int> RectangleCounts
     {
         // A copy, so the caller keeps a snapshot that later rectangles do not change.
@@ -148,7 +148,7 @@ public sealed partial class VncClient : IDisposable
             var socket = _socket;
             if (socket is not null)
             {
-                // Shutdown before Dispose wakes a Receive blocked in Fill, so the session thread
+                // Shutdown before Dispose wakes a Receive blocked in FillInput, so the session thread
                 // ends.
                 try { socket.Shutdown(SocketShutdown.Both); }
                 catch (Exception exception) when (exception is SocketException or ObjectDisposedException) { }
@@ -314,7 +314,7 @@ public sealed partial class VncClient : IDisposable
         _outgoing.Writer.TryWrite(bytes.ToArray());
     }
 
-    private void Fill()
+    private void FillInput()
     {
         // Only called when the buffer is used up, so resetting both ends loses nothing.
         _inputStart = _inputEnd = 0;
@@ -330,7 +330,7 @@ public sealed partial class VncClient : IDisposable
         int filled = 0;
         while (filled < target.Length)
         {
-            if (_inputStart == _inputEnd) Fill();
+            if (_inputStart == _inputEnd) FillInput();
             int taken = Math.Min(target.Length - filled, _inputEnd - _inputStart);
             _input.AsSpan(_inputStart, taken).CopyTo(target[filled..]);
             _inputStart += taken;
@@ -347,7 +347,7 @@ public sealed partial class VncClient : IDisposable
 
     private int U8()
     {
-        if (_inputStart == _inputEnd) Fill();
+        if (_inputStart == _inputEnd) FillInput();
         return _input[_inputStart++];
     }
 
@@ -510,7 +510,7 @@ public sealed partial class VncClient : IDisposable
                 .CopyTo(_screen.AsSpan(((y + row) * _width + x) * 4, w * 4));
         }
     }
-    private void Fill(int x, int y, int w, int h, byte red, byte green, byte blue)
+    private void Fill(int x, int y, int w, int h, byte blue, byte green, byte red)
     {
         for (int row = y; row < y + h; row++)
         {
@@ -518,7 +518,7 @@ public sealed partial class VncClient : IDisposable
             for (int column = 0; column < w; column++)
             {
                 // Alpha is always opaque.
-                _screen[i] = red; _screen[i + 1] = green; _screen[i + 2] = blue; _screen[i + 3] = 0xFF;
+                _screen[i] = blue; _screen[i + 1] = green; _screen[i + 2] = red; _screen[i + 3] = 0xFF;
                 i += 4;
             }
         }
@@ -526,7 +526,7 @@ public sealed partial class VncClient : IDisposable
 
     private void Hextile(int x, int y, int w, int h)
     {
-        (byte red, byte green, byte blue) background = default, foreground = default;
+        (byte blue, byte green, byte red) background = default, foreground = default;
         Span<byte> colour = stackalloc byte[4];
         for (int tileY = y; tileY < y + h; tileY += VncProtocol.HextileTile)
         {
@@ -544,7 +544,7 @@ public sealed partial class VncClient : IDisposable
                 // Colours arrive as four bytes; only the first three are used.
                 if ((kind & VncProtocol.HextileBackground) != 0) { Read(colour); background = (colour[0], colour[1], colour[2]); }
                 if ((kind & VncProtocol.HextileForeground) != 0) { Read(colour); foreground = (colour[0], colour[1], colour[2]); }
-                Fill(tileX, tileY, tileWidth, tileHeight, background.red, background.green, background.blue);
+                Fill(tileX, tileY, tileWidth, tileHeight, background.blue, background.green, background.red);
                 if ((kind & VncProtocol.HextileSubrects) == 0) continue;
                 int subrects = U8();
                 // Bit 16 means each subrectangle carries its own colour.
@@ -563,7 +563,7 @@ public sealed partial class VncClient : IDisposable
                     at += 2;
                     if (sx + sw > tileWidth || sy + sh > tileHeight)
                         throw new VncFailure(VncEndReason.Lost, "bad hextile");
-                    Fill(tileX + sx, tileY + sy, sw, sh, ink.red, ink.green, ink.blue);
+                    Fill(tileX + sx, tileY + sy, sw, sh, ink.blue, ink.green, ink.red);
                 }
             }
         }
@@ -618,10 +618,10 @@ public sealed partial class VncClient : IDisposable
         do { part = ZByte(); length += part; } while (part == 255);
         return length;
     }
-    private void ZSet(int tx, int ty, int tw, int index, (byte red, byte green, byte blue) colour)
+    private void ZSet(int tx, int ty, int tw, int index, (byte blue, byte green, byte red) colour)
     {
         int i = ((ty + index / tw) * _width + tx + index % tw) * 4;
-        _screen[i] = colour.red; _screen[i + 1] = colour.green; _screen[i + 2] = colour.blue; _screen[i + 3] = 0xFF;
+        _screen[i] = colour.blue; _screen[i + 1] = colour.green; _screen[i + 2] = colour.red; _screen[i + 3] = 0xFF;
     }
 
     private void ZrleRect(int x, int y, int w, int h)
@@ -642,34 +642,34 @@ public sealed partial class VncClient : IDisposable
             for (int tileX = x; tileX < x + w; tileX += VncProtocol.ZrleTile)
             {
                 int tileWidth = Math.Min(VncProtocol.ZrleTile, x + w - tileX);
-                int flags = ZByte();
+                int subencoding = ZByte();
                 int pixels = tileWidth * tileHeight;
                 // A packed palette of 2 to 16 colours.
-                if (flags is >= 2 and <= 16)
+                if (subencoding is >= 2 and <= 16)
                 {
                     // Indexes of the palette: 4 bits at most when the palette is kept to 16 colours.
-                    for (int i = 0; i < flags; i++) palette[i] = ZPixel();
+                    for (int i = 0; i < subencoding; i++) palette[i] = ZPixel();
                     // 2 colours use 1-bit indexes, 3 or 4 use 2 bits, 5 to 16 use 4 bits. Each row
                     // starts on a fresh byte.
-                    int field = flags == 2 ? 1 : flags <= 4 ? 2 : 4;
+                    int bitsPerIndex = subencoding == 2 ? 1 : subencoding <= 4 ? 2 : 4;
                     for (int row = 0; row < tileHeight; row++)
                     {
-                        int column = 0, fields = 0;
+                        int packed = 0, bitsLeft = 0;
                         for (int i = 0; i < tileWidth; i++)
                         {
                             // Indexes are taken from the top bits down. With 2-bit fields, byte
                             // 0xE4 gives 3, 2, 1, 0.
-                            if (fields == 0) { column = ZByte(); fields = 8; }
-                            fields -= field;
-                            int index = (column >> fields) & ((1 << field) - 1);
-                            if (index >= flags) throw new VncFailure(VncEndReason.Lost, "bad ZRLE palette");
+                            if (bitsLeft == 0) { packed = ZByte(); bitsLeft = 8; }
+                            bitsLeft -= bitsPerIndex;
+                            int index = (packed >> bitsLeft) & ((1 << bitsPerIndex) - 1);
+                            if (index >= subencoding) throw new VncFailure(VncEndReason.Lost, "bad ZRLE palette");
                             ZSet(tileX, tileY, tileWidth, row * tileWidth + i, palette[index]);
                         }
                     }
                     continue;
                 }
                 // Plain RLE: a pixel followed by its run length.
-                if (flags == 128)
+                if (subencoding == 128)
                 {
                     int filled = 0;
                     while (filled < pixels)
@@ -686,9 +686,9 @@ public sealed partial class VncClient : IDisposable
                 }
                 // Palette RLE with 2 to 127 colours. The top bit of each byte marks a run. 129
                 // matches no case and fails.
-                if (flags >= 130)
+                if (subencoding >= 130)
                 {
-                    int paletteSize = flags - 128;
+                    int paletteSize = subencoding - 128;
                     for (int i = 0; i < paletteSize; i++) palette[i] = ZPixel();
                     int filled = 0;
                     while (filled < pixels)
@@ -704,14 +704,14 @@ public sealed partial class VncClient : IDisposable
                     continue;
                 }
                 // A single colour fills the whole tile.
-                if (flags == 1)
+                if (subencoding == 1)
                 {
                     var pixel = ZPixel();
                     Fill(tileX, tileY, tileWidth, tileHeight, pixel.Item1, pixel.Item2, pixel.Item3);
                     continue;
                 }
                 // Three bytes per pixel, in row order.
-                if (flags == 0)
+                if (subencoding == 0)
                 {
                     // In line: a pixel for each one of the pixels.
                     for (int i = 0; i < pixels; i++) ZSet(tileX, tileY, tileWidth, i, ZPixel());
@@ -727,8 +727,8 @@ public sealed partial class VncClient : IDisposable
         if (w > 512 || h > 512) throw new VncFailure(VncEndReason.Lost, "bad cursor size");
         var colours = Read(w * h * 4);
         // Mask rows are padded to whole bytes. A width of 10 takes 2 bytes.
-        int row = (w + 7) / 8;
-        var mask = Read(row * h);
+        int rowBytes = (w + 7) / 8;
+        var mask = Read(rowBytes * h);
         // The data is read even for an empty cursor, so the stream stays aligned; an empty one
         // means no pointer.
         if (w == 0 || h == 0) { CursorChanged?.Invoke(null); return; }
@@ -738,7 +738,7 @@ public sealed partial class VncClient : IDisposable
             {
                 int i = (y * w + x) * 4;
                 // The leftmost pixel is the top bit of each mask byte.
-                bool visible = (mask[y * row + x / 8] & (0x80 >> (x % 8))) != 0;
+                bool visible = (mask[y * rowBytes + x / 8] & (0x80 >> (x % 8))) != 0;
                 shape[i] = colours[i]; shape[i + 1] = colours[i + 1]; shape[i + 2] = colours[i + 2];
                 shape[i + 3] = visible ? (byte)0xFF : (byte)0x00;
             }

@@ -11,10 +11,10 @@ public static class VncCrypto
         if (challenge.Length != 16) throw new ArgumentException(
             "A VNC challenge has 16 bytes.", nameof(challenge));
         var key = new byte[8];
-        var wanted = System.Text.Encoding.UTF8.GetBytes(password);
+        var bytes = System.Text.Encoding.UTF8.GetBytes(password);
         // Only the first 8 bytes are used, each with its bits reversed. A shorter password leaves
         // the remaining key bytes zero.
-        for (int i = 0; i < Math.Min(8, wanted.Length); i++) key[i] = Reverse(wanted[i]);
+        for (int i = 0; i < Math.Min(8, bytes.Length); i++) key[i] = Reverse(bytes[i]);
         // The two 8-byte halves are encrypted independently with the same key.
         return Des.EncryptEcb(key, challenge);
     }
@@ -82,9 +82,9 @@ public static class VncCrypto
     // At most 63 bytes of the text, ended by a NUL.
     private static void Put(byte[] block, string text, int offset)
     {
-        var wanted = System.Text.Encoding.UTF8.GetBytes(text);
-        int count = Math.Min(wanted.Length, 63);
-        Array.Copy(wanted, 0, block, offset, count);
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        int count = Math.Min(bytes.Length, 63);
+        Array.Copy(bytes, 0, block, offset, count);
         // At most 63 bytes, so the NUL always falls within the 64-byte field.
         block[offset + count] = 0;
     }
