@@ -96,9 +96,7 @@ public sealed record ConnectionSettings
     /// </summary>
     public static bool Differs(ConnectionSettings loaded, ConnectionSettings edited)
         => loaded.Cleaned() with { Name = "", Folder = "" }
-            /// <summary>
-            /// Name and Folder are blanked on both sides so a rename or move alone gives false.
-            /// </summary>
+            // Name and Folder are blanked on both sides so a rename or move alone gives false.
             != edited.Cleaned() with { Name = "", Folder = "" };
 
     /// <summary>

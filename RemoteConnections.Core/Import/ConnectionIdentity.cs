@@ -11,7 +11,7 @@ public readonly record struct ConnectionIdentity(ConnectionType Type, string Hos
     {
         // RDP is pinned to 3389 here rather than taken from the shared default table, so
         // identities for RDP connections always compare on that port.
-        int typeDefault = type == ConnectionType.Rdp ? 3389 : ConnectionTypes.DefaultPort(type);
+        int typeDefault = type == ConnectionType.Rdp ? ImportSet.RdpPort : ConnectionTypes.DefaultPort(type);
         var (h, pOverride) = HostPort.Split(host);
         // A port embedded in the host string wins over the port argument; zero means none was
         // found.

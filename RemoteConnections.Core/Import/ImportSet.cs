@@ -177,9 +177,9 @@ public sealed class ImportSet
                 }
                 if (RdmFile.Recognizes(xml))
                 {
-                    (List<ImportEntry> list, List<string> parents) = RdmFile.Read(xml);
-                    _own.AddRange(list);
-                    _ownFolders.AddRange(parents);
+                    (List<ImportEntry> entries, List<string> folders) = RdmFile.Read(xml);
+                    _own.AddRange(entries);
+                    _ownFolders.AddRange(folders);
                     return ImportFormat.RemoteDesktopManager;
                 }
 

@@ -122,7 +122,7 @@ public sealed class MRemoteNgCipher
         var nonceBytes = NonceBytes;
         // The smallest valid value is salt, nonce and a 16-byte tag with no ciphertext, which is
         // 45 bytes for CCM and 48 for GCM or EAX.
-        if (data.Length < SaltBytes + nonceBytes + SaltBytes) // salt, nonce and at least the tag
+        if (data.Length < SaltBytes + nonceBytes + TagBits / 8) // salt, nonce and at least the tag
             return null;
         var salt = data[..SaltBytes];
         var nonce = data[SaltBytes..(SaltBytes + nonceBytes)];
@@ -406,7 +406,7 @@ public sealed class MRemoteNgFile
             user = RdmFile.WithDomain(user, domain);
             // A port is added only when the host does not already carry one, so a port is never
             // doubled.
-            if (port > 0 && port != 3389 && host.Length > 0 && HostPort.Split(host).Port == 0)
+            if (port > 0 && port != ImportSet.RdpPort && host.Length > 0 && HostPort.Split(host).Port == 0)
                 host = HostPort.Join(host, port);
             port = 0;
         }

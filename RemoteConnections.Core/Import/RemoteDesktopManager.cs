@@ -86,7 +86,7 @@ public static class RdmFile
     private static ImportEntry Entry(XElement connection, string type, string name, string folder)
     {
         var url = Text(connection, "Url");
-        var type2 = type.ToUpperInvariant() switch
+        var connectionType = type.ToUpperInvariant() switch
         {
             "RDPCONFIGURED" => ConnectionType.Rdp,
             "SSHSHELL" => ConnectionType.Ssh,
@@ -97,7 +97,7 @@ public static class RdmFile
             "FTP" => ConnectionType.Ftp,
             _ => (ConnectionType?)null, // HTTP, RAS, Serial and the rest
         };
-        var section = type2 switch
+        var section = connectionType switch
         {
             ConnectionType.Rdp => Child(connection, "RDP"),
             ConnectionType.Ssh or ConnectionType.Telnet => Child(connection, "Terminal"),
@@ -107,26 +107,26 @@ public static class RdmFile
             ConnectionType.Ftp => Child(connection, "Ftp"),
             _ => (XElement?)null,
         };
-        var host = type2 == ConnectionType.Rdp ? url : Text(section, "Host"); // RDP keeps its host in the entry level Url
+        var host = connectionType == ConnectionType.Rdp ? url : Text(section, "Host"); // RDP keeps its host in the entry level Url
         if (host.Length == 0)
             host = url; // no host in the protocol section: the entry level Url
         // HostPort is read first and Port is used only when HostPort is empty.
         var port = Port(Text(section, "HostPort", "Port"));
         var user = Text(section, "UserName", "Username", "MsUser", "User");
-        if (type2 == ConnectionType.Rdp)
+        if (connectionType == ConnectionType.Rdp)
         {
             user = WithDomain(user, Text(section, "Domain"));
-            if (port > 0 && port != 3389 && HostPort.Split(host).Port == 0)
+            if (port > 0 && port != ImportSet.RdpPort && HostPort.Split(host).Port == 0)
                 host = HostPort.Join(host, port); // an RDP port other than the default rides on the host
             port = 0;
         }
-        else if (type2 != null)
+        else if (connectionType != null)
         {
             var (hostPart, portPart) = HostPort.Split(host); // terminal and VNC exports sometimes keep host:port in the entry level Url
             host = hostPart;
             if (portPart > 0)
                 port = portPart;
-            if (port == ConnectionTypes.DefaultPort(type2.Value))
+            if (port == ConnectionTypes.DefaultPort(connectionType.Value))
                 port = 0; // the export wrote the protocol default out; the connection does not say a port
         }
         var passive = Text(section, "PassiveMode");
@@ -134,19 +134,19 @@ public static class RdmFile
         {
             Name = name.Length > 0 ? name : host,
             Folder = folder,
-            Type = type2,
+            Type = connectionType,
             SourceType = type,
             Format = ImportFormat.RemoteDesktopManager,
             Host = host,
             Port = port,
             User = user,
-            IdentityFile = type2 is ConnectionType.Ssh or ConnectionType.Sftp or ConnectionType.Scp
+            IdentityFile = connectionType is ConnectionType.Ssh or ConnectionType.Sftp or ConnectionType.Scp
                 ? Text(section, "PrivateKeyFileName", "PrivateKeyPath", "PrivateKeyFile") : "",
-            RemotePath = type2 is { } pt && ConnectionTypes.IsFileTransfer(pt)
+            RemotePath = connectionType is { } pt && ConnectionTypes.IsFileTransfer(pt)
                 ? Text(section, "Directory", "RemoteDirectory", "Path") : "",
             Passive = !passive.Equals("false", StringComparison.OrdinalIgnoreCase),
         };
-        if (type2 == null)
+        if (connectionType == null)
             return entry; // no password is read for a protocol without a matching type
         var password = Text(section, "Password");
         if (password.Length == 0)

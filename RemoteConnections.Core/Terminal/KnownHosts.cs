@@ -64,7 +64,7 @@ public sealed class KnownHosts {
     string type = KeyType(key);
     string blob = Convert.ToBase64String(key);
     // Holds the file line of the first same-type entry with another key; zero means none was seen.
-    int foundType = 0;
+    int changedLine = 0;
     bool trusted = false;
     line = 0;
     foreach (Entry entry in Entries()) {
@@ -83,12 +83,12 @@ public sealed class KnownHosts {
       if (entry.Marker.Length > 0) continue; // other markers are not host keys
 
       if (sameKey) trusted = true;
-      else if (entry.Type == type && foundType == 0) foundType = entry.Number;
+      else if (entry.Type == type && changedLine == 0) changedLine = entry.Number;
     }
     // A matching key anywhere wins over a different key of the same type on another line, so
     // adding a key never needs removing the old one.
     if (trusted) return HostKeyVerdict.Known;
-    if (foundType > 0) { line = foundType; return HostKeyVerdict.Changed; }
+    if (changedLine > 0) { line = changedLine; return HostKeyVerdict.Changed; }
     return HostKeyVerdict.New;
   }
 

@@ -518,7 +518,7 @@ public sealed class TerminalScreen
         if (i + 1 < _params.Count && _subParams[i + 1])
         {
             var parts = new List<int>();
-            while (i + 1 < _params.Count && _subParams[i + 1]) parts.Add(_params[(i += 1)]);
+            while (i + 1 < _params.Count && _subParams[i + 1]) parts.Add(_params[++i]);
             if (parts.Count >= 2 && parts[0] == 5) return Math.Clamp(parts[1], 0, 255);
             // 38:2:cs:r:g:b — the colour-space identifier sits before the triple.
             if (parts.Count >= 5 && parts[0] == 2)
@@ -1016,8 +1016,7 @@ public sealed class TerminalScreen
             var line = Line(i);
             int from = i == startLine ? startColumn : 0;
             int to = i == endLine ? endColumn : line.Length;
-            string text = line.Text(from, to);
-            builder.Append(text);
+            builder.Append(line.Text(from, to));
             // A newline is left out only when the line wrapped and the whole line was taken; a
             // selection that ends early on a wrapped line still breaks.
             if (i < endLine && (!line.Wrapped || to < line.Length)) builder.Append("\r\n");

@@ -155,11 +155,10 @@ public static class JumpHosts
     public static string? Moved(string reference, string from, string to, bool folder)
     {
         var value = Nfc(reference.Trim());
-        
-        var from1 = Nfc(from);
+
+        from = Nfc(from);
         to = Nfc(to);
-        from = from1;
-        
+
         // Comparison follows the library comparer: case-insensitive only when that comparer is
         // OrdinalIgnoreCase.
         var comparison = ConnectionLibrary.PathComparer == StringComparer.OrdinalIgnoreCase
