@@ -214,8 +214,8 @@ public sealed class FileBrowserModel : IDisposable
             return;
         }
 
-        var found = Wrap(error);
-        if (found.Problem == FileProblem.ConnectionLost)
+        var failure = Wrap(error);
+        if (failure.Problem == FileProblem.ConnectionLost)
         {
             // Only the first lost connection is reported; later failures from the same drop keep
             // the original Failure.
@@ -224,13 +224,13 @@ public sealed class FileBrowserModel : IDisposable
                 return;
             }
 
-            Failure = found;
+            Failure = failure;
             Phase = Phases.Failed;
             Changed?.Invoke();
         }
         else
         {
-            Problem?.Invoke(found);
+            Problem?.Invoke(failure);
         }
     }
 

@@ -75,11 +75,11 @@ public sealed record FileServer
         ConnectionType? type = ConnectionTypes.FromExtension(System.IO.Path.GetExtension(file));
         // The protocol comes only from the file extension; an unknown extension and a known
         // non-file-transfer type are rejected alike.
-        if (type is not ConnectionType designated || !ConnectionTypes.IsFileTransfer(designated))
+        if (type is not ConnectionType protocol || !ConnectionTypes.IsFileTransfer(protocol))
         {
             throw new ArgumentException("Not a file transfer connection: " + System.IO.Path.GetFileName(file), nameof(file));
         }
-        return Parse(File.ReadAllBytes(file), designated);
+        return Parse(File.ReadAllBytes(file), protocol);
     }
 
     public static FileServer Parse(byte[] data, ConnectionType protocol)

@@ -21,7 +21,7 @@ public sealed class FtpFileEngine : IFileEngine
     /// <summary>The TLS protocol of the browsing session. Empty when it is not encrypted or there is no session.</summary>
     internal string Encryption
     {
-        get {var b=_browse;return b!=null&&b.IsEncrypted?b.SslProtocol.ToString():"";}
+        get {var client=_browse;return client!=null&&client.IsEncrypted?client.SslProtocol.ToString():"";}
     }
     // Two sessions: browsing and copying each have their own connection, and each runs one
     // operation at a time.
@@ -48,7 +48,7 @@ public sealed class FtpFileEngine : IFileEngine
             // The SOCKS5 proxy dials the tunnel's local end, and the tunnel carries the FTP host
             // and port. The credential must be set before this, because a reconnect logs in with
             // the profile's copy.
-            var proxy=new AsyncFtpClientSocks5Proxy(new FtpProxyProfile{ProxyHost=jump.Host!,ProxyPort=jump.Port,FtpHost=_server.Host,FtpPort=_server.Port,FtpCredentials=_credential});
+            var proxy=new AsyncFtpClientSocks5Proxy(new FtpProxyProfile{ProxyHost=jump.Host,ProxyPort=jump.Port,FtpHost=_server.Host,FtpPort=_server.Port,FtpCredentials=_credential});
             proxy.Config=config;
             return proxy;
         }

@@ -1,45 +1,46 @@
-namespace RemoteConnections.Files;
-
 using System;
-using System.IO;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using RemoteConnections.Core;
 
-/// <summary>
-/// One remote item: its name in its folder, what it is, size, modified time, and the
-/// modified time as the server wrote it.
-/// </summary>
-public sealed record RemoteItem(
-    string Name,
-    RemoteKind Kind,
-    long Size,
-    DateTime? Modified = null,
-    string ModifiedText = "")
+namespace RemoteConnections.Files
 {
-    /// <summary>True for folders.</summary>
-    public bool IsFolder => Kind == RemoteKind.Folder;
+    /// <summary>
+    /// Each remote protocol implements this one contract, so callers browse and transfer without
+    /// knowing which client library sits underneath.
+    /// </summary>
+    public interface IFileEngine : IDisposable
+    {
+        /// <summary>
+        /// When false, callers should not offer folder creation or navigation into subfolders.
+        /// </summary>
+        bool HandlesFolders { get; }
+        /// <summary>
+        /// The returned string's meaning is fixed by each implementation, not by this contract.
+        /// </summary>
+        Task<string> ConnectAsync(string? password, CancellationToken cancel = default);
+        Task<IReadOnlyList<RemoteItem>> ListAsync(string folder, CancellationToken cancel = default);
+        /// <summary>
+        /// The item is resolved against the given folder, and progress reports byte counts as a
+        /// long.
+        /// </summary>
+        Task DownloadAsync(RemoteItem item, string folder, string localPath, IProgress<long>? progress = null, CancellationToken cancel = default);
+        Task UploadAsync(string localPath, string folder, IProgress<long>? progress = null, CancellationToken cancel = default);
+        Task MakeFolderAsync(string name, string folder, CancellationToken cancel = default);
+        Task RenameAsync(RemoteItem item, string folder, string newName, CancellationToken cancel = default);
+        Task DeleteAsync(RemoteItem item, string folder, CancellationToken cancel = default);
+        void Disconnect();
+    }
 
-    /// <summary>True for symbolic links.</summary>
-    public bool IsLink => Kind == RemoteKind.Link;
-}
-
-/// <summary>
-/// What went wrong with the host's key: whether it is revoked, the key's type and fingerprint,
-/// and the file and line of the list that holds it.
-/// </summary>
-public sealed record HostKeyIssue(bool Revoked, string KeyType, string Fingerprint, string File, int Line);
-
-/// <summary>
-/// What went wrong on the wire: something for the view to say, and a detail carrying whatever
-/// the other side replied.
-/// </summary>
-public sealed class FileEngineException(FileProblem problem, string? detail = null, Exception? inner = null)
-    : Exception(detail is { Length: > 0 } ? detail : problem.ToString(), inner)
-{
-    /// <summary>What to say.</summary>
-    public FileProblem Problem { get; } = problem;
-
-    /// <summary>Anything the other side replied, for whoever asks.</summary>
-    public string? Detail { get; } = detail;
-
-    /// <summary>For key problems: what the host's key is.</summary>
-    public HostKeyIssue? HostKey { get; init; }
+    public interface IJumpPrompts
+    {
+        bool TrustNewKey(JumpKeyQuestion question);
+        string? SavedPassword(string key);
+        /// <summary>
+        /// A null result means the user gave no password for this hop.
+        /// </summary>
+        JumpPassword? AskPassword(JumpHop hop, string? serverPrompt, bool canRemember);
+        void SavePassword(string key, string password);
+    }
 }

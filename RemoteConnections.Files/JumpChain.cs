@@ -234,7 +234,7 @@ public sealed class JumpChain : IDisposable
             // surfaces as a plain connection error.
             if (check.Cancelled) throw new JumpChainException(JumpFailure.Cancelled, hop);
             if (check.Issue is {} issue) throw new JumpChainException(JumpFailure.HostKeyChanged, hop, error.Message, error) { HostKey = issue };
-            if (way?.LastError is {} bridged) throw new JumpChainException(JumpFailure.Unreachable, hop, bridged.Message, error);
+            if (way?.LastError is {} tunnelError) throw new JumpChainException(JumpFailure.Unreachable, hop, tunnelError.Message, error);
 
             throw error switch
             {

@@ -127,10 +127,10 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
       string                     user  =User;
       List<AuthenticationMethod> tries =[];
       //Each key offers only the signature algorithms the engine talks.
-      List<IPrivateKeySource>    certificates=[..KeyFiles( ).Select(k => new KeySignatures(k, server.Legacy))];
+      List<IPrivateKeySource>    keys=[..KeyFiles( ).Select(k => new KeySignatures(k, server.Legacy))];
 
-      if (certificates.Count>0)
-         tries.Add(new PrivateKeyAuthenticationMethod(user, [.. certificates]));
+      if (keys.Count>0)
+         tries.Add(new PrivateKeyAuthenticationMethod(user, [.. keys]));
       string?                    password=this.password;
 
       if (password is not null)
@@ -155,12 +155,12 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
       // to the front.
       Restrict(connection, server.Legacy);
       //The host key algorithms the known hosts file already has for this host lead the list.
-      int seen=0;
+      int rank=0;
 
       foreach (string type in knownHosts.KnownTypes(server.Host, server.Port))
-         foreach (string syllable in SshAlgorithms.HostKeyAlgorithmsFor(type))
-            if (connection.HostKeyAlgorithms.ContainsKey(syllable))
-               connection.HostKeyAlgorithms.SetPosition(syllable, seen++);
+         foreach (string algorithm in SshAlgorithms.HostKeyAlgorithmsFor(type))
+            if (connection.HostKeyAlgorithms.ContainsKey(algorithm))
+               connection.HostKeyAlgorithms.SetPosition(algorithm, rank++);
       return connection;
    }
 
@@ -247,30 +247,30 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
 
    public void Disconnect()
    {
-      SftpClient? took;
-      SshClient?  went;
-      ScpClient?  dere;
+      SftpClient? oldSftp;
+      SshClient?  oldShell;
+      ScpClient?  oldScp;
 
       // The clients are taken out under the lock and closed outside it, so a slow disconnect never
       // holds the lock.
       using (@lock.EnterScope( ))
       {
-         took=sftp;
-         went=shell;
-         dere=scp;
+         oldSftp=sftp;
+         oldShell=shell;
+         oldScp=scp;
          sftp=null;
          shell=null;
          scp=null;
       }
-      foreach (BaseClient? done in (BaseClient?[])[took, went, dere])
-         if (done is not null)
+      foreach (BaseClient? client in (BaseClient?[])[oldSftp, oldShell, oldScp])
+         if (client is not null)
          {
             // A client already dropped or disposed can throw on disconnect; it is disposed anyway.
             try
-            {if (done.IsConnected) done.Disconnect( );}
+            {if (client.IsConnected) client.Disconnect( );}
             catch (Exception error) when (error is SshException or SocketException or ObjectDisposedException or InvalidOperationException)
             {}
-            done.Dispose( );
+            client.Dispose( );
          }
       // The tunnel is closed after the clients that run through it, then the jump hosts behind it.
       JumpTunnel? relay=way;
@@ -295,9 +295,9 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
    {
       using (@lock.EnterScope( ))
       {
-         ScpClient? have=scp;
-         if (have is {IsConnected: true})
-            return have;
+         ScpClient? existing=scp;
+         if (existing is {IsConnected: true})
+            return existing;
       }
       ScpClient  client=new(MakeConnection( ), RemotePathTransformation.ShellQuote){OperationTimeout=TimeSpan.FromMinutes(2)};
       Hook(client);
@@ -315,11 +315,11 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
       {
          // Another transfer may have connected while this one dialled; the first connected client
          // is kept so only one stays open.
-         ScpClient? then=scp;
-         if (then is {IsConnected: true})
+         ScpClient? existing=scp;
+         if (existing is {IsConnected: true})
          {
             client.Dispose( ); //a transfer raced us to the reconnect; one channel serves both
-            return then;
+            return existing;
          }
          // A dropped earlier client is disposed before it is replaced, so no channel is left open.
          scp?.Dispose( );
@@ -496,10 +496,7 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
       // stops before anything in it is removed.
       if (path is not null && path!=folder.FullName)
          throw new FileEngineException(FileProblem.Failed, $"\"{folder.Name}\" leads to another folder ({path}): not deleted.");
-      List<DeleteEntry<ISftpFile>> entries=[];
-
-      entries.AddRange([.. listed.Select(e => new DeleteEntry<ISftpFile>(e.Name, KindOf(e), e))]);
-      return entries;
+      return listed.Select(e => new DeleteEntry<ISftpFile>(e.Name, KindOf(e), e)).ToList();
    }
 
    async Task Remove(ISftpFile file, RemoteKind kind, CancellationToken cancel)
@@ -686,7 +683,7 @@ public sealed class SshFileEngine(FileServer server, KnownHosts knownHosts, stri
 
                   //A link is removed as the link it is, never followed.
                   if (kind==RemoteKind.Folder)
-                     await FolderDelete.RunAsync(file, DeleteListing, (e, k, c) => Remove(e,k,c), cancel).ConfigureAwait(false);
+                     await FolderDelete.RunAsync(file, DeleteListing, Remove, cancel).ConfigureAwait(false);
                   else
                      await Remove(file, kind, cancel).ConfigureAwait(false);
                }
