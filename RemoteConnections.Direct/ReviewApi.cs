@@ -70,8 +70,8 @@ public static class ReviewRules
     public static bool IsTextValid(string text)
     {
         // A "\r\n" counts as one rune once cleaned, so line endings do not change the length.
-        var clean = Length(CleanText(text));
-        return clean is >= TextMin and <= TextMax;
+        var length = Length(CleanText(text));
+        return length is >= TextMin and <= TextMax;
     }
 
     /// <summary>The first part that is wrong, or null.</summary>

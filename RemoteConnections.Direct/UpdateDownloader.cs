@@ -55,7 +55,7 @@ public sealed class UpdateDownloader
                 // A zero read means the stream ended early; the check after the loop turns that
                 // into a failure.
                 if (read == 0) break;
-                received                            = received + read;
+                received                            += read;
                 stalled.CancelAfter(Stall);
                 // For example, 3 MB received of a 12 MB installer reports 0.25.
                 progress?.Report((double) received / bytes.Length);
