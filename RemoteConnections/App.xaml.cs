@@ -171,7 +171,7 @@ public partial class App : Application
         WindowClosing.WhenNoneClosing(() =>
             MessageDialog.Show(
                 string.Format(CultureInfo.CurrentCulture, Strings.Error_Unexpected, e.Exception.Message),
-                "BelsaRel Connect",
+                AppInfo.Name,
                 MessageBoxButton.OK, MessageBoxImage.Error));
     }
 

@@ -148,7 +148,7 @@ public static class DirectApp
         {
             help.Items.Clear();
             help.Items.Add(Ui.MenuItem(string.Format(CultureInfo.CurrentCulture,
-                Resources.Help_AppHelp, "BelsaRel Connect"),
+                Resources.Help_AppHelp, AppInfo.Name),
                 () => ThisPC.Open(new Uri(RemoteConnections.Core.Website.Url(
                     RemoteConnections.Core.Website.Page.Manual, CultureInfo.CurrentUICulture))),
                 enabled: true));
@@ -162,7 +162,7 @@ public static class DirectApp
                 ReviewWindow.ShowSingle);
             help.Items.Add(new Separator());
             help.Items.Add(Ui.MenuItem(string.Format(CultureInfo.CurrentCulture, Resources.About_Title,
-                "BelsaRel Connect"), showAbout));
+                AppInfo.Name), showAbout));
         }
 
         Fill();
@@ -230,7 +230,7 @@ public sealed class AlertDialog : Window
         string heading, string text, IReadOnlyList<string> buttons, int cancel, int defaultButton = 0)
     {
         SetResourceReference(StyleProperty, typeof(Window));
-        Title = "BelsaRel Connect";
+        Title = AppInfo.Name;
         SizeToContent = SizeToContent.WidthAndHeight;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;

@@ -225,7 +225,7 @@ public sealed class UpdateNotifier
 		void RefreshAction() => updateNow.Visibility = Available is null ? Visibility.Collapsed : Visibility.Visible;
 		RefreshAction();
 		updateNow.Click += (_, _) => { if ( Available is { } info ) { if ( info.Installer is null ) ThisPC.Open(info.Download); else SelfUpdate.Shared.Install(info); } };
-		var appVersion = Available is { } current ? string.Format(Strings.Update_Available, Format(current.Version)) : $"BelsaRel Connect {AppInfo.Version}";
+		var appVersion = Available is { } current ? string.Format(Strings.Update_Available, Format(current.Version)) : $"{AppInfo.Name} {AppInfo.Version}";
 		var row = SettingsKit.Row(appVersion, null, SettingsKit.Buttons(spinner, checkNow, updateNow));
 		// Depends on SettingsKit.Row putting the label first inside its first StackPanel.
 		var status = (TextBlock)((StackPanel)row.Children[0]).Children[0];

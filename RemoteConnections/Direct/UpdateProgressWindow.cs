@@ -19,7 +19,7 @@ namespace RemoteConnections.Direct {
 
         public UpdateProgressWindow(Action cancel) {
             SetResourceReference(StyleProperty, typeof(Window));
-            Title = "BelsaRel Connect";
+            Title = AppInfo.Name;
             Width = 440;
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;

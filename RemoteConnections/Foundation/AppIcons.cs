@@ -101,7 +101,7 @@ public static partial class AppIcons
         s_taskbarDark = darkTaskbar;
         // Only windows that are open now are updated. Windows that open later get the icon from
         // the Loaded handler.
-        foreach (Window window in Application.Current.Windows) ApplyIcon((Window)window);
+        foreach (Window window in Application.Current.Windows) ApplyIcon(window);
         TaskbarThemeChanged?.Invoke();
     }
 

@@ -34,7 +34,7 @@ public sealed class MessageDialog : Window
     // The same dialog with a heading and the caller's own buttons and labels.
     public static MessageBoxResult Ask(Window? owner, string heading, string message, MessageBoxImage image,
         MessageBoxResult defaultResult, params (string Label, MessageBoxResult Result)[] buttons) =>
-        Show(owner, new MessageDialog(heading, message, "BelsaRel Connect", buttons, image, defaultResult), image);
+        Show(owner, new MessageDialog(heading, message, AppInfo.Name, buttons, image, defaultResult), image);
 
     // What Escape or closing the window answers: Cancel, No in a plain Yes/No, the only choice of a
     // single button, and Cancel otherwise.
@@ -134,11 +134,11 @@ public sealed class MessageDialog : Window
         {
             Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right
         };
-        foreach (var (text2, choice) in buttons)
+        foreach (var (label, choice) in buttons)
         {
             var button = new Button
             {
-                Content = text2, MinWidth = 96, Margin = new Thickness(8, 0, 0, 0),
+                Content = label, MinWidth = 96, Margin = new Thickness(8, 0, 0, 0),
                 IsDefault = choice == defaultResult, IsCancel = choice == cancel
             };
             // The default button gets the accent style, unless it merely dismisses the dialog

@@ -205,9 +205,9 @@ public sealed class Preferences : INotifyPropertyChanged
             Directory.CreateDirectory(AppInfo.SettingsFolder);
             // Written to a side file first and then moved over the real one, so an interrupted
             // write leaves the old file whole instead of a truncated one.
-            var wrote = FilePath + ".tmp";
-            File.WriteAllText(wrote, JsonSerializer.Serialize(this, Json));
-            File.Move(wrote, FilePath, overwrite: true);
+            var tempPath = FilePath + ".tmp";
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(this, Json));
+            File.Move(tempPath, FilePath, overwrite: true);
         }
         catch { } // a read-only folder loses the preference, never a connection
     }

@@ -137,17 +137,17 @@ public sealed class SettingsPanel : Border
             symbol.SetResourceReference(TextBlock.ForegroundProperty, "SetAccent");
             DockPanel.SetDock(symbol, Dock.Left);
             item.Children.Add(symbol);
-            var bar = new Ellipse
+            var dot = new Ellipse
             {
-                Width = 6,
-                Height = 6,
+                Width = AttentionDot,
+                Height = AttentionDot,
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Visibility = Visibility.Collapsed
             };
-            bar.SetResourceReference(Shape.FillProperty, "SetAccent");
-            DockPanel.SetDock(bar, Dock.Right);
-            item.Children.Add(bar);
+            dot.SetResourceReference(Shape.FillProperty, "SetAccent");
+            DockPanel.SetDock(dot, Dock.Right);
+            item.Children.Add(dot);
             // The caption is added last so that, with LastChildFill, it takes the width left
             // between the glyph and the dot.
             item.Children.Add(new TextBlock

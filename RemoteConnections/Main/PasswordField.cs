@@ -137,7 +137,7 @@ public sealed class PasswordField : Grid
 		{
 			// A failed store still refreshes and raises Saved, so the typed text is dropped and
 			// the warning is the only trace.
-			MessageDialog.Show(Window.GetWindow(this), Strings.Password_SaveFailed, "BelsaRel Connect", image: MessageBoxImage.Warning);
+			MessageDialog.Show(Window.GetWindow(this), Strings.Password_SaveFailed, AppInfo.Name, image: MessageBoxImage.Warning);
 		}
 		Refresh();
 		Saved?.Invoke();

@@ -106,7 +106,7 @@ public sealed class SignInDialog : Window
         _rememberFor = rememberFor;
 
         SetResourceReference(StyleProperty, typeof(Window));
-        Title = "BelsaRel Connect";
+        Title = AppInfo.Name;
         SizeToContent = SizeToContent.WidthAndHeight;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;

@@ -97,11 +97,10 @@ public sealed class AcknowledgementsWindow : Window
         MinHeight = 320;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-        var stackPanel = new StackPanel
+        var stack = new StackPanel
         {
             Margin = new Thickness(24, 20, 24, 24),
         };
-        var stack = stackPanel;
         var intro = Ui.Secondary(Strings.Acknowledgements_Intro, 13);
         intro.TextWrapping = TextWrapping.Wrap;
         intro.TextTrimming = TextTrimming.None;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using RemoteConnections.Core;
 using RemoteConnections.Resources;
-using MediaBrush = System.Windows.Media.Brush;
 
 namespace RemoteConnections.Settings;
 
@@ -62,7 +61,7 @@ internal sealed class CoffeeLink : Button
         HorizontalContentAlignment = HorizontalAlignment.Left;
         Padding = new Thickness(0, 2, 0, 2);
 
-        var steam = new Path
+        var mug = new Path
         {
             Data = Mug,
             StrokeThickness = 1.7,
@@ -71,14 +70,14 @@ internal sealed class CoffeeLink : Button
             StrokeEndLineCap = PenLineCap.Round,
             StrokeLineJoin = PenLineJoin.Round,
         };
-        steam.SetResourceReference(Shape.StrokeProperty, "AccentTextFillColorPrimaryBrush");
+        mug.SetResourceReference(Shape.StrokeProperty, "AccentTextFillColorPrimaryBrush");
         // Scales the 24×24 canvas down to 16×16, so the glyph is two thirds of its drawn size.
         var glyph = new Viewbox
         {
             Width = 16,
             Height = 16,
             Margin = new Thickness(0, 0, 8, 0),
-            Child = new Canvas { Width = 24, Height = 24, Children = { steam } },
+            Child = new Canvas { Width = 24, Height = 24, Children = { mug } },
         };
 
         _text = new TextBlock

@@ -36,7 +36,7 @@ internal static class LocationActions
             if (notice is not null)
                 notice(message);
             else
-                MessageDialog.Show(owner, message, "BelsaRel Connect", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageDialog.Show(owner, message, AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
         }
         return workspace.Add(folder);

@@ -15,11 +15,10 @@ internal static class SettingsKit
     /// </summary>
     public static ScrollViewer Page(string title, params UIElement?[] content)
     {
-        var stackPanel = new StackPanel
+        var stack = new StackPanel
         {
             Margin = new Thickness(32, 20, 32, 32),
         };
-        var stack = stackPanel;
         stack.Children.Add(new TextBlock
         {
             Text = title,
@@ -29,8 +28,7 @@ internal static class SettingsKit
         });
         foreach (var element in content)
             if (element is not null) stack.Children.Add(element);
-        var scrollViewer = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
-        return scrollViewer;
+        return new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
     }
 
     public static TextBlock Header(string text) => new()
@@ -60,11 +58,11 @@ internal static class SettingsKit
                 // Copies the previous row into its own variable, so each handler keeps its own
                 // pair after previous moves on.
                 var before = previous;
-                ((FrameworkElement)before).IsVisibleChanged += (_, _) => divider.Visibility =
+                before.IsVisibleChanged += (_, _) => divider.Visibility =
                     before.Visibility == Visibility.Visible && row.Visibility == Visibility.Visible
                         ? Visibility.Visible
                         : Visibility.Collapsed;
-                ((FrameworkElement)row).IsVisibleChanged += (_, _) => divider.Visibility =
+                row.IsVisibleChanged += (_, _) => divider.Visibility =
                     before.Visibility == Visibility.Visible && row.Visibility == Visibility.Visible
                         ? Visibility.Visible
                         : Visibility.Collapsed;

@@ -15,7 +15,6 @@ using RemoteConnections.Foundation;
 using RemoteConnections.Main;
 using RemoteConnections.Platform;
 using RemoteConnections.Resources;
-using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 
 namespace RemoteConnections.Settings;
 
@@ -146,7 +145,7 @@ public sealed class SettingsPages
         };
         Space(page);
         // A row's value moving under its title is settled here, once the row exists.
-        foreach (Grid row in Inside<Grid>(page).Where(g => g.MinHeight == 46d).ToList())
+        foreach (Grid row in Inside<Grid>(page).Where(g => g.MinHeight == SettingsParts.RowHeight).ToList())
         {
             // Rows that were made wrapping already, such as the locations' rows, come back
             // unchanged, because they now have row definitions.
@@ -174,7 +173,7 @@ public sealed class SettingsPages
             {
                 continue;
             }
-            group.Margin = new Thickness(0, 18, 0, 0);
+            group.Margin = new Thickness(0, SettingsParts.GroupGap, 0, 0);
         }
     }
 
@@ -280,17 +279,16 @@ public sealed class SettingsPages
             var rows = new List<UIElement>();
             foreach (Location location in _workspace.Locations)
             {
-                Location target = location;
                 var buttons = new StackPanel {Orientation = System.Windows.Controls.Orientation.Horizontal};
                 buttons.Children.Add(Button(Strings.Context_ShowInExplorer,
-                    () => Shell.ShowInExplorer(target.Root), 0));
+                    () => Shell.ShowInExplorer(location.Root), 0));
                 buttons.Children.Add(Button(Strings.Settings_RemoveLocation,
-                    () => LocationActions.Remove(_owner, _workspace, target)));
+                    () => LocationActions.Remove(_owner, _workspace, location)));
 
                 // A location whose library is gone stays listed, so it can still be removed, with
                 // its root marked as missing.
-                string note = target.Library.Exists ? target.Root : target.Root + " (" + Strings.Location_Missing + ")";
-                rows.Add(Wrapping(SettingsParts.Row(target.Name, note, buttons)));
+                string note = location.Library.Exists ? location.Root : location.Root + " (" + Strings.Location_Missing + ")";
+                rows.Add(Wrapping(SettingsParts.Row(location.Name, note, buttons)));
             }
             // The Add button is added after this, so an empty list still shows the placeholder
             // above the button.
@@ -591,7 +589,7 @@ public sealed class SettingsPages
         choose.Margin = new Thickness(0, 8, 0, 8);
         // This is a DockPanel, not a Grid, so Build's wrapping pass, which looks only at grids,
         // leaves this row alone.
-        var folderRow = new DockPanel {MinHeight = 46};
+        var folderRow = new DockPanel {MinHeight = SettingsParts.RowHeight};
         DockPanel.SetDock(choose, Dock.Right);
         folderRow.Children.Add(choose);
         var folderContent = new StackPanel {VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 8, 0, 8)};
@@ -710,7 +708,7 @@ public sealed class SettingsPages
             FormKit.Row(Strings.Editor_Name, nameRow),
             FormKit.Row(Strings.Editor_Password, password, width: 300),
             FormKit.Row(Strings.Settings_UsedBy, usedBy, width: 300));
-        block.Margin = new Thickness(0, 18, 0, 0);
+        block.Margin = new Thickness(0, SettingsParts.GroupGap, 0, 0);
         details.Children.Add(block);
         details.Children.Add(FormKit.Footer(Strings.Settings_UsersNote));
 

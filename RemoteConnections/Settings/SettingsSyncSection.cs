@@ -128,7 +128,7 @@ internal static class SettingsSyncSection
         if (engine.FolderHasSettings(folder))
         {
             var ask = MessageDialog.Ask(owner,
-                string.Format(CultureInfo.CurrentCulture, Strings.SettingsSync_AskTitle, "BelsaRel Connect"),
+                string.Format(CultureInfo.CurrentCulture, Strings.SettingsSync_AskTitle, AppInfo.Name),
                 Strings.SettingsSync_Note,
                 MessageBoxImage.Question, MessageBoxResult.Yes,
                 (Strings.SettingsSync_UseFolder, MessageBoxResult.Yes),         // take the folder's

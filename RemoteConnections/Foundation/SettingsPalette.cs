@@ -65,8 +65,8 @@ public static class SettingsPalette
     {
         // Linear search over eleven entries; an unknown key throws rather than painting a default
         // colour.
-        foreach (var (k, light, dark2) in Colours)
-            if (k == key) return Pick(k, light, dark2, dark);
+        foreach (var (k, light, darkValue) in Colours)
+            if (k == key) return Pick(k, light, darkValue, dark);
         throw new ArgumentException(key);
     }
 
