@@ -16,9 +16,7 @@ using RemoteConnections.Platform;
 using RemoteConnections.Resources;
 using RemoteConnections.Sessions;
 using RemoteConnections.Settings;
-using RemplaceRemoteConnectionsWindowsFormsApplication = System.Windows.Forms.Application;
-using RemplaceRemoteConnectionsWindowsFormsUnhandledExceptionMode = System.Windows.Forms.UnhandledExceptionMode;
-using RemplaceRemoteConnectionsWindowsMessageBox = System.Windows.MessageBox;
+using WinForms = System.Windows.Forms;
 
 namespace RemoteConnections;
 
@@ -55,8 +53,7 @@ public partial class App : Application
 
         // This has to run before any Windows Forms window is created. With ThrowException, Windows
         // Forms shows no error dialog of its own and lets exceptions propagate.
-        RemplaceRemoteConnectionsWindowsFormsApplication.SetUnhandledExceptionMode(
-            RemplaceRemoteConnectionsWindowsFormsUnhandledExceptionMode.ThrowException);
+        WinForms.Application.SetUnhandledExceptionMode(WinForms.UnhandledExceptionMode.ThrowException);
         base.OnStartup(e);
 
         // --quit asks the running copy to quit and exits before touching the mutex, so it is never

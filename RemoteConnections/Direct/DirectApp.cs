@@ -9,7 +9,7 @@ using RemoteConnections.Foundation;
 
 namespace RemoteConnections.Direct;
 
-using Resources = RemoteConnections.Resources.Strings;
+using Strings = RemoteConnections.Resources.Strings;
 
 /// <summary>直接配布版の仕事。更新の確認、利用数の計上、レビュー、インストーラーからの終了の合図、
 /// ヘルプ メニューを受け持つ</summary>
@@ -86,7 +86,7 @@ public static class DirectApp
     /// 最大十秒待つ。合図を受ける版がなければ何もしない</summary>
     public static void QuitRunningCopy()
     {
-        using var running = Process.GetCurrentProcess();
+        using var current = Process.GetCurrentProcess();
         try
         {
             // OpenExisting throws when no running copy created the event. The return then means no
@@ -98,14 +98,14 @@ public static class DirectApp
         {
             return;
         }
-        foreach (var old in Process.GetProcessesByName(running.ProcessName))
+        foreach (var old in Process.GetProcessesByName(current.ProcessName))
         {
             using (old)
             {
                 try
                 {
                     // Skips this process itself and copies in other sessions.
-                    if (old.Id == running.Id || old.SessionId != running.SessionId)
+                    if (old.Id == current.Id || old.SessionId != current.SessionId)
                         continue;
                     // Only a copy started from the same executable path is waited for, for at most
                     // 10000 ms per copy. MainModule can throw for processes that cannot be read,
@@ -134,11 +134,11 @@ public static class DirectApp
         Action showReview)
     {
         if (updateAvailable)
-            items.Add(Ui.MenuItem(Resources.Tray_UpdateAvailable, showUpdate));
-        items.Add(Ui.MenuItem(Resources.Tray_CheckForUpdates, checkForUpdates));
-        items.Add(Ui.MenuItem(reviewSent ? Resources.Review_Sent : Resources.Review_Write, showReview,
+            items.Add(Ui.MenuItem(Strings.Tray_UpdateAvailable, showUpdate));
+        items.Add(Ui.MenuItem(Strings.Tray_CheckForUpdates, checkForUpdates));
+        items.Add(Ui.MenuItem(reviewSent ? Strings.Review_Sent : Strings.Review_Write, showReview,
             enabled: !reviewSent));
-        items.Add(Ui.MenuItem(Resources.Idea_Suggest, InstallationIdSettings.SuggestFeature));
+        items.Add(Ui.MenuItem(Strings.Idea_Suggest, InstallationIdSettings.SuggestFeature));
     }
 
     /// <summary>ヘルプ メニューを埋め、開くたびに作り直す</summary>
@@ -148,7 +148,7 @@ public static class DirectApp
         {
             help.Items.Clear();
             help.Items.Add(Ui.MenuItem(string.Format(CultureInfo.CurrentCulture,
-                Resources.Help_AppHelp, AppInfo.Name),
+                Strings.Help_AppHelp, AppInfo.Name),
                 () => ThisPC.Open(new Uri(RemoteConnections.Core.Website.Url(
                     RemoteConnections.Core.Website.Page.Manual, CultureInfo.CurrentUICulture))),
                 enabled: true));
@@ -161,7 +161,7 @@ public static class DirectApp
                 () => Updates?.CheckFromMenu(),
                 ReviewWindow.ShowSingle);
             help.Items.Add(new Separator());
-            help.Items.Add(Ui.MenuItem(string.Format(CultureInfo.CurrentCulture, Resources.About_Title,
+            help.Items.Add(Ui.MenuItem(string.Format(CultureInfo.CurrentCulture, Strings.About_Title,
                 AppInfo.Name), showAbout));
         }
 

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using RemoteConnections.Foundation;
-using Media = System.Windows.Media;
-using WpfBrush = System.Windows.Media.Brush;
 
 namespace RemoteConnections.Direct {
     /// <summary>
@@ -48,7 +46,7 @@ namespace RemoteConnections.Direct {
         /// 270 degrees, with one quarter left out. Full circles spin without anyone seeing
         /// rotation: the missing quarter is what makes "this is turning" legible at 16 px.
         /// </summary>
-        protected override void OnRender(Media.DrawingContext context) {
+        protected override void OnRender(DrawingContext context) {
             // One pixel in from the edge so the 2 px stroke is not clipped; a 16 px spinner gets r
             // = 7.
             double r = Math.Min(ActualWidth, ActualHeight) / 2 - 1;

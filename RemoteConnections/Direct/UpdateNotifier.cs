@@ -22,10 +22,10 @@ public sealed class UpdateNotifier
 	public static Version CurrentVersion { get; } = UpdateManifest.Normalize(typeof( UpdateNotifier ).Assembly.GetName().Version ?? new Version(1, 0));
 
 	UpdateChecker Checker;
-	Func<bool> IsBusy = null!;
+	Func<bool> IsBusy;
 	AlertDialog? _dialog;
 	bool _checkedSinceLaunch;
-	bool _menuCheck = false;
+	bool _menuCheck;
 
 	public UpdateNotifier(UpdateChecker checker, Func<bool> isBusy)
 	{
@@ -78,14 +78,14 @@ public sealed class UpdateNotifier
 				var now = DateTimeOffset.UtcNow;
 				// A clock that moved backwards (now before last) also forces a fresh check, so a
 				// future timestamp cannot block checks for good.
-				var firstCheckSinceLaunch = !_checkedSinceLaunch || Preferences.Shared.LastUpdateCheck is not { } last || now - last >= TimeSpan.FromDays(1) || now < last;
+				var checkDue = !_checkedSinceLaunch || Preferences.Shared.LastUpdateCheck is not { } last || now - last >= TimeSpan.FromDays(1) || now < last;
 				try
 				{
 					if ( Preferences.Shared.CheckForUpdates || InstallsAtOnce )
 					{
 						// Between daily checks only a critical update is repeated, and only when
 						// the announcement rules allow it.
-						if ( firstCheckSinceLaunch ) await CheckAsync(true, stop);
+						if ( checkDue ) await CheckAsync(true, stop);
 						else if ( Available is { Critical: true } available && ShouldAnnounce(available, false) ) await AnnounceAsync(available, stop);
 					}
 				}

@@ -619,29 +619,29 @@ internal sealed class FileBrowserView : Grid
 
     private List<Control> MenuItems(IReadOnlyList<RemoteItem> items)
     {
-        List<Control> rows = [];
+        List<Control> entries = [];
         if (items.Count == 0)
         {
-            rows.Add(Ui.MenuItem(FileStrings.NewFolder, NewFolder));
-            rows.Add(Ui.MenuItem(FileStrings.Upload, ChooseUpload));
+            entries.Add(Ui.MenuItem(FileStrings.NewFolder, NewFolder));
+            entries.Add(Ui.MenuItem(FileStrings.Upload, ChooseUpload));
             if (_model.HandlesFolders)
-                rows.Add(Ui.MenuItem(FileStrings.UploadFolder, ChooseUploadFolder));
-            rows.Add(Ui.MenuItem(FileStrings.Reload, () => _model.ReloadAsync(), "F5"));
-            return rows;
+                entries.Add(Ui.MenuItem(FileStrings.UploadFolder, ChooseUploadFolder));
+            entries.Add(Ui.MenuItem(FileStrings.Reload, () => _model.ReloadAsync(), "F5"));
+            return entries;
         }
         // Open is offered for a single folder or link, not for a plain file.
         if (items.Count == 1 && items[0].Kind != RemoteKind.File)
-            rows.Add(Ui.MenuItem(FileStrings.Open, () => Open(items[0]), "Enter"));
-        rows.Add(Ui.MenuItem(FileStrings.Download, () => Download(items)));
-        rows.Add(Ui.MenuItem(FileStrings.DownloadTo, () => DownloadTo(items)));
+            entries.Add(Ui.MenuItem(FileStrings.Open, () => Open(items[0]), "Enter"));
+        entries.Add(Ui.MenuItem(FileStrings.Download, () => Download(items)));
+        entries.Add(Ui.MenuItem(FileStrings.DownloadTo, () => DownloadTo(items)));
         if (items.Count == 1)
         {
-            rows.Add(new Separator());
-            rows.Add(Ui.MenuItem(FileStrings.Rename, () => Rename(items[0]), "F2"));
+            entries.Add(new Separator());
+            entries.Add(Ui.MenuItem(FileStrings.Rename, () => Rename(items[0]), "F2"));
         }
-        rows.Add(new Separator());
-        rows.Add(Ui.MenuItem(FileStrings.DeleteEllipsis, () => ConfirmDelete(items), "Del"));
-        return rows;
+        entries.Add(new Separator());
+        entries.Add(Ui.MenuItem(FileStrings.DeleteEllipsis, () => ConfirmDelete(items), "Del"));
+        return entries;
     }
 
     private void OnDrag(object sender, DragEventArgs e)

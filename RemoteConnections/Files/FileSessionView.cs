@@ -55,10 +55,10 @@ public sealed class FileSessionView : ISessionView, IDisposable
         // A new Connect clears the stop left by an earlier Disconnect, so that its phases reach
         // the tab again.
         _stopped = false;
-        var connection = _tab.Settings;
+        var settings = _tab.Settings;
         // The shown name comes from the tab's connection, not from the settings.
-        var server = FileServer.From(connection) with { Name = _tab.Connection.Name };
-        var route = JumpRoutes.For(_tab.Connection, connection);
+        var server = FileServer.From(settings) with { Name = _tab.Connection.Name };
+        var route = JumpRoutes.For(_tab.Connection, settings);
         if (route.Problem is { } problem)
         {
             // Clears any earlier session before the tab is told that the route failed.
@@ -70,7 +70,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
         string? secret;
         if (askPassword)
         {
-            var asked = SignIns.Ask(_tab.Owner, _tab.Connection, connection, server.User,
+            var asked = SignIns.Ask(_tab.Owner, _tab.Connection, settings, server.User,
                 RemoteConnections.Resources.Strings.SignIn_Refused);
             // サインインを取り消したら、接続を畳んでタブを終える。
             if (asked is null)

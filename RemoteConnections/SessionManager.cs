@@ -304,15 +304,15 @@ namespace RemoteConnections
 
         static Button Button(string title, Action click, bool accent)
         {
-            var b = new Button { Content = title, MinWidth = 100, Margin = new Thickness(4, 0, 4, 0) };
+            var button = new Button { Content = title, MinWidth = 100, Margin = new Thickness(4, 0, 4, 0) };
 
             if (accent)
             {
-                b.SetResourceReference(FrameworkElement.StyleProperty, "PillButton");
+                button.SetResourceReference(FrameworkElement.StyleProperty, "PillButton");
             }
 
-            b.Click += (_, _) => click();
-            return b;
+            button.Click += (_, _) => click();
+            return button;
         }
     }
 }
