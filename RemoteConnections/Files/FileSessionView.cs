@@ -59,7 +59,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
         // The shown name comes from the tab's connection, not from the settings.
         var server = FileServer.From(settings) with { Name = _tab.Connection.Name };
         var route = JumpRoutes.For(_tab.Connection, settings);
-        if (route.Problem is { } problem)
+        if (route.Problem.HasValue)
         {
             // Clears any earlier session before the tab is told that the route failed.
             _model.Disconnect();

@@ -80,8 +80,7 @@ internal static class VncCursors
 
         // The colour bitmap is deleted in the finally block even on success; the icon takes its
         // own copy.
-        nint color, bits;
-        color = CreateDIBSection(0, ref header, 0, out bits, 0, 0);
+        nint color = CreateDIBSection(0, ref header, 0, out nint bits, 0, 0);
         if (color == 0)
         {
             return null;

@@ -120,9 +120,9 @@ internal static class VncKeyboard
     /// <summary>
     /// The character this key produces in the given layout, or the current one when none is given.
     /// Null for keys that do not produce a character at all. A dead key yields its character with
-    /// <c>Compose</c> set.
+    /// <c>Dead</c> set.
     /// </summary>
-    public static (string Text, bool Compose)? Character(Key key, bool shift, bool altGr, nint layout = 0)
+    public static (string Text, bool Dead)? Character(Key key, bool shift, bool altGr, nint layout = 0)
     {
         var virtualKey = KeyInterop.VirtualKeyFromKey(key);
         if (virtualKey == 0)
@@ -151,10 +151,9 @@ internal static class VncKeyboard
         var scan = MapVirtualKeyEx((uint)virtualKey, MAPVK_VK_TO_VSC, layout);
         var buffer = new char[8];
 
-        int count;
         // Flag 0x4 keeps the call from changing the keyboard's dead-key state, so probing a key
         // does not disturb later typing.
-        count = ToUnicodeEx((uint)virtualKey, scan, state, buffer, buffer.Length, 0x4, layout);
+        int count = ToUnicodeEx((uint)virtualKey, scan, state, buffer, buffer.Length, 0x4, layout);
         if (count == 0)
         {
             // Zero characters means the key produces no text in this layout.

@@ -255,31 +255,31 @@ internal sealed class VncScreen : FrameworkElement
             // Partial deltas accumulate, so high-resolution wheels send one step for each 120
             // units; 60 then 60 give one step.
             _wheelX += delta;
-            while (_wheelX >= 120)
+            while (_wheelX >= Mouse.MouseWheelDeltaForOneLine)
             {
                 Step (0x40);
-                _wheelX -= 120;
+                _wheelX -= Mouse.MouseWheelDeltaForOneLine;
             }
 
-            while (_wheelX <= -120)
+            while (_wheelX <= -Mouse.MouseWheelDeltaForOneLine)
             {
                 Step (0x20);
-                _wheelX += 120;
+                _wheelX += Mouse.MouseWheelDeltaForOneLine;
             }
         }
         else
         {
             _wheelY += delta;
-            while (_wheelY >= 120)
+            while (_wheelY >= Mouse.MouseWheelDeltaForOneLine)
             {
                 Step (0x08);
-                _wheelY -= 120;
+                _wheelY -= Mouse.MouseWheelDeltaForOneLine;
             }
 
-            while (_wheelY <= -120)
+            while (_wheelY <= -Mouse.MouseWheelDeltaForOneLine)
             {
                 Step (0x10);
-                _wheelY += 120;
+                _wheelY += Mouse.MouseWheelDeltaForOneLine;
             }
         }
     }
@@ -482,18 +482,18 @@ internal sealed class VncScreen : FrameworkElement
         }
 
         // Control+Alt (AltGr) takes the character from the layout's AltGr level when it has one.
-        (string Value, bool Dead)? mac = null;
-        var macAlt = false;
+        (string Value, bool Dead)? altGrCharacter = null;
+        var altGr = false;
         // The AltGr level is used only when it yields a dead key or a printable character;
         // otherwise the plain level below is tried with the same shift state.
-        if (control && alt && CharacterOf (key, shift, true) is { } option &&
-            (option.Dead || VncKeyboard.Printable (option.Value)))
+        if (control && alt && CharacterOf (key, shift, true) is { } altGrLevel &&
+            (altGrLevel.Dead || VncKeyboard.Printable (altGrLevel.Value)))
         {
-            mac = option;
-            macAlt = true;
+            altGrCharacter = altGrLevel;
+            altGr = true;
         }
 
-        var typed = mac ?? CharacterOf (key, shift, false);
+        var typed = altGrCharacter ?? CharacterOf (key, shift, false);
         if (typed is not { } character || (!character.Dead && !VncKeyboard.Printable (character.Value)))
         {
             return;
@@ -506,7 +506,7 @@ internal sealed class VncScreen : FrameworkElement
             {
                 _accent = null;
                 _keysDown[key] = 0;
-                WithoutAltGr (macAlt, () =>
+                WithoutAltGr (altGr, () =>
                 {
                     Tap (first);
                     Tap (character.Value);
@@ -531,7 +531,7 @@ internal sealed class VncScreen : FrameworkElement
             }
             else
             {
-                WithoutAltGr (macAlt, () => Tap (accent));
+                WithoutAltGr (altGr, () => Tap (accent));
             }
         }
 
@@ -540,12 +540,12 @@ internal sealed class VncScreen : FrameworkElement
         var runes = text.EnumerateRunes ().ToList ();
         if (runes.Count == 1 && RemoteConnections.Vnc.Keysyms.ForCharacter (runes[0].Value) is { } keysym)
         {
-            WithoutAltGr (macAlt, () => Press (key, keysym));
+            WithoutAltGr (altGr, () => Press (key, keysym));
         }
         else
         {
             _keysDown[key] = 0; // Nothing physical to release on key-up.
-            WithoutAltGr (macAlt, () => Tap (text));
+            WithoutAltGr (altGr, () => Tap (text));
         }
     }
 

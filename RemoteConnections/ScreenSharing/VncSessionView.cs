@@ -132,14 +132,14 @@ public sealed class VncSessionView : ISessionView
 
         ShowStatus(string.Format(CultureInfo.CurrentCulture,
             Strings.Session_Connecting, tab.Connection.Name));
-        JumpRoute way = JumpRoutes.For(tab.Connection, settings);
-        if (way.Problem.HasValue)
+        JumpRoute route = JumpRoutes.For(tab.Connection, settings);
+        if (route.Problem.HasValue)
         {
-            tab.Ended(Failed, JumpTexts.Problem(way));
+            tab.Ended(Failed, JumpTexts.Problem(route));
             return;
         }
 
-        if (way.IsDirect)
+        if (route.IsDirect)
         {
             SignIn(askPassword, settings, host, port, user);
             return;
@@ -155,7 +155,7 @@ public sealed class VncSessionView : ISessionView
 
         // Opened off the UI thread: every hop's handshake and login takes
         // network round trips of its own.
-        ThroughJumpHostsAsync(++attempt, way.Hops, host, port,
+        ThroughJumpHostsAsync(++attempt, route.Hops, host, port,
             () => SignIn(askPassword, settings, host, port, user));
     }
 

@@ -273,7 +273,7 @@ public sealed class ActiveXRdpClient : IRdpClient, IDisposable
         // Every drive the control lists is switched either on or off here, so drives earlier
         // marked for redirection are cleared unless they match.
         SharedDriveFound = false;
-        var found = new List<string>();
+        var names = new List<string>();
         var collection = nonScriptable.GetDriveCollection();
         // Rescans first so the list reflects drives attached since the control started.
         collection.RescanDrives(false);
@@ -284,7 +284,7 @@ public sealed class ActiveXRdpClient : IRdpClient, IDisposable
             // Drive names can carry trailing NULs and spaces, which would break the substring
             // match.
             string name = share.Name().TrimEnd('\0', ' ');
-            found.Add(name);
+            names.Add(name);
             // A case-insensitive substring match, so one request can match several drives, and a
             // null drive redirects none.
             bool match = drive is not null
@@ -292,7 +292,7 @@ public sealed class ActiveXRdpClient : IRdpClient, IDisposable
             share.SetRedirectionState(match);
             SharedDriveFound |= match;
         }
-        DriveNames = string.Join(", ", found);
+        DriveNames = string.Join(", ", names);
     }
 
     void Ended(int reason)

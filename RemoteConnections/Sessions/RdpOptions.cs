@@ -6,7 +6,7 @@ public sealed record RdpOptions
     public string Host { get; init; } = "";
 
     /// <summary>TCP port; 3389 unless the server moved it.</summary>
-    public int Port { get; init; } = 3389;
+    public int Port { get; init; } = Core.Rdp.RdpAddress.DefaultPort;
 
     /// <summary>Account to sign in as.</summary>
     public string User { get; init; } = "";

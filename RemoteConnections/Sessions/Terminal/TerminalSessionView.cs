@@ -135,7 +135,7 @@ sealed class TerminalSessionView : ISessionView, IDisposable, ITerminalPrompter
 
         // A route that cannot be used stops here, before anything goes over the network.
         var route = JumpRoutes.For(_tab.Connection, settings);
-        if (route.Problem is { } problem) { Finish(SessionEnd.Failed, JumpTexts.Problem(route)); return; }
+        if (route.Problem.HasValue) { Finish(SessionEnd.Failed, JumpTexts.Problem(route)); return; }
 
         string user = settings.User;
         string? password = null;

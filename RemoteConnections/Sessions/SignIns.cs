@@ -17,7 +17,7 @@ public static class SignIns
         bool otherUser = settings.Type is ConnectionType.Vnc or ConnectionType.Ftp;
         // Remote desktop passes this marker instead of a user; a saved password key otherwise pins
         // the saved user.
-        string? fixedUser = settings.Type == ConnectionType.Rdp ? "\0any user"
+        string? fixedUser = settings.Type == ConnectionType.Rdp ? SignInDialog.AnyUser
                           : settings.HasPasswordKey ? settings.User.Trim() : null;
 
         var typed = SignInDialog.Ask(owner, connection.Name, user, message, otherUser, fixedUser, UserHint(settings.Type));
