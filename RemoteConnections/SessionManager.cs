@@ -43,10 +43,10 @@ namespace RemoteConnections
         /// </summary>
         internal Func<string, string> AcquireDrive { get; set; } = SharedDrive.Acquire;
         internal Action<string> ReleaseDrive { get; set; } = SharedDrive.Release;
-        /// <summary>Окно-владелец диалогов входа.</summary>
+        /// <summary>The window that owns the sign-in dialogs.</summary>
         internal Window Owner { get; set; }
 
-        /// <summary>Список сессий или активная сессия изменились.</summary>
+        /// <summary>The list of sessions or the active session changed.</summary>
         public event Action Changed;
         public IReadOnlyList<Session> Sessions => _sessions;
 
@@ -78,12 +78,12 @@ namespace RemoteConnections
             SessionPhase.Connected => SessionState.Connected,
             _ => null
         };
-        /// <summary>Сколько сессий подключается или подключено.</summary>
+        /// <summary>How many sessions are connecting or connected.</summary>
         public int OpenCount => _sessions.Count(s => s.Phase is SessionPhase.Connecting or SessionPhase.Connected);
-        /// <summary>То же, только для терминальных подключений.</summary>
+        /// <summary>The same, for terminal connections only.</summary>
         public int OpenTerminalCount => _sessions.Count(s => s.Connection.Type.IsTerminal() && s.Phase is SessionPhase.Connecting or SessionPhase.Connected);
 
-        /// <summary>Почему тип подключения нельзя открыть: текст для плашки или null, если можно.</summary>
+        /// <summary>Why a connection type can't be opened: the text for the card, or null when it can.</summary>
         public string Unavailable(ConnectionType type)
         {
             // RDP is checked separately because it needs an installed client control rather than a
@@ -111,9 +111,9 @@ namespace RemoteConnections
                 // session takes the current location and connection before any reconnect.
                 existing.Update(location, connection);
                 Active = existing;
-                // Закрытая или упавшая сессия подключается заново.
+                // A closed or failed session connects again.
                 if (existing.Phase is SessionPhase.Closed or SessionPhase.Failed) existing.Reconnect();
-                // После отказа снова запрашиваются учетные данные.
+                // After a refusal the credentials are asked for again.
                 else if (existing.Phase == SessionPhase.Refused) existing.EnterPassword();
                 return;
             }
@@ -132,7 +132,7 @@ namespace RemoteConnections
                 Changed?.Invoke();
                 return;
             }
-            // Учетные данные нужны до создания клиента: без сохраненного пароля спрашиваем вход.
+            // The credentials are needed before the client is made: without a saved password, the sign-in is asked for.
             var settings = location.Library.Settings(connection);
             var user = settings.User.Trim();
             // With no stored password key, the password is null and the user is prompted for
@@ -175,7 +175,7 @@ namespace RemoteConnections
             Changed?.Invoke();
         }
 
-        /// <summary>Закрывает все сессии.</summary>
+        /// <summary>Closes all sessions.</summary>
         public void CloseAll()
         {
             // Close removes from _sessions, so the loop walks a snapshot copy to avoid changing
@@ -184,7 +184,7 @@ namespace RemoteConnections
         }
     }
 
-    /// <summary>Сессия подключения; отдает свой экран.</summary>
+    /// <summary>A connection's session; it hands out its own view.</summary>
     public abstract class Session : IDisposable
     {
         /// <summary>
@@ -204,7 +204,7 @@ namespace RemoteConnections
         public string Path => Connection.Path;
         public string Host => Connection.Host;
         public SessionPhase Phase { get; protected set; }
-        /// <summary>Кнопки на плашке сессии.</summary>
+        /// <summary>The buttons on the session's card.</summary>
         internal IReadOnlyList<System.Windows.Controls.Button> CardButtons { get; private protected set; } = [];
         public string Message { get; protected set; } = "";
         public abstract FrameworkElement View { get; }
@@ -217,11 +217,11 @@ namespace RemoteConnections
 
         internal abstract void Start();
         internal abstract void Disconnect();
-        /// <summary>Подключается заново.</summary>
+        /// <summary>Connects again.</summary>
         internal abstract void Reconnect();
-        /// <summary>Запрашивает учетные данные.</summary>
+        /// <summary>Asks for the credentials.</summary>
         internal abstract void EnterPassword();
-        /// <summary>Вызывается, когда сессия показана.</summary>
+        /// <summary>Called when the session is shown.</summary>
         internal virtual void Shown() {}
         public abstract void Dispose();
 

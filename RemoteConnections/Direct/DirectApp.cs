@@ -11,8 +11,8 @@ namespace RemoteConnections.Direct;
 
 using Strings = RemoteConnections.Resources.Strings;
 
-/// <summary>直接配布版の仕事。更新の確認、利用数の計上、レビュー、インストーラーからの終了の合図、
-/// ヘルプ メニューを受け持つ</summary>
+/// <summary>The direct-download edition's work: the update check, the installation count, reviews, the
+/// installer's signal to quit, and the Help menu.</summary>
 public static class DirectApp
 {
     /// <summary>
@@ -24,14 +24,14 @@ public static class DirectApp
     public const string QuitSignal = "BelsaRel Remote Connections.Quit";
     static readonly bool CountsInstallations = true;
 
-    /// <summary>更新の知らせ。<see cref="Start"/> の後に据わる</summary>
+    /// <summary>The update notices; set once <see cref="Start"/> has run.</summary>
     public static UpdateNotifier? Updates { get; internal set; }
-    /// <summary>利用数の計上。<see cref="Start"/> の後に据わる</summary>
+    /// <summary>The installation count; set once <see cref="Start"/> has run.</summary>
     public static InstallCounter? Installs { get; internal set; }
-    /// <summary>レビューの送り先。<see cref="Start"/> の後に据わる</summary>
+    /// <summary>Where reviews are sent; set once <see cref="Start"/> has run.</summary>
     public static Reviewer? Reviews { get; internal set; }
 
-    /// <summary>更新の確認と利用数の計上を始め、インストーラーからの終了の合図を待つ</summary>
+    /// <summary>Starts the update check and the installation count, and waits for the installer's signal to quit.</summary>
     public static void Start(Func<bool> isBusy, bool installUpdateNow = false)
     {
         Updates = new UpdateNotifier(new UpdateChecker(Http), isBusy) { InstallsAtOnce = installUpdateNow };
@@ -51,7 +51,7 @@ public static class DirectApp
         s_quit?.Dispose();
     }
 
-    /// <summary>起動の一分後から一時間ごとに、計上を送る時かを確かめて送る。失敗は次の回に任せる</summary>
+    /// <summary>From a minute after start, hourly, checks whether the count is due and sends it; a failure waits for the next round.</summary>
     static async void CountInstallationDaily()
     {
         // This is async void, so every exception is caught inside. Other failures in one round
@@ -82,8 +82,8 @@ public static class DirectApp
         }
     }
 
-    /// <summary>動いている版に終了を合図し、同じ実行ファイルから同じセッションで動く版が終わるのを
-    /// 最大十秒待つ。合図を受ける版がなければ何もしない</summary>
+    /// <summary>Signals a running copy to quit and waits up to ten seconds for copies started from the same
+    /// executable in the same session to end. Does nothing when no copy listens for the signal.</summary>
     public static void QuitRunningCopy()
     {
         using var current = Process.GetCurrentProcess();
@@ -121,10 +121,10 @@ public static class DirectApp
         }
     }
 
-    /// <summary>インストーラーの合図を受けてアプリを終える</summary>
+    /// <summary>Ends the app on the installer's signal.</summary>
     internal static void QuitForInstaller() => App.Quit();
 
-    /// <summary>ヘルプ メニューに、更新・レビュー・機能の提案の項目を加える</summary>
+    /// <summary>Adds the update, review and feature suggestion items to the Help menu.</summary>
     internal static void HelpItems(
         ItemCollection items,
         bool updateAvailable,
@@ -141,7 +141,7 @@ public static class DirectApp
         items.Add(Ui.MenuItem(Strings.Idea_Suggest, InstallationIdSettings.SuggestFeature));
     }
 
-    /// <summary>ヘルプ メニューを埋め、開くたびに作り直す</summary>
+    /// <summary>Fills the Help menu, and builds it again each time it opens.</summary>
     internal static void FillHelpMenu(MenuItem help, Action showAbout)
     {
         void Fill()
@@ -176,7 +176,7 @@ public static class DirectApp
         };
     }
 
-    /// <summary>インストーラーからの終了の合図を、裏のスレッドで待つ</summary>
+    /// <summary>Waits on a background thread for the installer's signal to quit.</summary>
     static void ListenForInstaller()
     {
         try
@@ -214,7 +214,7 @@ public static class DirectApp
     static EventWaitHandle? s_quit;
 }
 
-/// <summary>ロゴ、見出し、本文とボタンの列を持つ知らせの窓</summary>
+/// <summary>A notice window with the logo, a heading, a text and a row of buttons.</summary>
 public sealed class AlertDialog : Window
 {
     int _result;
@@ -224,8 +224,8 @@ public sealed class AlertDialog : Window
     /// </summary>
     readonly TaskCompletionSource<int> _choice = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    /// <summary><paramref name="buttons"/> のうち <paramref name="cancel"/> 番は、ボタンを押さずに閉じたときの
-    /// <see cref="Choice"/> になる</summary>
+    /// <summary>Button number <paramref name="cancel"/> of <paramref name="buttons"/> is the <see cref="Choice"/>
+    /// when the window is closed without pressing a button.</summary>
     public AlertDialog(
         string heading, string text, IReadOnlyList<string> buttons, int cancel, int defaultButton = 0)
     {
@@ -278,7 +278,7 @@ public sealed class AlertDialog : Window
                 IsDefault = i == defaultButton,
                 IsCancel = i == cancel,
             };
-            // 既定のボタンが取り消しでなければ、強調の見た目にする
+            // The default button takes the accent look unless it is the cancel button.
             if (i == defaultButton && i != cancel
                 && Application.Current?.TryFindResource("AccentButtonStyle") is Style accent)
                 button.Style = accent;
@@ -305,14 +305,14 @@ public sealed class AlertDialog : Window
         Closed += (_, _) => _choice.TrySetResult(_result);
     }
 
-    /// <summary>窓が閉じたときに、押したボタンの番号になる</summary>
+    /// <summary>The number of the button pressed, once the window has closed.</summary>
     public Task<int> Choice => _choice.Task;
 
-    /// <summary>窓を出し、答えを待たずに <see cref="Choice"/> を返す。持ち主がなければ最前面に出す</summary>
+    /// <summary>Shows the window and returns <see cref="Choice"/> without waiting for the answer. With no owner it stays on top.</summary>
     public Task<int> Present(Window? owner = null)
     {
         RemoteConnections.Foundation.Headless.Check(Title);
-        // 持ち主が渡されなければ、最小化されていない主窓を持ち主にする
+        // With no owner passed, the main window is the owner unless it is minimized.
         owner ??= Application.Current?.MainWindow is { WindowState: not WindowState.Minimized } main
             ? main : null;
         var attached = RemoteConnections.Foundation.WindowClosing.Owner(owner);
@@ -333,7 +333,7 @@ public sealed class AlertDialog : Window
         return Choice;
     }
 
-    /// <summary>閉じていなければ、最小化を戻して前に出す</summary>
+    /// <summary>Unless it is closed, restores the window from minimized and brings it to the front.</summary>
     public void BringToFront()
     {
         // A closing or closed window cannot be shown again, so it is left alone.
@@ -346,7 +346,7 @@ public sealed class AlertDialog : Window
     }
 }
 
-/// <summary>利用数の計上の設定を、共有の設定に保つ</summary>
+/// <summary>Keeps the installation count's settings in the shared preferences.</summary>
 internal sealed class InstallCountSettings : IInstallCountSettings
 {
     public bool Enabled => RemoteConnections.Foundation.Preferences.Shared.CountInstallation;
@@ -362,7 +362,7 @@ internal sealed class InstallCountSettings : IInstallCountSettings
     }
 }
 
-/// <summary>レビューの設定と下書きを、共有の設定に保つ</summary>
+/// <summary>Keeps the review settings and draft in the shared preferences.</summary>
 internal sealed class ReviewSettings : IReviewSettings
 {
     public string Install

@@ -3,14 +3,14 @@ using Microsoft.Win32;
 
 namespace RemoteConnections.Files;
 
-/// <summary>送るファイルを選ぶ画面</summary>
+/// <summary>The dialog that chooses the files to upload.</summary>
 internal static class FileDialogs
 {
-    /// <summary>テストだけが、画面を開かずに答えを据える</summary>
+    /// <summary>Set by tests only, to answer without opening the dialog.</summary>
     [ThreadStatic]
     internal static Func<string, IReadOnlyList<string>?>? FilesAnswer;
 
-    /// <summary>選ばずに閉じたら null を返す</summary>
+    /// <summary>Null when the dialog is closed without a choice.</summary>
     public static IReadOnlyList<string>? ChooseFiles(Window? owner, string title)
     {
         // The answer is ThreadStatic, so one set by a test applies only on that thread. It also

@@ -6,7 +6,7 @@ using RemoteConnections.Sessions;
 
 namespace RemoteConnections.Files;
 
-/// <summary>一つのファイル管理タブ。<see cref="FileBrowserModel"/> の状態の変化をタブへ伝える</summary>
+/// <summary>One file browser tab; it passes the changes of the <see cref="FileBrowserModel"/>'s state on to the tab.</summary>
 public sealed class FileSessionView : ISessionView, IDisposable
 {
     readonly ISessionTab _tab;
@@ -16,13 +16,13 @@ public sealed class FileSessionView : ISessionView, IDisposable
     FileBrowserModel.Phases _reported;
     bool _stopped;
 
-    /// <summary>取得した項目の行き先。「ダウンロード」フォルダです。テストだけがこれを差し替える。</summary>
+    /// <summary>Where downloaded items go: the Downloads folder. Only tests replace it.</summary>
     internal static Func<string>? DownloadsFolder { get; set; }
 
-    /// <summary>[場所を開く] の先。テストだけが差し替える</summary>
+    /// <summary>What [Show in folder] opens. Only tests replace it.</summary>
     internal static Action<string>? Reveal { get; set; }
 
-    /// <summary>接続先から相談先を選ぶ点。テストだけが偽を据える</summary>
+    /// <summary>Where the engine for a server is chosen. Only tests set a fake one.</summary>
     internal static Func<FileServer, IFileEngine>? Engines { get; set; }
 
     public FileSessionView(ISessionTab tab)
@@ -47,7 +47,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
 
     public FrameworkElement View => _view;
     internal FileBrowserModel Model => _model;
-    /// <summary>試験だけが、止まった転送の [中止] を押すために要る</summary>
+    /// <summary>Needed only by tests, to press [Cancel] on a stalled transfer.</summary>
     internal FileBrowserView Browser => _view;
 
     public void Connect(bool askPassword)
@@ -72,7 +72,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
         {
             var asked = SignIns.Ask(_tab.Owner, _tab.Connection, settings, server.User,
                 RemoteConnections.Resources.Strings.SignIn_Refused);
-            // サインインを取り消したら、接続を畳んでタブを終える。
+            // A cancelled sign-in closes the connection and ends the tab.
             if (asked is null)
             {
                 _stopped = true;
@@ -91,7 +91,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
                 ? RemoteConnections.Platform.CredentialStore.Password(server.PasswordKey)
                 : null;
         }
-        // 接続が切れた後に入り直すときは、いま映している場所へ戻る。
+        // Signing in again after a lost connection returns to the place shown now.
         string? resumeAt = _model.Phase is FileBrowserModel.Phases.Failed
             && _model.Failure?.Problem == FileProblem.ConnectionLost
             ? _model.Path : null;
@@ -113,7 +113,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
         _tab.Dispatcher.BeginInvoke(Report);
     }
 
-    /// <summary>状態が変わったときだけタブへ伝える。止めた後は何も伝えない</summary>
+    /// <summary>Tells the tab only when the state changes; after a stop it tells nothing.</summary>
     void Report()
     {
         // _stopped keeps reports from reaching the tab after Disconnect, Dispose or a cancelled
@@ -129,7 +129,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
             case FileBrowserModel.Phases.Failed:
                 if (_model.Failure is { Problem: FileProblem.Cancelled })
                 {
-                    // 利用者が取り消した接続は残さない。続けるには入り直す。
+                    // A connection the user cancelled is not kept; to go on, the user signs in again.
                     _stopped = true;
                     _model.Disconnect();
                     // No text is given because the cancel was the user's own act.
@@ -137,7 +137,7 @@ public sealed class FileSessionView : ISessionView, IDisposable
                 }
                 else if (_model.Failure is { } error)
                 {
-                    // 拒否と切断を、ほかの失敗と分けて伝える。
+                    // A refusal and a lost connection are told apart from other failures.
                     var ended = error.Problem switch
                     {
                         FileProblem.NeedsPassword => SessionEnd.Refused,

@@ -6,7 +6,7 @@ using RemoteConnections.Sessions;
 
 namespace RemoteConnections.Files;
 
-/// <summary>ファイル管理のタブで使う文言。接続の失敗を、利用者の言葉にして返す</summary>
+/// <summary>The texts of the file browser tab; connection failures put in the user's words.</summary>
 internal static class FileStrings
 {
     /// <summary>
@@ -65,7 +65,7 @@ internal static class FileStrings
     public static string Upload => Get("Upload");
     public static string UploadFolder => Get("UploadFolder");
 
-    /// <summary>接続の失敗を、利用者が読む行にする。<paramref name="host"/> はホスト鍵の警告に載せる接続先</summary>
+    /// <summary>A connection failure as a line for the user; <paramref name="host"/> is the server named in a host key warning.</summary>
     public static string Describe(FileEngineException error, string host = "") => error.Problem switch
     {
         FileProblem.NeedsPassword => NeedsPassword,

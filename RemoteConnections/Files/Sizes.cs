@@ -4,7 +4,7 @@ using System.Text;
 
 namespace RemoteConnections.Files;
 
-/// <summary>ファイルの大きさを、エクスプローラーと同じ表し方にする</summary>
+/// <summary>File sizes written the way File Explorer writes them.</summary>
 internal static class Sizes
 {
     const int RoundToNearestDisplayedDigit = 1;
@@ -12,7 +12,7 @@ internal static class Sizes
     [DllImport("shlwapi.dll", EntryPoint = "StrFormatByteSizeEx", CharSet = CharSet.Unicode)]
     static extern int StrFormatByteSizeEx(ulong size, int flags, StringBuilder buffer, uint length);
 
-    /// <summary>整えられなければ、桁区切りのバイト数のまま返す</summary>
+    /// <summary>When it can't be formatted, the byte count with digit grouping.</summary>
     public static string Format(long bytes)
     {
         var buffer = new StringBuilder(32);

@@ -9,8 +9,8 @@ using RemoteConnections.Resources;
 namespace RemoteConnections.Sessions;
 
 /// <summary>
-/// As respostas do trajeto de salto, em janelas. As perguntas chegam em segundo plano e são feitas
-/// na thread da interface.
+/// The jump route's answers, in windows. The questions arrive in the background and are asked
+/// on the UI thread.
 /// </summary>
 internal sealed class DialogJumpPrompts : RemoteConnections.Files.IJumpPrompts
 {
@@ -38,11 +38,11 @@ internal sealed class DialogJumpPrompts : RemoteConnections.Files.IJumpPrompts
             (Strings.Certificate_TrustAlways, MessageBoxResult.Yes), (Strings.Dialog_Cancel, MessageBoxResult.Cancel)) == MessageBoxResult.Yes;
     }, false);
 
-    /// <summary>O título da pergunta sobre a chave de um Servidor de salto ainda desconhecido.</summary>
+    /// <summary>The title of the question about the key of a jump host not yet known.</summary>
     internal static string TrustTitle(RemoteConnections.Files.JumpKeyQuestion question) =>
         string.Format(CultureInfo.CurrentCulture, Strings.Certificate_Unverified, KnownHosts(question.Host, question.Port));
 
-    /// <summary>O texto da pergunta, com o tipo e a impressão digital da chave.</summary>
+    /// <summary>The question's text, with the key's type and fingerprint.</summary>
     internal static string TrustText(RemoteConnections.Files.JumpKeyQuestion question) =>
         Strings.HostKey_UnknownText + "\n\n" + string.Format(CultureInfo.CurrentCulture, Strings.Certificate_Fingerprint,
             (RemoteConnections.Core.Terminal.KnownHosts.DisplayType(question.KeyType) + " " + question.Fingerprint).Trim());
