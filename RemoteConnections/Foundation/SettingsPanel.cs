@@ -329,11 +329,11 @@ public sealed class SettingsPanel : Border
             // squeezed when it appears.
             var dot = item.Children[1].Visibility == Visibility.Visible ? PageRight : 0;  // attention
             symbol.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            // The caption is measured at size PageRight (14) and SemiBold, the selected row's
+            // The caption is measured at its own size (14) and SemiBold, the selected row's
             // weight, so the widest state decides the column and selecting a row never makes its
             // caption wrap.
             var text = new FormattedText(label.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                typeface, PageRight, Brushes.Black, pixelsPerDip);
+                typeface, label.FontSize, Brushes.Black, pixelsPerDip);
             // The 44 covers list padding 8+8, row padding 8+8, the dot's 6 and its 8 left margin.
             // The extra 1 absorbs rounding. Example: glyph 17 + margin 8 + text 120 + dot 14 + 1 +
             // 44 gives 204.
